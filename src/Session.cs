@@ -384,7 +384,7 @@ namespace ProgressionMP
 
         // ---------------- Commands ----------------
 
-        public static void SendCommand(string handler, byte[] data)
+        public static void SendCommand(string handler, byte[] data = null)
         {
             if (!InSession) return;
             if (IsHost)
@@ -398,7 +398,7 @@ namespace ProgressionMP
             hostConn?.Send(Packet.Command, w);
         }
 
-        public static void HostSendSystemCommand(int asPlayer, string handler, byte[] data)
+        public static void HostSendSystemCommand(int asPlayer, string handler, byte[] data = null)
         {
             if (IsHost)
                 hostPending.Enqueue(new SyncCommand { playerId = asPlayer, handler = handler, data = data });

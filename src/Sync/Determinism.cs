@@ -9,7 +9,6 @@ using RimWorld;
 using Verse;
 using Verse.AI;
 using System.Runtime;
-using Unity.Collections;
 using Object = UnityEngine.Object;
 
 namespace ProgressionMP.Sync;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ProgressionMP.Comms;
 using RimWorld;
 using RimWorld.Planet;
 using UnityEngine;

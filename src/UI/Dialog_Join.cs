@@ -11,7 +11,6 @@ using Verse;
 using Verse.AI;
 using Verse.AI.Group;
 using Verse.Sound;
-using Verse.Steam;
 
 namespace ProgressionMP.UI
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using ProgressionMP.Compat;
-using ProgressionMP.Comms;
 using UnityEngine;
 using Verse;
 
