@@ -644,6 +644,12 @@ public sealed partial class PerspectiveShiftCompat : CompatModule
 
     public Pawn LocalPawn => LocalSlot?.pawn;
 
+    /// <summary>
+    /// The pawn the local player watches as a spectator, or null. Nothing sets one yet, so it is
+    /// null and readers fall back to the local player's own view.
+    /// </summary>
+    public static Pawn Spectated;
+
     public Pawn PawnOfPlayer(int playerId) => slots.TryGetValue(playerId, out var s) ? s.pawn : null;
 
     public int ControllerId(Pawn pawn) => pawn != null && slotByPawn.TryGetValue(pawn, out var s) ? s.playerId : -1;
