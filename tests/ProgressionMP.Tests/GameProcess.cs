@@ -79,6 +79,42 @@ namespace ProgressionMP.Tests
             return Lines.Skip(mark).TakeWhile(l => !l.Contains(token)).ToArray();
         }
 
+        /// <summary>
+        /// Sends the same line to every game at once, so their frames run side by side, and
+        /// waits for each to print its "waited:" or "timeout:" answer.
+        /// </summary>
+        public static void WaitAll(string text, int seconds, params GameProcess[] games)
+        {
+            int[] marks = games.Select(g => g.Mark).ToArray();
+            foreach (var g in games) g.Send($"wait(\"{text}\", {seconds})");
+            for (int i = 0; i < games.Length; i++)
+            {
+                string answer = games[i].WaitFor(": " + text, marks[i], seconds + 30);
+                if (answer.StartsWith("timeout")) throw new TimeoutException(answer + "\n" + string.Join("\n", games[i].Lines.Skip(marks[i])));
+            }
+        }
+
+        /// <summary>
+        /// The host starts a colony and hosts it on the port from the Multiplayer tab; the
+        /// client joins from the main menu's dialog. Returns once both have loaded the world.
+        /// </summary>
+        public static (GameProcess host, GameProcess client) StartSession(int port, string clientName = "Bob", string[] hostMods = null, string[] clientMods = null)
+        {
+            var host = new GameProcess(hostMods ?? new string[0]);
+            var client = new GameProcess(clientMods ?? new string[0]);
+            host.Run("newColony()");
+            host.Run("click(\"Multiplayer\")");
+            host.Run($"type(\"Port\", \"{port}\")");
+            host.Run("click(\"Host this colony\")");
+            WaitAll("Everyone is in sync", 30, host);
+            client.Run("click(\"Join Multiplayer...\")");
+            client.Run($"type(\"Your name\", \"{clientName}\")");
+            client.Run($"type(\"Port\", \"{port}\")");
+            client.Run("click(\"Connect\")");
+            WaitAll("World loaded for epoch 2", 60, host, client);
+            return (host, client);
+        }
+
         static string FindRoot()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
