@@ -9,7 +9,6 @@ namespace ProgressionMP.Compat
 {
     // The registry of compatibility modules. Init creates every CompatModule subclass and keeps
     // those whose mod is running; each hook below is passed on to every active module in turn.
-    // A module that throws from a hook is logged once and the other modules still get the call.
     public static class ModCompat
     {
         /// <summary>
@@ -19,59 +18,50 @@ namespace ProgressionMP.Compat
 
         public static void Init()
         {
-            Active.Clear();
             foreach (Type t in AccessTools.GetTypesFromAssembly(typeof(CompatModule).Assembly))
             {
-                if (t == null || t.IsAbstract || !typeof(CompatModule).IsAssignableFrom(t)) continue;
-                CompatModule module = null;
+                if (t.IsAbstract || !typeof(CompatModule).IsAssignableFrom(t)) continue;
+                var module = (CompatModule)Activator.CreateInstance(t);
+                if (!IsModActive(module.PackageId)) continue;
                 try
                 {
-                    module = (CompatModule)Activator.CreateInstance(t);
-                    if (!IsModActive(module.PackageId)) continue;
                     // Init throwing means the mod's code is not what the module expects.
                     module.Init();
                 }
                 catch (Exception e)
                 {
-                    PMPLog.Warning($"{module?.Name ?? t.Name}: compatibility left off. {e}");
+                    PMPLog.Warning($"{module.Name}: compatibility left off. {e}");
                     continue;
                 }
                 Active.Add(module);
             }
-            if (Active.Count > 0)
-                PMPLog.Message("Compatibility layers: " + string.Join(", ", Active.Select(m => m.Name)) + ".");
         }
 
         /// <summary>
         /// Whether a mod with this package id is running, ignoring case.
         /// </summary>
         public static bool IsModActive(string packageId) =>
-            !string.IsNullOrEmpty(packageId)
-            && LoadedModManager.RunningModsListForReading.Any(m => string.Equals(m.PackageId, packageId, StringComparison.OrdinalIgnoreCase));
+            LoadedModManager.RunningModsListForReading.Any(m => string.Equals(m.PackageId, packageId, StringComparison.OrdinalIgnoreCase));
 
-        static void Each(string hook, Action<CompatModule> call)
+        static void Each(Action<CompatModule> call)
         {
-            foreach (CompatModule m in Active)
-            {
-                try { call(m); }
-                catch (Exception e) { PMPLog.ErrorOnce($"{m.Name}: {hook} failed: {e}", m.GetType().GetHashCode() ^ hook.GetHashCode()); }
-            }
+            foreach (CompatModule m in Active) call(m);
         }
 
-        public static void FrameUpdate() => Each("FrameUpdate", m => m.FrameUpdate());
-        public static void BeforeSessionSave() => Each("BeforeSessionSave", m => m.BeforeSessionSave());
-        public static void BeforeLoad() => Each("BeforeLoad", m => m.BeforeLoad());
-        public static void AfterWorldLoaded() => Each("AfterWorldLoaded", m => m.AfterWorldLoaded());
-        public static void OnPlayerLeft(int playerId) => Each("OnPlayerLeft", m => m.OnPlayerLeft(playerId));
-        public static void BeginTick() => Each("BeginTick", m => m.BeginTick());
-        public static void EndTick() => Each("EndTick", m => m.EndTick());
-        public static void AbortTick() => Each("AbortTick", m => m.AbortTick());
-        public static void BeginCommand(SyncCommand cmd) => Each("BeginCommand", m => m.BeginCommand(cmd));
-        public static void EndCommand(SyncCommand cmd) => Each("EndCommand", m => m.EndCommand(cmd));
+        public static void FrameUpdate() => Each(m => m.FrameUpdate());
+        public static void BeforeSessionSave() => Each(m => m.BeforeSessionSave());
+        public static void BeforeLoad() => Each(m => m.BeforeLoad());
+        public static void AfterWorldLoaded() => Each(m => m.AfterWorldLoaded());
+        public static void OnPlayerLeft(int playerId) => Each(m => m.OnPlayerLeft(playerId));
+        public static void BeginTick() => Each(m => m.BeginTick());
+        public static void EndTick() => Each(m => m.EndTick());
+        public static void AbortTick() => Each(m => m.AbortTick());
+        public static void BeginCommand(SyncCommand cmd) => Each(m => m.BeginCommand(cmd));
+        public static void EndCommand(SyncCommand cmd) => Each(m => m.EndCommand(cmd));
 
         public static void OnSessionEnded()
         {
-            Each("OnSessionEnded", m => m.OnSessionEnded());
+            Each(m => m.OnSessionEnded());
             // A client gets its own mod settings back once it no longer plays with the host's.
             ModSettingsMirror.RestoreOwn();
         }
@@ -80,7 +70,7 @@ namespace ProgressionMP.Compat
         /// Things besides the selection whose gizmos a replayed click may come from, from every
         /// active module.
         /// </summary>
-        public static IEnumerable<ISelectable> ExtraGizmoOwners() => Active.SelectMany(m => m.ExtraGizmoOwners()).ToList();
+        public static IEnumerable<ISelectable> ExtraGizmoOwners() => Active.SelectMany(m => m.ExtraGizmoOwners());
 
         /// <summary>
         /// The owner's gizmos as they are listed while every module's gizmo scope is open. The
@@ -94,22 +84,14 @@ namespace ProgressionMP.Compat
             {
                 foreach (CompatModule m in Active)
                 {
-                    try
-                    {
-                        Action close = m.BeginGizmoList(owner);
-                        if (close != null) undo.Add(close);
-                    }
-                    catch (Exception e) { PMPLog.ErrorOnce($"{m.Name}: BeginGizmoList failed: {e}", m.GetType().GetHashCode() ^ 0x47495A); }
+                    Action close = m.BeginGizmoList(owner);
+                    if (close != null) undo.Add(close);
                 }
-                return owner.GetGizmos()?.ToList() ?? new List<Gizmo>();
+                return owner.GetGizmos().ToList();
             }
             finally
             {
-                for (int i = undo.Count - 1; i >= 0; i--)
-                {
-                    try { undo[i](); }
-                    catch (Exception e) { PMPLog.ErrorOnce("Closing a gizmo scope failed: " + e, 0x47495B); }
-                }
+                for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
             }
         }
     }
