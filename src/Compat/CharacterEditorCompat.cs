@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using HarmonyLib;
-using RimWorld;
-using UnityEngine;
 using Verse;
 using ProgressionMP.Net;
 using ProgressionMP.Sync;
@@ -14,18 +12,13 @@ namespace ProgressionMP.Compat
     // while the game waits for everyone; when the window closes, everyone reloads from the edited
     // world. A client sends its world to the host; the host's own edits are already in the world
     // it reloads from. Which player edits is agreed through the command stream (ce.open), so every
-    // machine refuses the same commands while someone edits.
+    // machine refuses the same commands while someone edits, and the host takes the edited world
+    // only from that player: the edits are sent once this machine has run its own ce.open.
     public sealed class CharacterEditorCompat : CompatModule
     {
         private const string OpenHandler = "ce.open";
         private const string CloseHandler = "ce.close";
         private const string EditorNamespace = "CharacterEditor";
-
-        /// <summary>
-        /// How long a client waits for the host's reload after sending its edited world before it
-        /// asks for a resync instead.
-        /// </summary>
-        private const float ReloadWait = 15f;
 
         public override string Name => "Character Editor";
         public override string PackageId => "void.charactereditor";
@@ -36,15 +29,9 @@ namespace ProgressionMP.Compat
         private static int editor = -1;
 
         /// <summary>
-        /// The editor window is open on this machine.
+        /// The editor window is open on this machine, or was closed before every machine agreed.
         /// </summary>
         private static bool localOpen;
-
-        /// <summary>
-        /// A client sent its edited world and holds until the host's reload arrives.
-        /// </summary>
-        private static bool awaitingReload;
-        private static float resyncAt;
 
         /// <summary>
         /// This machine's player has the Character Editor open; their calls are not intercepted.
@@ -53,10 +40,9 @@ namespace ProgressionMP.Compat
 
         /// <summary>
         /// This machine must not tick or run commands: its player edits with the agreement of the
-        /// others, or it waits for the world its edits went into.
+        /// others.
         /// </summary>
-        public static bool HoldSim =>
-            Session.InSession && ((localOpen && editor == Session.LocalPlayerId) || awaitingReload);
+        public static bool HoldSim => Session.InSession && localOpen && editor == Session.LocalPlayerId;
 
         /// <summary>
         /// The host stops ticking while any player edits.
@@ -72,13 +58,8 @@ namespace ProgressionMP.Compat
         /// While a player edits, no command but this module's own runs: the edited world replaces
         /// whatever they would change.
         /// </summary>
-        public static bool AllowCommand(SyncCommand cmd)
-        {
-            if (editor < 0 || cmd.handler == OpenHandler || cmd.handler == CloseHandler) return true;
-            if (cmd.playerId == Session.LocalPlayerId)
-                Messages.Message($"{Session.PlayerName(editor)} is using the Character Editor. Your action was not carried out.", MessageTypeDefOf.RejectInput, false);
-            return false;
-        }
+        public static bool AllowCommand(SyncCommand cmd) =>
+            editor < 0 || cmd.handler == OpenHandler || cmd.handler == CloseHandler;
 
         public override void Init()
         {
@@ -88,28 +69,20 @@ namespace ProgressionMP.Compat
             CommandHandlers.Register(CloseHandler, ExecClose);
         }
 
-        public override string StatusLine =>
-            editor >= 0 ? $"Character Editor: {Session.PlayerName(editor)} is editing, the game waits" : null;
-
         public override void FrameUpdate()
         {
-            // Windows come and go while a world loads; AfterWorldLoaded looks again.
+            // Windows come and go while a world loads; AfterWorldLoaded starts over.
             if (!Lockstep.Active || Session.Loading) return;
-            if (awaitingReload && Time.realtimeSinceStartup > resyncAt)
-            {
-                // The host did not take the edited world, for example because it came too late.
-                // This machine's world has the edits in it, so it is fetched again.
-                resyncAt = Time.realtimeSinceStartup + ReloadWait;
-                Session.RequestResync();
-            }
             bool open = EditorOpen();
-            if (open == localOpen) return;
-            localOpen = open;
-            if (open)
+            if (open && !localOpen)
             {
+                localOpen = true;
                 Session.SendCommand(OpenHandler);
                 return;
             }
+            // A window closed before this machine ran its ce.open counts as open until it has.
+            if (open || !localOpen || editor != Session.LocalPlayerId) return;
+            localOpen = false;
             if (Session.IsHost)
             {
                 Session.AddChat("You finished in the Character Editor. Everyone reloads with the changes.");
@@ -118,18 +91,15 @@ namespace ProgressionMP.Compat
             else
             {
                 Session.ClientSendEditedWorld();
-                awaitingReload = true;
-                resyncAt = Time.realtimeSinceStartup + ReloadWait;
             }
         }
 
         public override void AfterWorldLoaded()
         {
-            // Everyone plays the loaded world now. A window still open edits again.
+            // Everyone plays the loaded world now. A window still open is sent as opened again by
+            // FrameUpdate, after this client has told the host it is ready.
             editor = -1;
-            awaitingReload = false;
-            localOpen = EditorOpen();
-            if (localOpen) Session.SendCommand(OpenHandler);
+            localOpen = false;
         }
 
         /// <summary>
@@ -140,23 +110,11 @@ namespace ProgressionMP.Compat
             if (editor == playerId) Session.HostSendSystemCommand(playerId, CloseHandler);
         }
 
-        public override void OnSessionEnded()
-        {
-            editor = -1;
-            awaitingReload = false;
-        }
-
         private static void ExecOpen(SyncCommand cmd, ByteReader r)
         {
-            if (editor < 0)
-            {
-                editor = cmd.playerId;
-                Session.AddChat(Session.PlayerName(editor) + " opened the Character Editor. The game waits until they close it.");
-            }
-            else if (editor != cmd.playerId && cmd.playerId == Session.LocalPlayerId)
-            {
-                Messages.Message($"{Session.PlayerName(editor)} is already using the Character Editor. Changes you make now are not kept.", MessageTypeDefOf.RejectInput, false);
-            }
+            if (editor >= 0) return;
+            editor = cmd.playerId;
+            Session.AddChat(Session.PlayerName(editor) + " opened the Character Editor. The game waits until they close it.");
         }
 
         private static void ExecClose(SyncCommand cmd, ByteReader r)
