@@ -54,7 +54,7 @@ namespace ProgressionMP.Net
             var client = new TcpClient(AddressFamily.InterNetwork);
             var task = client.ConnectAsync(host, port);
             // On timeout the client is closed, which abandons the pending connect.
-            if (!task.Wait(timeoutMs))
+            if (System.Threading.Tasks.Task.WaitAny(new[] { task }, timeoutMs) < 0)
             {
                 client.Close();
                 throw new System.IO.IOException($"Timed out connecting to {host}:{port}");
