@@ -710,6 +710,7 @@ namespace Verse
             Current.Game = null;
             Current.ProgramState = ProgramState.Entry;
             Current.Root = new Root_Entry();
+            Find.WindowStack = new WindowStack();
         }
     }
 }
