@@ -503,6 +503,8 @@ namespace ProgressionMP
             foreach (var p in Players)
                 p.conn?.Send(Packet.Chat, data);
             AddChat(from + ": " + text);
+            if (from != LocalName)
+                Messages.Message("[" + from + "] " + text, MessageTypeDefOf.SilentInput, historical: false);
         }
 
         public static void AddChat(string line)
