@@ -606,6 +606,8 @@ namespace Verse
             if (Find.UniqueIDsManager != null) pawn.thingIDNumber = Find.UniqueIDsManager.GetNextThingID();
             pawn.InitializeComps();
             PawnComponentsUtility.CreateInitialComponents(pawn);
+            List<ColorDef> colors = DefDatabase<ColorDef>.AllDefsListForReading;
+            if (pawn.story != null && colors.Count > 0) pawn.story.favoriteColor = colors[Rand.Range(0, colors.Count)];
             pawn.SetFaction(faction);
             return pawn;
         }
