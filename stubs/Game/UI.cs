@@ -476,6 +476,7 @@ namespace Verse
             this.mod = mod;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void PostOpen() => base.PostOpen();
 
         public override void DoWindowContents(Rect inRect)
@@ -484,6 +485,7 @@ namespace Verse
             mod.DoSettingsWindowContents(inRect);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void PostClose()
         {
             base.PostClose();

@@ -124,10 +124,11 @@ namespace Verse
                 e.button = MouseButtonDown;
                 e.clickCount = ClickCount;
             }
-            else if (MouseButtonUp >= 0)
+            // A click by label is a left button's release, when buttons answer.
+            else if (MouseButtonUp >= 0 || clicks.Count > 0)
             {
                 e.type = EventType.MouseUp;
-                e.button = MouseButtonUp;
+                e.button = Math.Max(MouseButtonUp, 0);
             }
             return e;
         }
