@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using RimWorld;
@@ -28,27 +27,11 @@ namespace ProgressionMP.Sync
         static readonly Dictionary<Type, List<FieldInfo>> targetFields = new Dictionary<Type, List<FieldInfo>>();
 
         /// <summary>
-        /// Runs before any method is registered, because registration checks that arguments can
-        /// be written. Must not throw: VanillaSync.Init runs it first.
+        /// VanillaSync.Init runs this first, before any method is registered. The windows'
+        /// actions and fields need no type beyond those the serializer already writes.
         /// </summary>
         public static void RegisterSerializers()
         {
-            // A health condition, which mod windows (and their actions) often hold: its pawn and
-            // its load id.
-            SyncSerializer.RegisterCustom(typeof(Hediff),
-                (w, o) =>
-                {
-                    var h = (Hediff)o;
-                    if (h.pawn == null) throw new SyncSerializerException("hediff without a pawn");
-                    SyncSerializer.Write(w, h.pawn);
-                    w.WriteInt(h.loadID);
-                },
-                r =>
-                {
-                    var pawn = SyncSerializer.Read(r) as Pawn;
-                    int id = r.ReadInt();
-                    return pawn?.health?.hediffSet?.hediffs?.FirstOrDefault(h => h.loadID == id);
-                });
         }
 
         public static void Init()
