@@ -12,8 +12,9 @@ namespace ProgressionMP.Compat
     // During a session every player uses the host's mod settings, so mods that read them in the
     // simulation decide alike. A mod's settings travel as the XML that Scribe writes for them,
     // under a key naming the mod. A client sets its own settings aside the first time the host's
-    // replace them, and gets them back when the session ends. Nothing here writes settings files:
-    // the host's values live in memory only.
+    // replace them, and gets them back when the session ends. The host's values live in memory
+    // only; a client's own are written back to its settings files at the end, since a settings
+    // window closed during the session writes the values it then held.
     public static class ModSettingsMirror
     {
         /// <summary>
@@ -108,14 +109,17 @@ namespace ProgressionMP.Compat
         }
 
         /// <summary>
-        /// Puts this machine's own settings back once the session is over.
+        /// Puts this machine's own settings back, in memory and in their files, once the session
+        /// is over.
         /// </summary>
         public static void RestoreOwn()
         {
             foreach (var kv in ownSettings)
             {
                 Mod mod = ModOf(kv.Key);
-                if (mod != null) Load(mod, kv.Value);
+                if (mod == null) continue;
+                Load(mod, kv.Value);
+                mod.WriteSettings();
             }
             ownSettings.Clear();
             hostSettings.Clear();
