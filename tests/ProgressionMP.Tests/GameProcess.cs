@@ -5,6 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 
+// Each job test runs one or two game processes; run one test at a time so their frames keep pace.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ProgressionMP.Tests
 {
     /// <summary>
