@@ -222,6 +222,7 @@ namespace Verse
         public void MapPostTick()
         {
             TickThings();
+            brightnessTracker.Tick();
             foreach (MapComponent c in components.ToList()) c.MapComponentTick();
         }
 

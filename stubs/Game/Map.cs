@@ -383,6 +383,7 @@ namespace Verse
         public RegionGrid regionGrid = new RegionGrid();
         public RegionAndRoomUpdater regionAndRoomUpdater = new RegionAndRoomUpdater();
         public GlowGrid glowGrid = new GlowGrid();
+        public MapBrightnessTracker brightnessTracker = new MapBrightnessTracker();
 
         public IntVec3 Size => cellIndices.Size;
 
@@ -398,6 +399,7 @@ namespace Verse
             wealthWatcher = new WealthWatcher(this);
             weatherManager = new WeatherManager(this);
             weatherDecider = new WeatherDecider(this);
+            lordManager = new LordManager(this);
         }
 
         // Called by a thing when it spawns on / leaves this map.
@@ -691,6 +693,20 @@ namespace Verse
     public partial struct SkyTarget
     {
         public float glow;
+    }
+
+    // Ticked with the map; notes the clock and the camera's view when it last ticked.
+    public partial class MapBrightnessTracker
+    {
+        public float lastTickTime;
+        public CellRect lastViewRect;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Tick()
+        {
+            lastTickTime = Time.realtimeSinceStartup;
+            lastViewRect = Find.CameraDriver.CurrentViewRect;
+        }
     }
 
     public partial class PowerNetManager
