@@ -128,9 +128,14 @@ public static class DetClock
     // A synthesised Stopwatch.GetTimestamp in the sim that advances by one millisecond per read.
     private static long pseudoTimestamp;
     /// <summary>
-    /// One static counter shared by every caller. It advances only on sim reads and is never reset.
+    /// One static counter shared by every caller. It advances only on sim reads and is reset with each epoch.
     /// </summary>
     public static long SwGetTimestamp() => InSim ? MsToSwTicks(pseudoTimestamp += 1) : Stopwatch.GetTimestamp();
+
+    /// <summary>
+    /// Every machine starts each epoch's world with no anchors and the counter at zero.
+    /// </summary>
+    public static void Reset() { pseudoTimestamp = 0; pseudo.Clear(); }
 
     /// <summary>
     /// Returns 0 when no TickManager exists.

@@ -100,6 +100,7 @@ namespace ProgressionMP.Sync
             // run here.
             deterministicDepth = commandDepth = tickDepth = 0;
             longEventCounter = 0;
+            DetClock.Reset();
             ExecutingPlayer = -1;
             ExecutingHandler = null;
             stopTickingThisFrame = false;
