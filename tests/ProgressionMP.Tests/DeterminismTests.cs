@@ -18,6 +18,22 @@ namespace ProgressionMP.Tests
 
         private static string Last(GameProcess g, string text) => g.Lines.Last(l => l.Contains(text));
 
+        // The host plays its colony alone past tick 120, then the client joins from the main menu.
+        private static (GameProcess host, GameProcess client) JoinAfterHostPlayed(int port, string[] mods)
+        {
+            var host = new GameProcess(mods);
+            var client = new GameProcess(mods);
+            foreach (string line in new[] { "newColony()", "click(\"Multiplayer\")", $"type(\"Port\", \"{port}\")", "click(\"Host this colony\")" })
+                host.Run(line);
+            GameProcess.WaitAll("Everyone is in sync", 30, host);
+            host.Run("Find.TickManager.TogglePaused()");
+            GameProcess.WaitAll("SimTestMod tick 120", 20, host);
+            foreach (string line in new[] { "click(\"Join Multiplayer...\")", "type(\"Your name\", \"Bob\")", $"type(\"Port\", \"{port}\")", "click(\"Connect\")" })
+                client.Run(line);
+            GameProcess.WaitAll("World loaded for epoch 2", 60, host, client);
+            return (host, client);
+        }
+
         // L9, L10, L11: a client's command finds things by id wherever they are, runs with the
         // client's selection and with the forced or shared map, and leaves each player's own
         // selection and view as they were.
@@ -67,12 +83,11 @@ namespace ProgressionMP.Tests
         // L12, L19, L20, L21, L22: a mod's tick reads clocks, an unseeded System.Random, Task.Run,
         // Parallel.For, the game's clock- and camera-reading tracker, the sky glow a command set and
         // the float menu's pawn; a long event queued by a command runs with the same seed and knows
-        // its player. Every value is the same on both machines.
+        // its player. Every value is the same on both machines, also after the host played alone.
         [Fact]
         public void SimulationReadsTheSameValuesOnEveryMachine()
         {
-            string[] mods = { "tests/data/SimTestMod" };
-            var (host, client) = GameProcess.StartSession(32712, hostMods: mods, clientMods: mods);
+            var (host, client) = JoinAfterHostPlayed(32712, new[] { "tests/data/SimTestMod" });
             using (host)
             using (client)
             {
@@ -88,13 +103,13 @@ namespace ProgressionMP.Tests
                 client.Run("Session.SendCommand(\"t.sky\"); Session.SendCommand(\"t.long\");");
                 GameProcess.WaitAll("long event", 10, host, client);
                 host.Run("Find.TickManager.TogglePaused()");
-                GameProcess.WaitAll("SimTestMod tick 180", 20, host, client);
+                GameProcess.WaitAll("SimTestMod tick 240", 20, host, client);
 
-                string[] Ticks(GameProcess g) => g.Lines.Where(l => l.Contains("SimTestMod tick ")).Take(3).ToArray();
+                string[] Ticks(GameProcess g) => g.Lines.Where(l => l.Contains("SimTestMod tick 180:") || l.Contains("SimTestMod tick 240:")).ToArray();
                 Assert.Equal(Ticks(host), Ticks(client));
-                Assert.Contains("now 00:00:03.000 utc 00:00:03.000 env 3000 ", Ticks(host)[2]);
-                Assert.EndsWith(" realtime 3", Ticks(host)[2].Split(" random ")[0]);
-                Assert.EndsWith(" tracker 3 (0,0,-1,-1) glow 0.25 makingFor none", Ticks(host)[2]);
+                Assert.Contains("now 00:00:04.000 utc 00:00:04.000 env 4000 ", Ticks(host)[1]);
+                Assert.EndsWith(" realtime 4", Ticks(host)[1].Split(" random ")[0]);
+                Assert.EndsWith(" tracker 4 (0,0,-1,-1) glow 0.25 makingFor none", Ticks(host)[1]);
                 Assert.Equal("Human0", client.Run("FloatMenuMakerMap.makingFor").Last());
 
                 string hostLong = Last(host, "] long event"), clientLong = Last(client, "] long event");

@@ -12,6 +12,7 @@ namespace SimTestMod
 {
     public class SimTestComponent : GameComponent
     {
+        static readonly Stopwatch sinceStart = Stopwatch.StartNew();
         readonly Stopwatch watch = Stopwatch.StartNew();
         readonly System.Random random = new System.Random();
 
@@ -27,7 +28,7 @@ namespace SimTestMod
             Parallel.For(0, parts.Length, i => parts[i] = random.Next(1000));
             Map map = Find.Maps[0];
             Log.Message($"SimTestMod tick {tick}: now {DateTime.Now:HH:mm:ss.fff} utc {DateTime.UtcNow:HH:mm:ss.fff} env {Environment.TickCount}"
-                + $" watch {watch.ElapsedMilliseconds} realtime {Time.realtimeSinceStartup} random {new System.Random().Next(1000)}"
+                + $" watch {watch.ElapsedMilliseconds} {sinceStart.ElapsedMilliseconds} stamp {Stopwatch.GetTimestamp()} realtime {Time.realtimeSinceStartup} random {new System.Random().Next(1000)}"
                 + $" task {fromTask} parallel {string.Join(",", parts)} tracker {map.brightnessTracker.lastTickTime} {map.brightnessTracker.lastViewRect}"
                 + $" glow {map.skyManager.curSkyGlowInt} makingFor {FloatMenuMakerMap.makingFor?.ToString() ?? "none"}");
         }
