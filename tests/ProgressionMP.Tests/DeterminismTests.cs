@@ -145,8 +145,8 @@ namespace ProgressionMP.Tests
                 client.Run("GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed(\"Steel\"), new IntVec3(10, 0, 10), Find.Maps[0])");
                 GameProcess.WaitAll("Desync report written", 20, host, client);
 
-                string Report(GameProcess g) => File.ReadAllText(Directory.GetFiles(Path.Combine(g.DataDir, "ProgressionMP_Desyncs")).Single());
-                string hostReport = Report(host), clientReport = Report(client);
+                string Report(GameProcess g, string author) => File.ReadAllText(Directory.GetFiles(Path.Combine(g.DataDir, "ProgressionMP_Desyncs"), $"*_{author}.txt").Single());
+                string hostReport = Report(host, "host"), clientReport = Report(client, "Bob_client");
                 Assert.Matches(@"Desynced player:   Bob\r?\nKind:              tick checksum: state differs at tick \d+", hostReport);
                 foreach (string part in new[] {
                     "==================== state right after the synchronized load\ntick=8 ",
