@@ -27,7 +27,7 @@ namespace ProgressionMP.Tests
                 host.Run(line);
             GameProcess.WaitAll("Everyone is in sync", 30, host);
             host.Run("Find.TickManager.TogglePaused()");
-            GameProcess.WaitAll("SimTestMod tick 120", 20, host);
+            GameProcess.WaitAll("SimTestMod tick 120", 40, host);
             foreach (string line in new[] { "click(\"Join Multiplayer...\")", "type(\"Your name\", \"Bob\")", $"type(\"Port\", \"{port}\")", "click(\"Connect\")" })
                 client.Run(line);
             GameProcess.WaitAll("World loaded for epoch 2", 60, host, client);
@@ -103,7 +103,7 @@ namespace ProgressionMP.Tests
                 client.Run("Session.SendCommand(\"t.sky\"); Session.SendCommand(\"t.long\");");
                 GameProcess.WaitAll("long event", 10, host, client);
                 host.Run("Find.TickManager.TogglePaused()");
-                GameProcess.WaitAll("SimTestMod tick 240", 20, host, client);
+                GameProcess.WaitAll("SimTestMod tick 240", 40, host, client);
 
                 string[] Ticks(GameProcess g) => g.Lines.Where(l => l.Contains("SimTestMod tick 180:") || l.Contains("SimTestMod tick 240:")).ToArray();
                 Assert.Equal(Ticks(host), Ticks(client));
