@@ -430,8 +430,17 @@ namespace Verse
 
     public partial class Autosaver
     {
+        public const int AutosaveIntervalTicks = 60000;
+        public int ticksSinceSave;
+
+        // Counts the game's ticks and saves the game as "Autosave" once an interval has passed.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void AutosaverTick() { }
+        public void AutosaverTick()
+        {
+            if (++ticksSinceSave < AutosaveIntervalTicks) return;
+            ticksSinceSave = 0;
+            GameDataSaveLoader.SaveGame("Autosave");
+        }
     }
 
     public static partial class GenTicks

@@ -449,7 +449,11 @@ namespace RimWorld
         {
             get
             {
-                if (workerInt == null && giverClass != null) workerInt = (WorkGiver)Activator.CreateInstance(giverClass);
+                if (workerInt == null && giverClass != null)
+                {
+                    workerInt = (WorkGiver)Activator.CreateInstance(giverClass);
+                    workerInt.def = this;
+                }
                 return workerInt;
             }
         }

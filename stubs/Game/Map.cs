@@ -95,6 +95,15 @@ namespace RimWorld
         BillStack BillStack { get; }
     }
 
+    public partial class Building_WorkTable : Building, IBillGiver
+    {
+        public BillStack billStack;
+
+        public Building_WorkTable() { billStack = new BillStack(this); }
+
+        public BillStack BillStack => billStack;
+    }
+
     public partial class CompForbiddable : ThingComp
     {
         public bool forbiddenInt;
