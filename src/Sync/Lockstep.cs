@@ -161,6 +161,7 @@ namespace ProgressionMP.Sync
             var uids = Find.UniqueIDsManager;
             int jobIdBefore = uids?.nextJobID ?? 0;
             int thingIdBefore = uids?.nextThingID ?? 0;
+            bool pausedBefore = Find.TickManager.Paused;
 
             // Mixing in cmd.seq gives each command in the same tick its own random stream.
             int commandSeed = Gen.HashCombineInt(TickSeed(Find.TickManager.TicksGame), cmd.seq);
@@ -189,7 +190,7 @@ namespace ProgressionMP.Sync
                 try { Compat.ModCompat.EndCommand(cmd); } catch (Exception e) { PMPLog.Error("EndCommand: " + e); }
 
                 // A command that unpaused the game ends the post-load hold.
-                if (HoldPaused && !Find.TickManager.Paused)
+                if (HoldPaused && pausedBefore && !Find.TickManager.Paused)
                 {
                     HoldPaused = false;
                 }
