@@ -46,6 +46,8 @@ namespace ProgressionMP.Tests
                 Assert.Equal(start, client.Run(hold).Last());
                 host.Run("Find.TickManager.curTimeSpeed = TimeSpeed.Normal; frames(10);");
                 host.WaitFor("Something other than a player unpaused the game after loading. Re-paused.");
+                host.Run("ProgressionMP.Sync.Lockstep.EnterDeterministic(); Find.TickManager.CurTimeSpeed = TimeSpeed.Fast; ProgressionMP.Sync.Lockstep.ExitDeterministic(); frames(10);");
+                host.WaitFor("Blocked an automatic change of game speed to Fast while the session waits for a player to unpause.");
                 Assert.Equal(start, host.Run(hold).Last());
 
                 string probe = "class Probe : GameComponent { public override void GameComponentTick() { if (Find.TickManager.TicksGame % 20 == 0) "
@@ -108,7 +110,7 @@ namespace ProgressionMP.Tests
                 string setup = "ProgressionMP.Sync.CommandHandlers.Register(\"t.setup\", (c, r) => { var m = Find.CurrentMap; int x = 10; "
                     + "foreach (var d in new[] { \"Bed\", \"Throne\", \"CraftingSpot\" }) GenSpawn.Spawn(ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(d)), new IntVec3(x++, 0, 10), m); "
                     + "m.zoneManager.RegisterZone(new Zone_Stockpile()); m.areaManager.Add(new Area_Allowed()); var i = new Ideo { id = 1 }; "
-                    + "i.AddPrecept(new Precept_Role { ID = 2, name = \"leader\" }); Find.IdeoManager.Add(i); var g = Current.Game; "
+                    + "i.AddPrecept(new Precept_Role { ID = 2, name = \"leader\" }); i.AddPrecept(new Precept_ThingStyle { ID = 3, name = \"style\" }); Find.IdeoManager.Add(i); var g = Current.Game; "
                     + "for (int k = 0; k < 2; k++) { g.outfitDatabase.MakeNewOutfit(); g.foodRestrictionDatabase.MakeNewFoodRestriction(); "
                     + "g.drugPolicyDatabase.MakeNewDrugPolicy(); g.readingPolicyDatabase.MakeNewReadingPolicy(); } Log.Message(\"setup done\"); });";
                 string names = "var m = Find.CurrentMap; var ps = m.mapPawns.FreeColonists; var g = Current.Game; "
@@ -133,7 +135,7 @@ namespace ProgressionMP.Tests
                     + "((Zone_Stockpile)m.zoneManager.AllZones[0]).settings.Priority = StoragePriority.Important;");
                 client.Run("th(\"Bed\").GetComp<CompAssignableToPawn_Bed>().TryAssignPawn(ps[2]); th(\"Throne\").GetComp<CompAssignableToPawn_Throne>().TryAssignPawn(ps[1]); role.Assign(ps[2], true);");
                 client.Run("stack.AddBill(DefDatabase<RecipeDef>.GetNamed(\"CookMealSimple\").MakeNewBill()); var stool = (Bill_Production)DefDatabase<RecipeDef>.GetNamed(\"Make_Stool\").MakeNewBill(); "
-                    + "stool.repeatMode = DefDatabase<BillRepeatModeDef>.GetNamed(\"Forever\"); stack.AddBill(stool); stack.AddBill(DefDatabase<RecipeDef>.GetNamed(\"CookMealSimple\").MakeNewBill());");
+                    + "stool.repeatMode = DefDatabase<BillRepeatModeDef>.GetNamed(\"Forever\"); stack.AddBill(stool); stack.AddBill(DefDatabase<RecipeDef>.GetNamed(\"CookMealSimple\").MakeNewBill((Precept_ThingStyle)role.ideo.precepts[1]));");
                 Together(host, "frames(20)", client, "frames(20)");
                 client.Run("stack.Reorder(stack.Bills[2], -1); stack.Delete(stack.Bills[0]); Session.SendCommand(\"t.nobody\"); Session.SendCommand(\"t.nobody\");");
                 Assert.Equal("Low", client.Run("var loose = new StorageSettings(); loose.Priority = StoragePriority.Low; loose.Priority").Last());
@@ -147,10 +149,10 @@ namespace ProgressionMP.Tests
                     + "ps[1].foodRestriction.CurrentFoodPolicy, ps[1].drugs.CurrentPolicy, ps[1].reading.CurrentPolicy, ps[1].playerSettings.AreaRestrictionInPawnCurrentMap.ID, ps[1].playerSettings.Master, "
                     + "((Zone_Stockpile)m.zoneManager.AllZones[0]).settings.Priority, th(\"Bed\").GetComp<CompAssignableToPawn_Bed>().assignedPawns.Single(), "
                     + "th(\"Throne\").GetComp<CompAssignableToPawn_Throne>().assignedPawns.Single(), role.chosenPawns.Single(), "
-                    + "string.Join(\",\", stack.Bills.Select(b => b.loadID % 10000 + b.recipe.defName + ((Bill_Production)b).repeatMode?.defName)) })";
+                    + "string.Join(\",\", stack.Bills.Select(b => b.loadID % 10000 + b.recipe.defName + ((Bill_Production)b).repeatMode?.defName + b.precept?.name)) })";
                 string hostState = host.Run(state).Last();
                 Assert.Matches(@"^Paused \| True \| False \| Wait \(Job_\d+\) \| True \| 1 \| Joy \| Outfit 2 \(2\) \| FoodPolicy 2 \(2\) \| DrugPolicy 2 \(2\) \| ReadingPolicy 2 \(2\) \| 0 \| "
-                    + @"(Human\d+) \| Important \| \1 \| Human\d+ \| \1 \| 2CookMealSimple,1Make_StoolForever$", hostState);
+                    + @"(Human\d+) \| Important \| \1 \| Human\d+ \| \1 \| 2CookMealSimplestyle,1Make_StoolForever$", hostState);
                 Assert.Equal(hostState, client.Run(state).Last());
                 string log = "string.Join(\" / \", (System.Collections.Generic.List<string>)HarmonyLib.AccessTools.Field(typeof(ProgressionMP.Sync.Determinism), \"commandLog\").GetValue(null))";
                 string hostLog = host.Run(log).Last();
