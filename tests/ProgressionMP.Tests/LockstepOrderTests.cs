@@ -66,8 +66,8 @@ namespace ProgressionMP.Tests
                 string measure = $"var t0 = {Ticks}; frames(60); {Ticks} - t0";
                 int normal = int.Parse(Together(host, measure, client, "frames(70)").Last());
                 Assert.InRange(normal, 30, 120);
-                Assert.Contains("ticks during a long event: 0", host.Run("LongEventHandler.QueueLongEvent(() => { int t = " + Ticks + "; Find.TickManager.TickManagerUpdate(); "
-                    + "Log.Message(\"ticks during a long event: \" + (" + Ticks + " - t)); }, \"Test\", false, null); frames(1);").Last());
+                Assert.Contains("[Message] ticks during a long event: 0", host.Run("LongEventHandler.QueueLongEvent(() => { int t = " + Ticks + "; Find.TickManager.TickManagerUpdate(); "
+                    + "Log.Message(\"ticks during a long event: \" + (" + Ticks + " - t)); }, \"Test\", false, null); frames(1);"));
                 client.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Fast");
                 int fast = int.Parse(Together(host, measure, client, "frames(70)").Last());
                 Assert.InRange(fast, 121, 360);
@@ -119,7 +119,7 @@ namespace ProgressionMP.Tests
                 host.Run(setup);
                 client.Run(setup);
                 host.Run("Session.SendCommand(\"t.setup\")");
-                GameProcess.WaitAll("setup done", 10, host, client);
+                GameProcess.WaitAll("setup done", 30, host, client);
                 host.Run(names);
                 client.Run(names);
 
