@@ -223,6 +223,7 @@ namespace Verse
         {
             TickThings();
             foreach (MapComponent c in components.ToList()) c.MapComponentTick();
+            lordManager?.LordManagerTick();
         }
 
         public void MapUpdate()
@@ -701,12 +702,26 @@ namespace RimWorld
         public bool autoHomeArea = true;
         public bool autoRebuild;
         public bool useWorkPriorities;
+        public MedicalCareCategory defaultCareForColonist = MedicalCareCategory.Best;
+
+        // The toggles at the bottom right of the map screen, and the default care menu.
+        public void DoPlaySettingsGlobalControls()
+        {
+            var row = new Rect(0f, 0f, 200f, 24f);
+            Widgets.CheckboxLabeled(row, "Auto home area", ref autoHomeArea);
+            Widgets.CheckboxLabeled(row, "Auto rebuild", ref autoRebuild);
+            Widgets.CheckboxLabeled(row, "Use work priorities", ref useWorkPriorities);
+            if (Widgets.ButtonText(row, "Default care for colonists"))
+                Find.WindowStack.Add(new FloatMenu(Enum.GetValues(typeof(MedicalCareCategory)).Cast<MedicalCareCategory>()
+                    .Select(c => new FloatMenuOption(c.ToString(), () => defaultCareForColonist = c)).ToList()));
+        }
 
         public void ExposeData()
         {
             Scribe_Values.Look(ref autoHomeArea, "autoHomeArea", true);
             Scribe_Values.Look(ref autoRebuild, "autoRebuild");
             Scribe_Values.Look(ref useWorkPriorities, "useWorkPriorities");
+            Scribe_Values.Look(ref defaultCareForColonist, "defaultCareForColonist", MedicalCareCategory.Best);
         }
     }
 

@@ -409,7 +409,10 @@ namespace Verse
 
     public partial class DesignationDef : Def { }
 
-    public partial class EffecterDef : Def { }
+    public partial class EffecterDef : Def
+    {
+        public ThingDef filthDef;
+    }
 
     public partial class FleckDef : Def { }
 

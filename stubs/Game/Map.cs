@@ -155,6 +155,17 @@ namespace RimWorld
 
     public partial class CompTempControl : ThingComp
     {
+        public float targetTemperature = 21f;
+
+        // One degree down or up, in the display unit.
+        public override IEnumerable<Gizmo> CompGetGizmosExtra()
+        {
+            yield return new Command_Action { defaultLabel = "Lower temperature", action = () => targetTemperature += RoundedToCurrentTempModeOffset(-1f) };
+            yield return new Command_Action { defaultLabel = "Raise temperature", action = () => targetTemperature += RoundedToCurrentTempModeOffset(1f) };
+        }
+
+        public override void PostExposeData() => Scribe_Values.Look(ref targetTemperature, "targetTemperature", 21f);
+
         // The offset converted to the display unit, rounded there, and converted back.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static float RoundedToCurrentTempModeOffset(float celsiusTemp)
@@ -365,7 +376,7 @@ namespace RimWorld
 
 namespace Verse
 {
-    public partial class Map
+    public partial class Map : IIncidentTarget
     {
         public CellIndices cellIndices = new CellIndices(default);
         public MapPawns mapPawns = new MapPawns();
@@ -398,6 +409,7 @@ namespace Verse
             wealthWatcher = new WealthWatcher(this);
             weatherManager = new WeatherManager(this);
             weatherDecider = new WeatherDecider(this);
+            lordManager = new LordManager(this);
         }
 
         // Called by a thing when it spawns on / leaves this map.
@@ -563,8 +575,10 @@ namespace Verse
 
     public static partial class GenView
     {
+        // Motes and flecks are only made where this player's camera looks.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool ShouldSpawnMotesAt(IntVec3 loc, Map map, bool drawOffscreen = true) => map != null && loc.InBounds(map);
+        public static bool ShouldSpawnMotesAt(IntVec3 loc, Map map) =>
+            map != null && loc.InBounds(map) && map == Find.CurrentMap && Find.CameraDriver.CurrentViewRect.Contains(loc);
     }
 
     public partial class FogGrid
@@ -721,6 +735,22 @@ namespace Verse
 
         public abstract int SeedPart { get; }
         public abstract void Generate(Map map, GenStepParams parms);
+    }
+
+    // Places stacks of a thing on random cells of the map.
+    public partial class GenStep_ScatterThings : GenStep
+    {
+        public ThingDef thingDef;
+        public int count = 1;
+
+        public override int SeedPart => 1158116095;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Generate(Map map, GenStepParams parms)
+        {
+            for (int i = 0; i < count; i++)
+                GenSpawn.Spawn(ThingMaker.MakeThing(thingDef), new IntVec3(Rand.Range(0, map.Size.x), 0, Rand.Range(0, map.Size.z)), map);
+        }
     }
 
     public static partial class MapGenerator

@@ -55,6 +55,8 @@ namespace Verse
 
         public static CellRect Empty => new CellRect(0, 0, 0, 0);
 
+        public bool Contains(IntVec3 c) => c.x >= minX && c.x <= maxX && c.z >= minZ && c.z <= maxZ;
+
 
         public static bool operator ==(CellRect a, CellRect b) => a.Equals(b);
         public static bool operator !=(CellRect a, CellRect b) => !a.Equals(b);

@@ -654,7 +654,11 @@ namespace RimWorld
         public static void Static(Vector3 loc, Map map, FleckDef fleckDef, float scale = 1f)
             => map?.flecks?.CreateFleck(new FleckCreationData { def = fleckDef, spawnPosition = loc, scale = scale });
 
-        public static void ThrowDustPuff(IntVec3 cell, Map map, float scale) => Static(cell, map, null, scale);
+        public static void ThrowDustPuff(IntVec3 cell, Map map, float scale)
+        {
+            if (!GenView.ShouldSpawnMotesAt(cell, map)) return;
+            map.flecks.CreateFleck(new FleckCreationData { spawnPosition = cell.ToVector3Shifted(), scale = scale, rotation = Rand.Range(0f, 360f) });
+        }
     }
 
     public static partial class MoteMaker
@@ -668,7 +672,7 @@ namespace Verse
 {
     public partial class Map
     {
-        public FleckManager flecks;
+        public FleckManager flecks = new FleckManager();
     }
 
     public partial class Mote : Thing
@@ -707,8 +711,13 @@ namespace Verse
 
         public Effecter(EffecterDef def) { this.def = def; }
 
+        // A puff of dust at A, and the filth the effect leaves there.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Trigger(TargetInfo A, TargetInfo B, int overrideSpawnTick = -1) { }
+        public void Trigger(TargetInfo A, TargetInfo B, int overrideSpawnTick = -1)
+        {
+            FleckMaker.ThrowDustPuff(A.Cell, A.Map, 1f);
+            if (def?.filthDef != null) FilthMaker.TryMakeFilth(A.Cell, A.Map, def.filthDef);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void EffectTick(TargetInfo A, TargetInfo B)

@@ -642,6 +642,7 @@ namespace RimWorld
             base.UIRootOnGUI();
             mapUI.MapInterfaceOnGUI_BeforeMainTabs();
             GizmoGridDrawer.DrawGizmoGridFor(mapUI.selector.SelectedObjects, out _);
+            Current.Game?.playSettings?.DoPlaySettingsGlobalControls();
             alerts.AlertsReadoutOnGUI();
             Find.LetterStack?.LettersOnGUI();
             mainButtonsRoot.MainButtonsOnGUI();
