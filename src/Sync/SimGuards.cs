@@ -125,7 +125,6 @@ public static class SimGuards
         __state = null;
         if (!OutsideSim) return;
         var cached = f_tempStatCache.GetValue(__instance);
-        if (cached == null) return;
         // Clearing the cache means a read outside the simulation neither uses nor changes the
         // simulation's cached values. The finalizer puts them back, even after an exception.
         f_tempStatCache.SetValue(__instance, null);
@@ -134,7 +133,7 @@ public static class SimGuards
 
     private static Exception Finalizer_StatGetValue(Exception __exception, StatWorker __instance, object __state)
     {
-        if (__state != null)
+        if (OutsideSim)
             f_tempStatCache.SetValue(__instance, __state);
         return __exception;
     }
