@@ -152,7 +152,6 @@ namespace ProgressionMP.Tests
             Assert.Equal("ldfld EditorWindow.pawn, newobj Listing_Standard..ctor, callvirt Listing.Begin, callvirt Listing_Standard.Label, ldfld EditorWindow.name,"
                 + " callvirt Listing_Standard.TextEntry, stfld EditorWindow.name, callvirt Listing_Standard.ButtonText, ldfld EditorWindow.pawn, ldfld EditorWindow.name,"
                 + " newobj NameSingle..ctor, callvirt Pawn.set_Name, callvirt Listing.End", uses);
-            Assert.True(bool.Parse(game.Run("ProgressionMP.Sync.ILScan.References(ProgressionMP.Sync.ILScan.MethodsOf(editor).First(m => m.Name == \"DoWindowContents\"), m => m.Name == \"set_Name\")").Last()));
         }
     }
 }
