@@ -109,6 +109,7 @@ namespace RimWorld
 
     public static partial class ForbidUtility
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsForbidden(this Thing t, Pawn pawn) =>
             (t as ThingWithComps)?.AllComps?.OfType<CompForbiddable>().FirstOrDefault()?.Forbidden == true;
     }

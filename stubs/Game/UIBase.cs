@@ -151,6 +151,7 @@ namespace Verse
 
         private static float CharWidth => Font == GameFont.Tiny ? 6f : Font == GameFont.Medium ? 11f : 7f;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Vector2 CalcSize(string text) => new Vector2((text ?? "").Length * CharWidth, LineHeight);
 
         public static float CalcHeight(string text, float width)
