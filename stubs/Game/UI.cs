@@ -124,6 +124,13 @@ namespace Verse
                 string label = LabelOf(first);
                 HeadlessUI.Record("Gizmo: " + label + (first.Disabled ? " (disabled: " + first.disabledReason + ")" : ""));
                 if (!HeadlessUI.Clicked(label)) continue;
+                // A right click opens the gizmo's right-click menu.
+                if (Event.current?.button == 1)
+                {
+                    List<FloatMenuOption> options = first.RightClickFloatMenuOptions.ToList();
+                    if (options.Count > 0) Find.WindowStack.Add(new FloatMenu(options));
+                    continue;
+                }
                 if (first.Disabled)
                 {
                     if (!first.disabledReason.NullOrEmpty()) Messages.Message(first.disabledReason, MessageTypeDefOf.RejectInput, false);
