@@ -696,8 +696,13 @@ namespace RimWorld
             return StartOrResumeBillJob(pawn, giver, forced);
         }
 
+        // No ingredients are found here, so each bill's next search is put off.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Job StartOrResumeBillJob(Pawn pawn, IBillGiver giver, bool forced = false) => null;
+        public Job StartOrResumeBillJob(Pawn pawn, IBillGiver giver, bool forced = false)
+        {
+            foreach (Bill bill in giver.BillStack.Bills) bill.nextTickToSearchForIngredients = Find.TickManager.TicksGame + 500;
+            return null;
+        }
     }
 
     public abstract partial class WorkGiver_ConstructDeliverResources : WorkGiver_Scanner

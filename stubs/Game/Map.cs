@@ -19,6 +19,7 @@ namespace RimWorld
         public BillStack billStack;
         public int loadID = -1;
         public int nextTickToSearchForIngredients;
+        public bool suspended;
 
         public Bill(RecipeDef recipe, Precept_ThingStyle precept = null)
         {
@@ -744,7 +745,7 @@ namespace Verse
         }
     }
 
-    public partial class ThingFilter
+    public partial class ThingFilter : IExposable
     {
         public HashSet<ThingDef> allowedDefs = new HashSet<ThingDef>();
         public List<SpecialThingFilterDef> disallowedSpecialFilters = new List<SpecialThingFilterDef>();
@@ -754,6 +755,14 @@ namespace Verse
 
         public ThingFilter() { }
         public ThingFilter(Action settingsChangedCallback) { this.settingsChangedCallback = settingsChangedCallback; }
+
+        // The allowed defs are saved; the ranges and special filters keep their defaults.
+        public void ExposeData()
+        {
+            List<ThingDef> defs = allowedDefs.ToList();
+            Scribe_Collections.Look(ref defs, "allowedDefs", LookMode.Def);
+            if (Scribe.mode == LoadSaveMode.LoadingVars) allowedDefs = new HashSet<ThingDef>(defs ?? new List<ThingDef>());
+        }
 
     }
 }

@@ -812,6 +812,13 @@ namespace RimWorld
         public static T Default<T>(List<T> policies, string label) where T : Policy, new()
             => policies.Count > 0 ? policies[0] : MakeNew(policies, label);
 
+        // The default is the first policy, so setting one moves it to the front.
+        public static void SetDefault<T>(List<T> policies, T policy) where T : Policy
+        {
+            if (!policies.Remove(policy)) return;
+            policies.Insert(0, policy);
+        }
+
         public static AcceptanceReport TryDelete<T>(List<T> policies, T policy) where T : Policy
         {
             if (policy == null || !policies.Contains(policy)) return false;

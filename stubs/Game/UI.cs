@@ -818,7 +818,11 @@ namespace RimWorld
         public IStoreSettingsParent SelStoreSettingsParent => SelObject as IStoreSettingsParent;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void FillTab() { }
+        public override void FillTab()
+        {
+            StorageSettings settings = SelStoreSettingsParent?.GetStoreSettings();
+            if (settings != null) ThingFilterUI.DoThingFilterConfigWindow(new Rect(0f, 0f, 300f, 480f), settings.filter);
+        }
     }
 
     public partial class ITab_Pawn_Gear : ITab
@@ -879,7 +883,11 @@ namespace RimWorld
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void DoWindowContents(Rect inRect) => Widgets.Label(inRect, bill?.recipe?.label ?? "");
+        public override void DoWindowContents(Rect inRect)
+        {
+            Widgets.Label(inRect, bill?.recipe?.label ?? "");
+            if (bill != null) Widgets.CheckboxLabeled(new Rect(inRect.x, inRect.y + 30f, inRect.width, 24f), "Suspended", ref bill.suspended);
+        }
     }
 
     public partial class Dialog_StylingStation : Window
@@ -893,8 +901,20 @@ namespace RimWorld
             this.stylingStation = stylingStation;
         }
 
+        // A click on a hairstyle shows it on the pawn; "Accept" asks the pawn for that look and closes.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void DoWindowContents(Rect inRect) { }
+        public override void DoWindowContents(Rect inRect)
+        {
+            float y = inRect.y;
+            foreach (HairDef hair in DefDatabase<HairDef>.AllDefsListForReading)
+            {
+                if (Widgets.ButtonText(new Rect(inRect.x, y, 200f, 30f), hair.label)) pawn.story.hairDef = hair;
+                y += 30f;
+            }
+            if (!Widgets.ButtonText(new Rect(inRect.x, inRect.yMax - 40f, 160f, 40f), "Accept")) return;
+            pawn.style.SetupNextLookChangeData(pawn.story.hairDef, pawn.style.beardDef, pawn.style.faceTattoo, pawn.style.bodyTattoo, pawn.story.hairColor);
+            Close();
+        }
     }
 
     public partial class Dialog_NamePawn : Window
@@ -922,7 +942,135 @@ namespace RimWorld
 
         public abstract void DoContentsRect(Rect rect);
 
-        public override void DoWindowContents(Rect inRect) => DoContentsRect(inRect);
+        public abstract List<T> GetPolicies();
+
+        // The policies (a click selects one); New, Duplicate, Delete and Set default; the selected policy's name
+        // and contents.
+        public override void DoWindowContents(Rect inRect)
+        {
+            var row = new Rect(inRect.x, inRect.y, 160f, 30f);
+            foreach (T policy in GetPolicies().ToList())
+                if (Widgets.ButtonText(row, policy.label)) SelectedPolicy = policy;
+            if (Widgets.ButtonText(row, "New")) SelectedPolicy = CreateNewPolicy();
+            T selected = SelectedPolicy;
+            if (selected == null) return;
+            if (Widgets.ButtonText(row, "Duplicate"))
+            {
+                T copy = CreateNewPolicy();
+                copy.CopyFrom(selected);
+                SelectedPolicy = copy;
+            }
+            if (Widgets.ButtonText(row, "Delete"))
+            {
+                AcceptanceReport report = TryDeletePolicy(selected);
+                if (report.Accepted) SelectedPolicy = null;
+                else Messages.Message(report.Reason, MessageTypeDefOf.RejectInput, false);
+                return;
+            }
+            if (Widgets.ButtonText(row, "Set default")) SetDefaultPolicy(selected);
+            Widgets.Label(row, "Name");
+            string name = Widgets.TextField(row, selected.RenamableLabel);
+            if (name != selected.RenamableLabel) selected.RenamableLabel = name;
+            DoContentsRect(new Rect(inRect.x, inRect.y + 200f, inRect.width, inRect.height - 200f));
+        }
+    }
+
+    public partial class Dialog_ManageApparelPolicies : Dialog_ManagePolicies<ApparelPolicy>
+    {
+        public Dialog_ManageApparelPolicies(ApparelPolicy selectedOutfit) => SelectedPolicy = selectedOutfit;
+
+        public override List<ApparelPolicy> GetPolicies() => Current.Game.outfitDatabase.AllOutfits;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override ApparelPolicy CreateNewPolicy() => Current.Game.outfitDatabase.MakeNewOutfit();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override AcceptanceReport TryDeletePolicy(ApparelPolicy policy) => Current.Game.outfitDatabase.TryDelete(policy);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void SetDefaultPolicy(ApparelPolicy policy) => PolicyDatabaseUtility.SetDefault(Current.Game.outfitDatabase.outfits, policy);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void DoContentsRect(Rect rect) => ThingFilterUI.DoThingFilterConfigWindow(rect, SelectedPolicy.filter);
+    }
+
+    public partial class Dialog_ManageFoodPolicies : Dialog_ManagePolicies<FoodPolicy>
+    {
+        public Dialog_ManageFoodPolicies(FoodPolicy selectedFoodPolicy) => SelectedPolicy = selectedFoodPolicy;
+
+        public override List<FoodPolicy> GetPolicies() => Current.Game.foodRestrictionDatabase.AllFoodRestrictions;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override FoodPolicy CreateNewPolicy() => Current.Game.foodRestrictionDatabase.MakeNewFoodRestriction();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override AcceptanceReport TryDeletePolicy(FoodPolicy policy) => Current.Game.foodRestrictionDatabase.TryDelete(policy);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void SetDefaultPolicy(FoodPolicy policy) => PolicyDatabaseUtility.SetDefault(Current.Game.foodRestrictionDatabase.foodRestrictions, policy);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void DoContentsRect(Rect rect) => ThingFilterUI.DoThingFilterConfigWindow(rect, SelectedPolicy.filter);
+    }
+
+    public partial class Dialog_ManageReadingPolicies : Dialog_ManagePolicies<ReadingPolicy>
+    {
+        public Dialog_ManageReadingPolicies(ReadingPolicy selectedPolicy) => SelectedPolicy = selectedPolicy;
+
+        public override List<ReadingPolicy> GetPolicies() => Current.Game.readingPolicyDatabase.AllReadingPolicies;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override ReadingPolicy CreateNewPolicy() => Current.Game.readingPolicyDatabase.MakeNewReadingPolicy();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override AcceptanceReport TryDeletePolicy(ReadingPolicy policy) => Current.Game.readingPolicyDatabase.TryDelete(policy);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void SetDefaultPolicy(ReadingPolicy policy) => PolicyDatabaseUtility.SetDefault(Current.Game.readingPolicyDatabase.policies, policy);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void DoContentsRect(Rect rect) => ThingFilterUI.DoThingFilterConfigWindow(rect, SelectedPolicy.defFilter);
+    }
+
+    public partial class Dialog_ManageDrugPolicies : Dialog_ManagePolicies<DrugPolicy>
+    {
+        public Dialog_ManageDrugPolicies(DrugPolicy selectedPolicy) => SelectedPolicy = selectedPolicy;
+
+        public override List<DrugPolicy> GetPolicies() => Current.Game.drugPolicyDatabase.AllPolicies;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override DrugPolicy CreateNewPolicy() => Current.Game.drugPolicyDatabase.MakeNewDrugPolicy();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override AcceptanceReport TryDeletePolicy(DrugPolicy policy) => Current.Game.drugPolicyDatabase.TryDelete(policy);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void SetDefaultPolicy(DrugPolicy policy) => PolicyDatabaseUtility.SetDefault(Current.Game.drugPolicyDatabase.policies, policy);
+
+        // A checkbox per drug: allowed for joy.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void DoContentsRect(Rect rect)
+        {
+            for (int i = 0; i < SelectedPolicy.Count; i++)
+                Widgets.CheckboxLabeled(rect, "For joy: " + SelectedPolicy[i].drug?.label, ref SelectedPolicy[i].allowedForJoy);
+        }
+    }
+
+    // A checkbox per item def: allowed by the filter.
+    public static partial class ThingFilterUI
+    {
+        public static void DoThingFilterConfigWindow(Rect rect, ThingFilter filter)
+        {
+            foreach (ThingDef def in DefDatabase<ThingDef>.AllDefsListForReading.Where(d => d.category == ThingCategory.Item))
+            {
+                bool allowed = filter.allowedDefs.Contains(def);
+                Widgets.CheckboxLabeled(rect, def.label, ref allowed);
+                if (allowed == filter.allowedDefs.Contains(def)) continue;
+                if (allowed) filter.allowedDefs.Add(def);
+                else filter.allowedDefs.Remove(def);
+                filter.settingsChangedCallback?.Invoke();
+            }
+        }
     }
 
     public static partial class PortraitsCache

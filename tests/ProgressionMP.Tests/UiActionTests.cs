@@ -18,6 +18,25 @@ namespace ProgressionMP.Tests
             client.Run("frames(20)");
         }
 
+        // As GameProcess.StartSession, with a setup line run on the host's new colony before it hosts.
+        static (GameProcess host, GameProcess client) StartSession(int port, string setup)
+        {
+            var host = new GameProcess(Mods);
+            var client = new GameProcess(Mods);
+            host.Run("newColony()");
+            host.Run(setup);
+            host.Run("click(\"Multiplayer\")");
+            host.Run($"type(\"Port\", \"{port}\")");
+            host.Run("click(\"Host this colony\")");
+            GameProcess.WaitAll("Everyone is in sync", 30, host);
+            client.Run("click(\"Join Multiplayer...\")");
+            client.Run("type(\"Your name\", \"Bob\")");
+            client.Run($"type(\"Port\", \"{port}\")");
+            client.Run("click(\"Connect\")");
+            GameProcess.WaitAll("World loaded for epoch 2", 60, host, client);
+            return (host, client);
+        }
+
         static string Value(GameProcess g, string expression) => g.Run(expression).Last();
 
         static int Count(GameProcess g, string text) => g.Lines.Count(l => l.Contains(text));
@@ -123,6 +142,76 @@ namespace ProgressionMP.Tests
                 Assert.Equal(1, Count(client, "Test: event choice ran"));
                 Assert.Equal("True", Value(host, Pawn + ".Drafted"));
                 Assert.Equal("True", Value(client, Pawn + ".Drafted"));
+            }
+        }
+
+        // U8, U9, U10, U11, U14: the client's edits in the gear tab, the styling station, the apparel
+        // policy window, bill config, storage tab, a pawn table cell and a window on the selected
+        // colonist reach both machines; the styling preview stays local; a bill preview leaves the
+        // bill's search timer as it was; rapid repeats of a watched field are sent together.
+        [Fact]
+        public void EditsInWindowsAndTabsReachBothMachines()
+        {
+            const string setup = "var map = Find.CurrentMap; var p = map.mapPawns.FreeColonists[0]; "
+                + "Thing Make(string def, int count) { var t = ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(def)); t.stackCount = count; return t; } "
+                + "p.inventory.innerContainer.TryAdd(Make(\"Steel\", 5)); p.inventory.innerContainer.TryAdd(Make(\"WoodLog\", 4)); p.apparel.Wear((Apparel)Make(\"TestShirt\", 1)); "
+                + "GenSpawn.Spawn(Make(\"TestBench\", 1), new IntVec3(30, 0, 30), map); GenSpawn.Spawn(Make(\"TestShelf\", 1), new IntVec3(32, 0, 30), map); "
+                + "Current.Game.outfitDatabase.MakeNewOutfit();";
+            const string things = "var map = Find.CurrentMap; var p = map.mapPawns.FreeColonists[0]; var p1 = map.mapPawns.FreeColonists[1]; "
+                + "var bench = (IBillGiver)map.listerThings.AllThings.First(t => t.def.defName == \"TestBench\"); "
+                + "var shelf = map.listerThings.AllThings.First(t => t.def.defName == \"TestShelf\");";
+            const string state = "string.Join(\" \", p.inventory.innerContainer.InnerListForReading.Select(t => t.def.defName + t.stackCount)) + \" forced \" + p.outfits.forcedHandler.ForcedApparel.Count "
+                + "+ \" hair \" + (p.story.hairDef?.defName ?? \"-\") + \" next \" + p.style.nextHairDef?.defName + \" \" + p.style.lookChangeDesired "
+                + "+ \" outfits \" + string.Join(\",\", Current.Game.outfitDatabase.AllOutfits.Select(o => o.id + \":\" + o.label + \":\" + string.Join(\"+\", o.filter.allowedDefs))) "
+                + "+ \" suspended \" + bench.BillStack.Bills[0].suspended + \" shelf \" + string.Join(\"+\", ((IStoreSettingsParent)shelf).GetStoreSettings().filter.allowedDefs) "
+                + "+ \" care \" + p.playerSettings.medCare + \" \" + p1.playerSettings.medCare";
+            var (host, client) = StartSession(32840, setup);
+            using (host)
+            using (client)
+            {
+                host.Run(things);
+                client.Run(things);
+                client.Run("Find.Selector.Select(p); Find.WindowStack.Add(new UiActionsMod.Dialog_Care());");
+                client.Run("click(\"No medicine\")");
+                client.Run("Find.WindowStack.TryRemove(typeof(UiActionsMod.Dialog_Care)); new ITab_Pawn_Gear().InterfaceDrop(p.inventory.innerContainer.InnerListForReading[0]); "
+                    + "p.inventory.innerContainer.TryDrop(p.inventory.innerContainer.InnerListForReading[1], p.Position, map, ThingPlaceMode.Near, 3, out _); "
+                    + "p.outfits.forcedHandler.SetForced(p.apparel.WornApparel[0], true);");
+                client.Run("Find.WindowStack.Add(new Dialog_StylingStation(p, null));");
+                client.Run("click(\"long hair\")");
+                Assert.Equal("-", Value(client, "p.story.hairDef?.defName ?? \"-\""));
+                client.Run("click(\"Accept\")");
+                client.Run("bench.BillStack.AddBill(DefDatabase<RecipeDef>.GetNamed(\"TestRecipe\").MakeNewBill());");
+                client.Run("click(\"Care: Best\")");
+                client.Run("new UiActionsMod.PawnColumnWorker_Care().DoCell(new Rect(0, 0, 100, 30), p1, null); Find.Selector.ClearSelection(); Find.Selector.Select(shelf);");
+                client.Run("click(\"wood\")");
+                client.Run("((ITab_Storage)InspectTabManager.GetSharedInstance(typeof(ITab_Storage))).FillTab(); Find.WindowStack.Add(new Dialog_ManageApparelPolicies(null));");
+                client.Run("click(\"New\")");
+                Settle(host, client);
+                client.Run("type(\"Name\", \"Work\")");
+                client.Run("click(\"steel\")");
+                client.Run("Find.WindowStack.Add(new Dialog_BillConfig((Bill_Production)bench.BillStack.Bills[0], IntVec3.Zero));");
+                client.Run("click(\"Suspended\")");
+                Assert.Equal("0", Value(client, "new WorkGiver_DoBill().JobOnThing(p, (Thing)bench); bench.BillStack.Bills[0].nextTickToSearchForIngredients"));
+                Settle(host, client);
+                client.Run("click(\"Duplicate\")");
+                Settle(host, client);
+                client.Run("click(\"Set default\")");
+                client.Run("click(\"Outfit 1\")");
+                client.Run("click(\"Delete\")");
+                Settle(host, client);
+                string hostState = Value(host, state);
+                Assert.Equal("WoodLog1 forced 1 hair - next TestHairLong True outfits 3:Work:Steel,2:Work:Steel suspended True shelf WoodLog care NoMeds NoMeds", hostState);
+                Assert.Equal(hostState, Value(client, state));
+
+                // Three clicks within a quarter second: the first is sent at once, the last two as one.
+                const string watchCommands = "((System.Collections.Generic.List<string>)typeof(ProgressionMP.Sync.Determinism).GetField(\"commandLog\", "
+                    + "System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Count(c => c.Contains(\") w [\"))";
+                int before = int.Parse(Value(host, watchCommands));
+                client.Run("click(\"Suspended\"); click(\"Suspended\"); click(\"Suspended\");");
+                Settle(host, client);
+                Settle(host, client);
+                Assert.Equal(before + 2, int.Parse(Value(host, watchCommands)));
+                Assert.Equal("False", Value(host, "bench.BillStack.Bills[0].suspended"));
             }
         }
     }

@@ -1,5 +1,5 @@
-// A test mod (not a stand-in of a real mod): gizmos, a letter, a designator, a pawn column and another
-// mod's designator patch, for the UI-action tests.
+// A test mod (not a stand-in of a real mod): gizmos, a letter, a designator, a bench, a shelf, a pawn column,
+// a window and another mod's designator patch, for the UI-action tests.
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
@@ -113,6 +113,37 @@ namespace UiActionsMod
         {
             string label = "Care: " + pawn.playerSettings.medCare;
             if (Widgets.ButtonText(rect, label)) pawn.playerSettings.medCare = pawn.playerSettings.medCare == MedicalCareCategory.Best ? MedicalCareCategory.NoMeds : MedicalCareCategory.Best;
+        }
+    }
+
+    // A bench that takes bills.
+    public class Building_Bench : Building, IBillGiver
+    {
+        public BillStack billStack;
+
+        public Building_Bench() { billStack = new BillStack(this); }
+
+        public BillStack BillStack => billStack;
+    }
+
+    // A shelf with storage settings.
+    public class Building_Shelf : Building, IStoreSettingsParent
+    {
+        public StorageSettings settings;
+
+        public Building_Shelf() { settings = new StorageSettings(this); }
+
+        public StorageSettings GetStoreSettings() => settings;
+
+        public void Notify_SettingsChanged() { }
+    }
+
+    // A window with the selected colonist's medical care.
+    public class Dialog_Care : Window
+    {
+        public override void DoWindowContents(Rect inRect)
+        {
+            if (Find.Selector.SingleSelectedThing is Pawn p && Widgets.ButtonText(inRect, "No medicine")) p.playerSettings.medCare = MedicalCareCategory.NoMeds;
         }
     }
 }
