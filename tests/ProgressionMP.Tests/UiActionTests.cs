@@ -99,6 +99,8 @@ namespace ProgressionMP.Tests
                 Settle(host, client);
                 Assert.Contains("Label: Draft colonist?", client.Run("screen()"));
                 Assert.DoesNotContain("Label: Draft colonist?", host.Run("screen()"));
+                Assert.Equal(1, Count(client, "Message: Test: asked"));
+                Assert.Equal(0, Count(host, "Message: Test: asked"));
                 client.Run("click(\"Yes\")");
                 Settle(host, client);
                 Assert.Equal("True", Value(host, drafted));

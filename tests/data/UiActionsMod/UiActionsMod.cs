@@ -38,11 +38,15 @@ namespace UiActionsMod
                 defaultLabel = "Ask",
                 disabled = p.drafter.Drafted,
                 disabledReason = p.LabelShort + " is drafted.",
-                action = () => Find.WindowStack.Add(new Dialog_MessageBox("Draft " + p.LabelShort + "?", "Yes", () =>
+                action = () =>
                 {
-                    Log.Message("Test: Yes chosen");
-                    p.drafter.Drafted = true;
-                }, "No", null))
+                    Messages.Message("Test: asked", MessageTypeDefOf.NeutralEvent, false);
+                    Find.WindowStack.Add(new Dialog_MessageBox("Draft " + p.LabelShort + "?", "Yes", () =>
+                    {
+                        Log.Message("Test: Yes chosen");
+                        p.drafter.Drafted = true;
+                    }, "No", null));
+                }
             };
             yield return new Command_Action { defaultLabel = "DEV: Note", action = () => Log.Message("Test: DEV gizmo ran") };
             yield return new Command_Menu
