@@ -331,16 +331,16 @@ public static class SimWatch
         Record("designation removed", des.def?.defName + " on " + (des.target.HasThing ? des.target.Thing.ThingID : des.target.Cell.ToString()));
     }
 
-    static void Pre_Forbidden(CompForbiddable __instance, bool value)
+    static void Pre_Forbidden(CompForbiddable __instance, bool value, bool __runOriginal)
     {
         // A set that leaves the value unchanged is not a change, and is not recorded.
-        if (!Watching || __instance.Forbidden == value) return;
+        if (!__runOriginal || !Watching || __instance.Forbidden == value) return;
         Record("forbid changed", $"{__instance.parent?.ThingID} -> {value}");
     }
 
-    static void Pre_Drafted(Pawn_DraftController __instance, bool value)
+    static void Pre_Drafted(Pawn_DraftController __instance, bool value, bool __runOriginal)
     {
-        if (!Watching || __instance.Drafted == value) return;
+        if (!__runOriginal || !Watching || __instance.Drafted == value) return;
         Record("draft changed", $"{__instance.pawn?.ThingID} -> {value}");
     }
 

@@ -37,6 +37,8 @@ namespace ProgressionMP.Tests
                 string hostState = host.Run(state).Last();
                 Assert.Equal(hostState, client.Run(state).Last());
                 Assert.Contains(" True ", hostState);
+                // The client's draft was sent, not made here: no outside-the-simulation change (D11).
+                Assert.DoesNotContain(client.Lines, l => l.Contains("draft changed outside"));
             }
         }
 
