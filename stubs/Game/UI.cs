@@ -844,8 +844,13 @@ namespace RimWorld
 
     public partial class ITab_Pawn_FormingCaravan : ITab
     {
+        // One row for each thing the selected pawn carries.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void FillTab() { }
+        public override void FillTab()
+        {
+            foreach (Thing t in SelPawn?.inventory?.innerContainer.AllThings().ToList() ?? new List<Thing>())
+                DoThingRow(t.def, t.stackCount, new List<Thing> { t });
+        }
 
         // The drop button of one row. Its click runs the local function DoDropThing(count) through a closure that
         // holds this tab, the row's def, the row's single thing and the row's count.
@@ -921,14 +926,27 @@ namespace RimWorld
     public partial class Dialog_NamePawn : Window
     {
         public Pawn pawn;
+        public string curName;
 
         public Dialog_NamePawn(Pawn pawn)
         {
             this.pawn = pawn;
+            curName = pawn?.Name?.ToStringShort ?? "";
         }
 
+        // OK gives the pawn the typed name (its nickname, for a full name) and ends its naming deadline.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void DoWindowContents(Rect inRect) { }
+        public override void DoWindowContents(Rect inRect)
+        {
+            Widgets.Label(new Rect(inRect.x, inRect.y, inRect.width, 30f), "Name");
+            curName = Widgets.TextField(new Rect(inRect.x, inRect.y + 35f, inRect.width, 30f), curName);
+            if (Widgets.ButtonText(new Rect(inRect.x, inRect.yMax - 40f, 160f, 40f), "OK"))
+            {
+                pawn.Name = pawn.Name is NameTriple n ? new NameTriple(n.First, curName, n.Last) : new NameSingle(curName);
+                pawn.babyNamingDeadline = -1;
+                Close();
+            }
+        }
     }
 
     public abstract partial class Dialog_ManagePolicies<T> : Window where T : Policy

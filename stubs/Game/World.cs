@@ -369,6 +369,7 @@ namespace RimWorld.Planet
                 return;
             if (o.ID < 0)
                 o.ID = nextID++;
+            nextID = Math.Max(nextID, o.ID + 1);
             worldObjects.Add(o);
             o.SpawnSetup();
         }
@@ -469,6 +470,9 @@ namespace RimWorld.Planet
             {
                 foreach (Pawn p in pawns)
                     yield return p;
+                foreach (Pawn p in pawns)
+                    foreach (Thing t in p.inventory?.innerContainer.AllThings() ?? Enumerable.Empty<Thing>())
+                        yield return t;
                 foreach (Thing t in items)
                     yield return t;
             }
@@ -601,9 +605,15 @@ namespace RimWorld.Planet
 
     public static partial class CaravanEnterMapUtility
     {
+        // The caravan's pawns and goods come onto the map at its centre and the camera jumps to them.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Enter(Caravan caravan, Map map)
         {
+            IntVec3 spot = new IntVec3(map.Size.x / 2, 0, map.Size.z / 2);
+            foreach (Thing t in caravan.pawns.Cast<Thing>().Concat(caravan.items).ToList())
+                GenSpawn.Spawn(t, spot, map);
+            if (caravan.pawns.Count > 0)
+                CameraJumper.TryJump(caravan.pawns[0]);
             caravan.Destroy();
         }
     }
@@ -622,13 +632,17 @@ namespace RimWorld.Planet
 
     public static partial class CaravanAbandonOrBanishUtility
     {
+        // Asks first; confirming leaves the pawn or the goods behind.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void TryAbandonViaInterface(Thing t, Caravan caravan)
         {
-            if (t is Pawn p)
-                caravan.RemovePawn(p);
-            else
-                caravan.items.Remove(t);
+            Find.WindowStack.Add(new Dialog_MessageBox("Abandon " + t.LabelShort + "?", "Confirm", () =>
+            {
+                if (t is Pawn p)
+                    caravan.RemovePawn(p);
+                else
+                    caravan.items.Remove(t);
+            }, "GoBack", null));
         }
     }
 
@@ -658,7 +672,10 @@ namespace RimWorld.Planet
             if (draggedItem == null || caravan == null)
                 return;
             if (!caravan.items.Contains(draggedItem))
+            {
+                draggedItem.holdingOwner?.Remove(draggedItem);
                 caravan.items.Add(draggedItem);
+            }
             draggedItem = null;
         }
     }
@@ -726,13 +743,18 @@ namespace RimWorld
 
     public partial class ThingSetMaker_TraderStock
     {
-        // Reads the viewed map like the game's stock maker does; no goods are made here.
+        // Reads the viewed map like the game's stock maker does; the goods are a random count of silver and
+        // of steel.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Generate(List<Thing> outThings)
         {
             Map map = Find.CurrentMap;
-            if (map == null)
-                return;
+            foreach (string defName in new[] { "Silver", "Steel" })
+            {
+                Thing t = ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(defName));
+                t.stackCount = Rand.RangeInclusive(20, 100);
+                outThings.Add(t);
+            }
         }
     }
 
@@ -777,7 +799,7 @@ namespace RimWorld
         public List<Thing> thingsTrader = new List<Thing>();
 
         public override Thing AnyThing => thingsColony.FirstOrDefault() ?? thingsTrader.FirstOrDefault();
-        public virtual bool IsCurrency => false;
+        public virtual bool IsCurrency => AnyThing?.def?.defName == "Silver";
         public int CountHeldBy(bool colony) => (colony ? thingsColony : thingsTrader).Sum(t => t?.stackCount ?? 0);
         // Negative counts sell the colony's things, positive counts buy the trader's.
         public override int GetMinimumToTransfer() => -CountHeldBy(true);
@@ -789,23 +811,64 @@ namespace RimWorld
     public partial class TradeDeal
     {
         private readonly List<Tradeable> tradeables = new List<Tradeable>();
+        // The colony's side is the negotiator's caravan goods, the trader's side a settlement's stock.
+        private readonly List<Thing> colonyGoods;
+        private readonly List<Thing> traderGoods;
+
+        // One tradeable per kind of goods on either side.
+        public TradeDeal()
+        {
+            colonyGoods = CaravanUtility.GetCaravan(TradeSession.playerNegotiator)?.items ?? new List<Thing>();
+            traderGoods = (TradeSession.trader as Settlement)?.trader.StockListForReading ?? new List<Thing>();
+            foreach (ThingDef def in colonyGoods.Concat(traderGoods).Select(t => t.def).Distinct().ToList())
+                tradeables.Add(new Tradeable
+                {
+                    thingsColony = colonyGoods.Where(t => t.def == def).ToList(),
+                    thingsTrader = traderGoods.Where(t => t.def == def).ToList()
+                });
+        }
 
         public List<Tradeable> AllTradeables => tradeables;
 
         public void AddTradeable(Tradeable t) => tradeables.Add(t);
 
+        // The chosen goods change hands; every unit costs one silver.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryExecute(out bool actuallyTraded)
         {
             actuallyTraded = false;
+            int silver = 0;
             foreach (Tradeable t in tradeables)
             {
-                if (t.CountToTransfer == 0)
+                if (t.IsCurrency || t.CountToTransfer == 0)
                     continue;
                 actuallyTraded = true;
+                if (t.CountToTransfer > 0)
+                    Move(traderGoods, colonyGoods, t.AnyThing.def, t.CountToTransfer);
+                else
+                    Move(colonyGoods, traderGoods, t.AnyThing.def, -t.CountToTransfer);
+                silver += t.CountToTransfer;
                 t.ForceTo(0);
             }
+            ThingDef currency = DefDatabase<ThingDef>.GetNamed("Silver");
+            if (silver > 0)
+                Move(colonyGoods, traderGoods, currency, silver);
+            else if (silver < 0)
+                Move(traderGoods, colonyGoods, currency, -silver);
             return true;
+        }
+
+        private static void Move(List<Thing> from, List<Thing> to, ThingDef def, int count)
+        {
+            foreach (Thing t in from.Where(x => x.def == def).ToList())
+            {
+                if (count <= 0)
+                    return;
+                Thing piece = t.SplitOff(Math.Min(count, t.stackCount));
+                from.Remove(piece);
+                count -= piece.stackCount;
+                to.Add(piece);
+            }
         }
 
         public void Reset()
@@ -848,7 +911,7 @@ namespace RimWorld
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ReceiveQuestFromTrader(Pawn negotiator, Faction faction)
         {
-            var quest = new Quest { id = Find.QuestManager.NextId() };
+            var quest = new Quest { id = Find.QuestManager.NextId(), name = "Trader's request" };
             Find.QuestManager.Add(quest);
             questsFromTraders.Add(quest);
         }
@@ -923,6 +986,8 @@ namespace RimWorld
                 return;
             foreach (Pawn p in map.mapPawns.FreeColonistsSpawned)
                 transferables.Add(new TransferableOneWay { things = { p } });
+            foreach (Thing t in map.listerThings.AllThings.Where(t => t.def.category == ThingCategory.Item))
+                transferables.Add(new TransferableOneWay { things = { t } });
         }
 
         public void Notify_TransferablesChanged() { }
@@ -930,15 +995,15 @@ namespace RimWorld
         public override void DoWindowContents(Rect inRect)
         {
             if (Widgets.ButtonText(new Rect(inRect.x, inRect.yMax - 40f, 160f, 40f), "Send"))
-            {
-                if (TrySend())
-                    Close(false);
-            }
+                TrySend();
+            if (Prefs.DevMode && Widgets.ButtonText(new Rect(inRect.x + 170f, inRect.yMax - 40f, 160f, 40f), "DEV: Send instantly"))
+                DebugTryFormCaravanInstantly();
             if (Widgets.ButtonText(new Rect(inRect.xMax - 160f, inRect.yMax - 40f, 160f, 40f), "CancelButton"))
                 Close();
         }
 
-        // Sending makes a caravan of the chosen pawns on the starting tile.
+        // Sending makes a caravan of the chosen pawns and goods, which leave the map, on the starting tile and
+        // closes the window.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TrySend()
         {
@@ -948,10 +1013,16 @@ namespace RimWorld
                 return false;
             var caravan = new Caravan { Tile = startingTile };
             foreach (Pawn p in pawns)
+            {
+                p.DeSpawn();
                 caravan.AddPawn(p);
+            }
+            foreach (TransferableOneWay t in transferables.Where(t => t.CountToTransfer > 0 && !(t.AnyThing is Pawn)))
+                caravan.items.Add(t.AnyThing.SplitOff(t.CountToTransfer));
             Find.WorldObjects.Add(caravan);
             if (destinationTile.Valid)
                 caravan.pather.StartPath(destinationTile, null);
+            Close(false);
             return true;
         }
 
@@ -1331,9 +1402,17 @@ namespace RimWorld
             this.action = action;
         }
 
+        // Beginning makes the ritual's lord of its participants on the target's map.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Start()
         {
+            if (target.Map != null)
+            {
+                var lord = new Lord { faction = Faction.OfPlayer };
+                lord.ownedPawns.AddRange(assignments.Participants);
+                target.Map.lordManager.AddLord(lord);
+                lord.SetJob(new LordJob_Ritual { ritual = ritual });
+            }
             action?.Invoke(assignments);
             Close();
         }
