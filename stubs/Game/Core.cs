@@ -450,8 +450,15 @@ namespace Verse
         public const int TicksPerRealSecond = 60;
         public static int TicksGame => Current.Game?.tickManager?.TicksGame ?? 0;
 
+        // Things the camera sees on the viewed map tick every tick, the others every fourth.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static int GetCameraUpdateRate(Thing thing) => 1;
+        public static int GetCameraUpdateRate(Thing thing)
+        {
+            CellRect view = Find.CameraDriver.CurrentViewRect;
+            IntVec3 c = thing.Position;
+            bool seen = thing.Map == Find.CurrentMap && c.x >= view.minX && c.x <= view.maxX && c.z >= view.minZ && c.z <= view.maxZ;
+            return seen ? 1 : 4;
+        }
     }
 
     public partial class UniqueIDsManager : IExposable

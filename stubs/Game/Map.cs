@@ -442,7 +442,7 @@ namespace Verse
         partial void TickThings()
         {
             foreach (Thing t in listerThings.AllThings.ToList())
-                if (t.Spawned && !t.Destroyed) t.Tick();
+                if (t.Spawned && !t.Destroyed) t.DoTick();
         }
 
         private List<Thing> savedThings;

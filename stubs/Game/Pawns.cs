@@ -84,7 +84,7 @@ namespace Verse
         public override int UpdateRateTicks
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => 1;
+            get => GenTicks.GetCameraUpdateRate(this);
         }
 
         public ThingOwner GetDirectlyHeldThings() => inventory?.innerContainer;
@@ -302,6 +302,20 @@ namespace Verse
         }
 
         public void ExposeData() { }
+    }
+
+    public partial class Map
+    {
+        // Each frame the pawns the camera sees on the viewed map turn to where they are going.
+        partial void MapUpdateMore()
+        {
+            if (this != Find.CurrentMap)
+                return;
+            CellRect view = Find.CameraDriver.CurrentViewRect;
+            foreach (Pawn p in mapPawns.AllPawns)
+                if (p.Position.x >= view.minX && p.Position.x <= view.maxX && p.Position.z >= view.minZ && p.Position.z <= view.maxZ)
+                    p.rotationTracker?.ProcessPostTickVisuals(1, view);
+        }
     }
 
     public partial class Pawn_PathFollower : IExposable

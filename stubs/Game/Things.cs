@@ -134,7 +134,7 @@ namespace Verse
         public virtual int UpdateRateTicks
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => 1;
+            get => GenTicks.GetCameraUpdateRate(this);
         }
 
         public void SetFaction(Faction newFaction) => factionInt = newFaction;
@@ -175,10 +175,13 @@ namespace Verse
             discardedInt = true;
         }
 
+        // Every tick, and the interval tick at the thing's rate.
         public void DoTick()
         {
             Tick();
-            TickInterval(1);
+            int rate = UpdateRateTicks;
+            if (GenTicks.TicksGame % rate == 0)
+                TickInterval(rate);
         }
 
         public virtual void Tick() { }
