@@ -126,6 +126,32 @@ namespace ProgressionMP.Tests
             }
         }
 
+        // W21, W22: only the host's camera sees the colonists. The colonist the client sends west
+        // faces west on both, and its food falls at tick 150 on both (off-camera things would
+        // tick every fourth tick, and 150 is not a multiple of four).
+        [Fact]
+        public void FacingAndTickRatesDoNotFollowTheCamera()
+        {
+            var (host, client) = GameProcess.StartSession(33040);
+            using (host)
+            using (client)
+            {
+                const string setup = "var p0 = Find.CurrentMap.mapPawns.FreeColonists[0]; var food = new Need_Food(p0); p0.needs.AddNeed(food); food.CurLevel = 0.5f;";
+                host.Run(setup);
+                client.Run(setup);
+                host.Run("Find.CameraDriver.rootPos = new Vector3(20, 0, 24);");
+                client.Run("p0.jobs.TryTakeOrderedJob(new Verse.AI.Job(DefDatabase<JobDef>.GetNamed(\"Goto\"), new IntVec3(14, 0, 24)));");
+                Settle(host, client);
+                host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Superfast; frames(60); Find.TickManager.CurTimeSpeed = TimeSpeed.Paused;");
+                client.Run("frames(60)");
+                Settle(host, client);
+
+                const string state = @"food.CurLevel + "" "" + p0.Rotation + "" "" + p0.Position + "" "" + (Find.TickManager.TicksGame is > 150 and < 300)";
+                Assert.Equal("0.4975 West (14, 0, 24) True", host.Run(state).Last());
+                Assert.Equal("0.4975 West (14, 0, 24) True", client.Run(state).Last());
+            }
+        }
+
         // Lets the host order and run the client's commands, then the client run them.
         private static void Settle(GameProcess host, GameProcess client)
         {
