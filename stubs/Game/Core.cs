@@ -452,13 +452,8 @@ namespace Verse
 
         // Things the camera sees on the viewed map tick every tick, the others every fourth.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static int GetCameraUpdateRate(Thing thing)
-        {
-            CellRect view = Find.CameraDriver.CurrentViewRect;
-            IntVec3 c = thing.Position;
-            bool seen = thing.Map == Find.CurrentMap && c.x >= view.minX && c.x <= view.maxX && c.z >= view.minZ && c.z <= view.maxZ;
-            return seen ? 1 : 4;
-        }
+        public static int GetCameraUpdateRate(Thing thing) =>
+            thing.Map == Find.CurrentMap && Find.CameraDriver.CurrentViewRect.Contains(thing.Position) ? 1 : 4;
     }
 
     public partial class UniqueIDsManager : IExposable

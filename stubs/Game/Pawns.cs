@@ -313,7 +313,7 @@ namespace Verse
                 return;
             CellRect view = Find.CameraDriver.CurrentViewRect;
             foreach (Pawn p in mapPawns.AllPawns)
-                if (p.Position.x >= view.minX && p.Position.x <= view.maxX && p.Position.z >= view.minZ && p.Position.z <= view.maxZ)
+                if (view.Contains(p.Position))
                     p.rotationTracker?.ProcessPostTickVisuals(1, view);
         }
     }
