@@ -25,6 +25,7 @@ namespace ProgressionMP.Tests
                 Settle(host, client);
                 client.Run("Form().transferables[0].AdjustTo(1); click(\"DEV: Send instantly\");");
                 Settle(host, client);
+                Assert.Equal("2", host.Run("Find.WorldObjects.Caravans.Count").Last());
                 client.Run("var cv = Find.WorldObjects.Caravans; cv[0].pather.StartPath(2, null); cv[1].pather.StartPath(1, new CaravanArrivalAction_Enter((MapParent)home.Parent));");
                 client.Run("var sd = new Dialog_SplitCaravan(cv[0]); Find.WindowStack.Add(sd); sd.transferables[1].AdjustTo(1); click(\"Split\");");
                 Settle(host, client);
