@@ -450,8 +450,10 @@ namespace Verse
         public const int TicksPerRealSecond = 60;
         public static int TicksGame => Current.Game?.tickManager?.TicksGame ?? 0;
 
+        // Things the camera sees on the viewed map tick every tick, the others every fourth.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static int GetCameraUpdateRate(Thing thing) => 1;
+        public static int GetCameraUpdateRate(Thing thing) =>
+            thing.Map == Find.CurrentMap && Find.CameraDriver.CurrentViewRect.Contains(thing.Position) ? 1 : 4;
     }
 
     public partial class UniqueIDsManager : IExposable
