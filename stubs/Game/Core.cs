@@ -165,6 +165,7 @@ namespace Verse
         public GameComponent() { }
         public virtual void GameComponentTick() { }
         public virtual void GameComponentUpdate() { }
+        public virtual void GameComponentOnGUI() { }
         public virtual void FinalizeInit() { }
         public virtual void StartedNewGame() { }
         public virtual void LoadedGame() { }
@@ -279,6 +280,7 @@ namespace Verse
             {
                 Find.TickManager?.TickManagerUpdate();
                 foreach (Map map in Current.Game.Maps.ToList()) map.MapUpdate();
+                foreach (GameComponent c in Current.Game.components.ToList()) c.GameComponentUpdate();
             }
             uiRoot?.UIRootUpdate();
         }

@@ -640,6 +640,7 @@ namespace RimWorld
         public override void UIRootOnGUI()
         {
             base.UIRootOnGUI();
+            foreach (GameComponent c in Current.Game.components.ToList()) c.GameComponentOnGUI();
             mapUI.MapInterfaceOnGUI_BeforeMainTabs();
             GizmoGridDrawer.DrawGizmoGridFor(mapUI.selector.SelectedObjects, out _);
             alerts.AlertsReadoutOnGUI();

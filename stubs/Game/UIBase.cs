@@ -68,6 +68,8 @@ namespace Verse
         public static void EndFrame()
         {
             LastFrame = new List<string>(Drawn);
+            // A text field no longer drawn (its window closed) loses the keyboard focus.
+            if (FocusedControl != null && !Drawn.Any(l => l.StartsWith("TextField: " + FocusedControl + " = "))) FocusedControl = null;
             Age(clicks);
             Age(types);
             KeysDownThisFrame.Clear();

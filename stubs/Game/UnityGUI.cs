@@ -32,7 +32,11 @@ namespace UnityEngine
         RightControl,
         LeftControl,
         RightAlt,
-        LeftAlt
+        LeftAlt,
+        W,
+        A,
+        S,
+        D
     }
 
     public enum TextAnchor
