@@ -48,6 +48,9 @@ public sealed partial class PerspectiveShiftCompat
 
     private Pawn SlotPawn(int playerId) => slots.TryGetValue(playerId, out var s) ? s.pawn : null;
 
+    // A player's name, from their slot while they have one (a leaving player's slot goes after they do).
+    private static string PlayerKey(int playerId) => Instance.slots.TryGetValue(playerId, out var s) ? s.name : Session.PlayerName(playerId);
+
     // The item each player holds in a storage menu, kept by player name in the game component.
     private static Dictionary<string, Thing> HeldItems
     {
@@ -61,10 +64,10 @@ public sealed partial class PerspectiveShiftCompat
     private static Thing HeldBy(int playerId)
     {
         var held = HeldItems;
-        if (held == null || !held.TryGetValue(Session.PlayerName(playerId), out Thing t)) return null;
+        if (held == null || !held.TryGetValue(PlayerKey(playerId), out Thing t)) return null;
         // A stale entry is removed only in deterministic code, so UI reads never change state that
         // the other machines share.
-        if (t == null || t.Destroyed || t.stackCount <= 0) { if (Lockstep.InDeterministic) held.Remove(Session.PlayerName(playerId)); return null; }
+        if (t == null || t.Destroyed || t.stackCount <= 0) { if (Lockstep.InDeterministic) held.Remove(PlayerKey(playerId)); return null; }
         return t;
     }
 
@@ -72,7 +75,7 @@ public sealed partial class PerspectiveShiftCompat
     {
         var held = HeldItems;
         if (held == null) return;
-        string name = Session.PlayerName(playerId);
+        string name = PlayerKey(playerId);
         // A thing that is spawned or inside any holder is no longer in hand, so its entry is
         // dropped.
         if (t == null || t.Destroyed || t.stackCount <= 0 || t.Spawned || t.ParentHolder != null) held.Remove(name);
@@ -84,7 +87,7 @@ public sealed partial class PerspectiveShiftCompat
     {
         Thing held = HeldBy(playerId);
         if (held == null) return;
-        HeldItems?.Remove(Session.PlayerName(playerId));
+        HeldItems?.Remove(PlayerKey(playerId));
         // With no pawn given, the player's current avatar is used.
         if (pawn == null) pawn = SlotPawn(playerId);
         if (pawn?.MapHeld != null &&

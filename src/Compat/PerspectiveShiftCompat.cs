@@ -40,6 +40,7 @@ public sealed partial class PerspectiveShiftCompat : CompatModule
         public Pawn pawn;
         public PlayerInput input;
         public NeedPrefs needs;  // per-player Fulfill needs options
+        public string name;      // the player's name, still known after the player has left
     }
 
     /// <summary>
@@ -433,7 +434,7 @@ public sealed partial class PerspectiveShiftCompat : CompatModule
             if (old.needs != null && avatar == null)
             {
                 var comp = PMPGameComponent.Get();
-                string name = Session.PlayerName(playerId);
+                string name = old.name;
                 if (comp != null && name != null) comp.psNeedPrefs[name] = Encode(old.needs);
             }
             if (old.pawn != null)
@@ -447,7 +448,7 @@ public sealed partial class PerspectiveShiftCompat : CompatModule
         // A null avatar is a plain release; no new slot is made.
         if (avatar == null) return;
         // aim -1 leaves the avatar's aim alone until the first ps.input arrives.
-        var s = new Slot { playerId = playerId, avatar = avatar, pawn = PawnOf(avatar), input = new PlayerInput { aim = -1 } };
+        var s = new Slot { playerId = playerId, avatar = avatar, pawn = PawnOf(avatar), input = new PlayerInput { aim = -1 }, name = Session.PlayerName(playerId) };
         // A player who swaps pawns keeps their options. A new slot loads the saved ones or a copy
         // of the global ones.
         s.needs = old?.needs ?? NeedPrefsFor(playerId);
