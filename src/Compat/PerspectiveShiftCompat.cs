@@ -747,8 +747,9 @@ public sealed partial class PerspectiveShiftCompat : CompatModule
         promptedThisSession = false;
         ResetInteractionState();
         RestoreLocalSettings();
-        // single player Perspective Shift state takes back over
-        var avatar = LocalAvatar;
+        // single player Perspective Shift state takes back over; the local player's id is already
+        // gone, but outside a tick the avatar in scope is the local one
+        var avatar = CurrentAvatar;
         // The current options are written back into their slot before the slots go.
         StoreNeedPrefs();
         prefsSlot = null;

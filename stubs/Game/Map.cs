@@ -445,6 +445,17 @@ namespace Verse
 
     public partial class Building : ThingWithComps { }
 
+    // A storage building such as a shelf, with its own storage settings.
+    public partial class Building_Storage : Building, ISlotGroupParent
+    {
+        public StorageSettings settings;
+
+        public Building_Storage() { settings = new StorageSettings(this); }
+
+        public StorageSettings GetStoreSettings() => settings;
+        public void Notify_SettingsChanged() { }
+    }
+
     public partial class CellIndices
     {
         public IntVec3 Size;
