@@ -133,5 +133,84 @@ namespace ProgressionMP.Tests
                 Assert.Equal("", client.Run("PerspectiveShift.State.Avatar?.pawn?.LabelShort ?? \"\"").Last());
             }
         }
+
+        // The storage menu (take, put, close with an item held, an action button), the stockpile
+        // settings, a social interaction, a romance attempt answered by the recipient's player,
+        // Fulfill needs options per player, the fishing minigame for its controller only at an
+        // unchanged time speed, and the host's Perspective Shift settings for everyone.
+        [Fact]
+        public void AvatarActionsInWindowsRunForEveryoneAndOptionsStayPerPlayer()
+        {
+            var (host, client) = StartSession(33120,
+                "var shelf = GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed(\"Shelf\"), new IntVec3(22, 0, 26), Find.CurrentMap); var steel = ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(\"Steel\")); steel.stackCount = 5;"
+                + " GenSpawn.Spawn(steel, shelf.Position, Find.CurrentMap); GenSpawn.Spawn(ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(\"MealSimple\")), shelf.Position, Find.CurrentMap);");
+            using (host)
+            using (client)
+            {
+                Take(host, client);
+                host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Normal;");
+                string items = "string.Join(\" \", Find.CurrentMap.listerThings.AllThings.Where(t => t.def.category == ThingCategory.Item).Select(t => t.def.defName + \"@\" + t.Position))"
+                    + " + \" held=\" + string.Join(\",\", ProgressionMP.PMPGameComponent.Get().psHeld.Select(kv => kv.Key + \":\" + kv.Value.def.defName))"
+                    + " + \" inv=\" + string.Join(\",\", Pn(1).inventory.innerContainer.InnerListForReading.Select(t => t.def.defName))";
+                client.Run($"Find.WindowStack.Add(new PerspectiveShift.Dialog_StorageMenu({Shelf}))");
+                client.Run("frames(1); click(\"Slot 0: Steel x5\");");
+                Assert.True(Until("ProgressionMP.PMPGameComponent.Get().psHeld.ContainsKey(\"Bob\")", host, client));
+                client.Run("click(\"Slot 3: empty\")");
+                Assert.True(Until("!ProgressionMP.PMPGameComponent.Get().psHeld.Any()", host, client));
+                client.Run("click(\"Slot 1: Simple meal\")");
+                Assert.True(Until("ProgressionMP.PMPGameComponent.Get().psHeld.Any()", host, client));
+                client.Run("click(\"Close\")");
+                Assert.True(Until("Find.CurrentMap.listerThings.AllThings.Any(t => t.def.defName == \"MealSimple\" && t.Position == Pn(1).Position)", host, client));
+                client.Run($"Find.WindowStack.Add(new PerspectiveShift.Dialog_StorageMenu({Shelf}))");
+                client.Run("frames(1); click(\"Take all\");");
+                Assert.True(Until("Pn(1).inventory.innerContainer.Any", host, client));
+                Both("frames(10)", host, client);
+                string stored = host.Run(items).Last();
+                Assert.Equal(stored, client.Run(items).Last());
+                Assert.EndsWith("MealSimple@(25, 0, 24) held= inv=Steel", stored);
+                client.Run("click(\"Close\")");
+
+                client.Run($"Find.WindowStack.Add(new PerspectiveShift.Dialog_StorageSettings({Shelf}))");
+                client.Run("frames(1); click(\"Allow steel\");");
+                Assert.True(Until($"{Shelf}.settings.filter.allowedDefs.Any(d => d.defName == \"Steel\")", host, client));
+                client.Run("click(\"Close\")");
+
+                string talk = "Pn(1).interactions.lastInteractionDef?.defName + \" \" + Pn(1).interactions.lastInteractionTick + \" \""
+                    + " + string.Join(\",\", PerspectiveShift.FloatMenuOptionProvider_AvatarInteraction.lastInteractionByTarget.Select(kv => kv.Key + \":\" + kv.Value))";
+                client.Run("PerspectiveShift.FloatMenuOptionProvider_AvatarInteraction.PerformInteraction(Pn(2), DefDatabase<InteractionDef>.GetNamed(\"Chitchat\"))");
+                Assert.True(Until("Pn(1).interactions.lastInteractionDef?.defName == \"Chitchat\"", host, client));
+                client.Run("PerspectiveShift.FloatMenuOptionProvider_AvatarInteraction.PerformInteraction(Pn(0), InteractionDefOf.RomanceAttempt)");
+                Assert.True(Until("Find.WindowStack.Windows.Any(w => w is PerspectiveShift.Dialog_InteractionChoice)", host, client));
+                Assert.Equal("Chitchat", host.Run("Pn(1).interactions.lastInteractionDef.defName").Last());
+                Assert.Equal("False", client.Run("Find.WindowStack.Windows.Any(w => w is PerspectiveShift.Dialog_InteractionChoice)").Last());
+                host.Run("click(\"Accept\")");
+                Assert.True(Until("Pn(1).interactions.lastInteractionDef?.defName == \"RomanceAttempt\"", client, host));
+                Both("frames(5)", host, client);
+                Assert.Equal(host.Run(talk).Last(), client.Run(talk).Last());
+
+                host.Run("Find.WindowStack.Add(new PerspectiveShift.Dialog_FulfillNeeds()); frames(1); click(\"Auto Food\"); click(\"Close\");");
+                client.Run("Find.WindowStack.Add(new PerspectiveShift.Dialog_FulfillNeeds()); frames(1); click(\"Return after fulfillment\"); click(\"Close\");");
+                string needs = "string.Join(\",\", PerspectiveShift.State.disabledAutoNeeds) + \" \" + PerspectiveShift.State.returnAfterFulfillment";
+                Assert.True(Until(needs + " == \"Food True\"", host, client));
+                Assert.True(Until(needs + " == \" False\"", client, host));
+
+                host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Fast;");
+                client.Run("Pn(1).jobs.TryTakeOrderedJob(new Verse.AI.Job(DefDatabase<JobDef>.GetNamed(\"PS_FishMinigame\"), new IntVec3(20, 0, 20)))");
+                Assert.True(Until("Find.WindowStack.Windows.Any(w => w is PerspectiveShift.Dialog_FishingMinigame)", client, host));
+                Both("frames(60)", host, client);
+                Assert.Equal("PS_FishMinigame False Fast", host.Run("Pn(1).CurJob?.def.defName + \" \" + Find.WindowStack.Windows.Any(w => w is PerspectiveShift.Dialog_FishingMinigame) + \" \" + Find.TickManager.CurTimeSpeed").Last());
+                Assert.Equal("PS_FishMinigame Fast", client.Run("Pn(1).CurJob?.def.defName + \" \" + Find.TickManager.CurTimeSpeed").Last());
+                client.Run("click(\"Reel in\")");
+                Assert.True(Until("Pn(1).CurJob == null && Find.CurrentMap.listerThings.AllThings.Any(t => t.def.defName == \"Fish\" && t.Position == new IntVec3(20, 0, 20))", host, client));
+                Assert.True(Until("Pn(1).CurJob == null && Find.CurrentMap.listerThings.AllThings.Any(t => t.def.defName == \"Fish\")", client, host));
+
+                const string modSettings = "Find.WindowStack.Add(new Dialog_ModSettings(LoadedModManager.GetMod<PerspectiveShift.PerspectiveShiftMod>())); frames(1);";
+                host.Run(modSettings + " type(\"Grab range\", \"3\"); click(\"Close\");");
+                Assert.True(Until("PerspectiveShift.PerspectiveShiftMod.settings.grabRange == 3f", client, host));
+                client.Run(modSettings + " type(\"Grab range\", \"5\"); frames(40);");
+                Assert.Contains(client.Lines, l => l.Contains("Perspective Shift's gameplay settings (speeds, needs, grab range...) are set by the host"));
+                Assert.Equal("3", client.Run("PerspectiveShift.PerspectiveShiftMod.settings.grabRange").Last());
+            }
+        }
     }
 }
