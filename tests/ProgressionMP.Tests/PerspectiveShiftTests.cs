@@ -212,5 +212,81 @@ namespace ProgressionMP.Tests
                 Assert.Equal("3", client.Run("PerspectiveShift.PerspectiveShiftMod.settings.grabRange").Last());
             }
         }
+
+        // Pauses the session, runs the same change in both games at that tick, and goes on.
+        static void WhilePaused(string change, GameProcess host, GameProcess client)
+        {
+            host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Paused;");
+            Assert.True(Until("Find.TickManager.Paused", client, host));
+            Both(change, host, client);
+            host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Normal;");
+        }
+
+        // Avatars come back after a reload; a leaving player's held storage item is dropped and
+        // their needs options kept under their name, and they get avatar and options back on
+        // rejoining; a downed
+        // avatar is lost (only a dead one in the death-or-kidnap mode); the host keeps its avatar
+        // when the session ends.
+        [Fact]
+        public void AvatarsSurviveReloadLeavingAndSessionEndAndAreLostOnDowningOrDeath()
+        {
+            var (host, client) = StartSession(33130,
+                "var shelf = GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed(\"Shelf\"), new IntVec3(22, 0, 26), Find.CurrentMap); GenSpawn.Spawn(ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(\"Steel\")), shelf.Position, Find.CurrentMap);");
+            try
+            {
+                Take(host, client);
+                string hostName = host.Run("Session.LocalName").Last();
+                client.Run("Find.WindowStack.Add(new PerspectiveShift.Dialog_FulfillNeeds()); frames(1); click(\"Auto Rest\"); click(\"Close\");");
+                Assert.True(Until("PerspectiveShift.State.disabledAutoNeeds.Contains(PerspectiveShift.AutoNeed.Rest)", client, host));
+                host.Run("click(\"Resync everyone\")");
+                GameProcess.WaitAll("World loaded for epoch 3", 60, host, client);
+                string avatars = "Ctl(0) + \" \" + Ctl(1) + \" \" + PerspectiveShift.State.Avatar?.pawn?.LabelShort + \" \" + string.Join(\",\", PerspectiveShift.State.disabledAutoNeeds)";
+                Assert.True(Until(avatars + $" == \"{hostName} Bob Ann \"", host, client));
+                Assert.True(Until(avatars + $" == \"{hostName} Bob Ben Rest\"", client, host));
+
+                host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Normal;");
+                client.Run("Find.WindowStack.Add(new PerspectiveShift.Dialog_FulfillNeeds()); frames(1); click(\"Auto Joy\"); click(\"Close\");");
+                client.Run($"Find.WindowStack.Add(new PerspectiveShift.Dialog_StorageMenu({Shelf})); frames(1); click(\"Slot 0: Steel\");");
+                Assert.True(Until("ProgressionMP.PMPGameComponent.Get().psHeld.ContainsKey(\"Bob\")", host, client));
+                client.Dispose();
+                GameProcess.WaitAll("Bob left", 20, host);
+                host.Run("frames(10)");
+                Assert.Equal("True f=0;r=1;d=1,2;t=", host.Run("Find.CurrentMap.listerThings.AllThings.Any(t => t.def.defName == \"Steel\" && t.Position == Pn(1).Position)"
+                    + " + \" \" + ProgressionMP.PMPGameComponent.Get().psNeedPrefs[\"Bob\"]").Last());
+
+                client = new GameProcess(Mods);
+                client.Run(Helpers);
+                client.Run("click(\"Join Multiplayer...\")");
+                client.Run("type(\"Your name\", \"Bob\")");
+                client.Run("type(\"Port\", \"33130\")");
+                client.Run("click(\"Connect\")");
+                GameProcess.WaitAll("World loaded for epoch 4", 60, host, client);
+                Assert.True(Until(avatars + $" == \"{hostName} Bob Ben Rest,Joy\"", client, host));
+
+                int mark = client.Mark;
+                WhilePaused("Pn(1).SetDowned(true);", host, client);
+                Assert.True(Until("Ctl(1) == \"-\"", host, client));
+                Both("frames(5)", host, client);
+                client.WaitFor("Message: PS_LostControl", mark, 10);
+                Assert.Equal("True True", client.Run("(PerspectiveShift.State.Avatar == null) + \" \" + Find.WindowStack.Windows.Any(w => w is ProgressionMP.UI.Dialog_ChooseCharacter)").Last());
+                client.Run("click(\"Take control\")");
+                Assert.True(Until("Ctl(2) == \"Bob\"", host, client));
+
+                WhilePaused("PerspectiveShift.State.CurrentMode = PerspectiveShift.ControlMode.DeathOrKidnapOnly; Pn(0).SetDowned(true);", host, client);
+                Both("frames(30)", host, client);
+                Assert.Equal(hostName + " Ann", host.Run("Ctl(0) + \" \" + PerspectiveShift.State.Avatar?.pawn?.LabelShort").Last());
+                WhilePaused("Pn(2).Kill();", host, client);
+                Assert.True(Until("Ctl(2) == \"-\"", host, client));
+                Assert.True(Until("Ctl(2) == \"-\" && PerspectiveShift.State.Avatar == null", client, host));
+
+                host.Run("click(\"Stop hosting\")");
+                Assert.Equal("False Ann", host.Run("Session.InSession + \" \" + PerspectiveShift.State.Avatar?.pawn?.LabelShort").Last());
+            }
+            finally
+            {
+                host.Dispose();
+                client.Dispose();
+            }
+        }
     }
 }
