@@ -293,8 +293,9 @@ namespace Verse.AI
             if (r.IsValid) StartJob(r.Job, JobCondition.None, r.SourceNode);
         }
 
+        // The pawn's think tree: its work.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public ThinkResult DetermineNextJob() => ThinkResult.NoJob;
+        public ThinkResult DetermineNextJob() => new JobGiver_Work().TryIssueJobPackage(pawn, default);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CheckForJobOverride(float minPriority = 0f) { }
@@ -302,7 +303,7 @@ namespace Verse.AI
         public void JobTrackerTick()
         {
             curDriver?.DriverTick();
-            if (curJob == null && !startingNewJob && jobQueue.Count > 0) TryFindAndStartJob();
+            if (curJob == null && !startingNewJob) TryFindAndStartJob();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -599,8 +600,14 @@ namespace RimWorld
     {
         public bool emergency;
 
+        // The first job one of the pawn's work givers has, in priority order.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override ThinkResult TryIssueJobPackage(Pawn pawn, JobIssueParams jobParams) => ThinkResult.NoJob;
+        public override ThinkResult TryIssueJobPackage(Pawn pawn, JobIssueParams jobParams)
+        {
+            foreach (WorkGiver giver in pawn.workSettings?.WorkGiversInOrderNormal ?? new List<WorkGiver>())
+                if (giver.NonScanJob(pawn) is Job job) return new ThinkResult(job, this);
+            return ThinkResult.NoJob;
+        }
     }
 
     public partial class JobGiver_GetJoy : ThinkNode_JobGiver
