@@ -74,7 +74,7 @@ namespace ProgressionMP.Tests
         // The chooser on the first session frame, taking different colonists, who controls whom,
         // jumping to one's own and releasing it; the tab's "as"; a click picks up, a right click
         // stashes, the HUD's draft gizmo, aim and firing, movement with sprint and sneak, pinned
-        // needs: each the same on both machines.
+        // needs, no work taken on their own: each the same on both machines.
         [Fact]
         public void PlayersTakeAvatarsAndSteerThemTheSameWayOnBothMachines()
         {
@@ -128,9 +128,19 @@ namespace ProgressionMP.Tests
                 Assert.Equal(moved, client.Run(state).Last());
                 Assert.Matches(@"Ben@\(25, 0, 2[6-9]\) East carry= inv=Steel\d+ True", moved);
 
+                Both("class TestWork : WorkGiver { public override Verse.AI.Job NonScanJob(Pawn pawn) => new Verse.AI.Job(new JobDef { defName = \"TestWork\", driverClass = typeof(Verse.AI.JobDriver_Wait) }); }"
+                    + " DefDatabase<WorkGiverDef>.Add(new WorkGiverDef { defName = \"TestWork\", giverClass = typeof(TestWork), workType = DefDatabase<WorkTypeDef>.GetNamed(\"Hauling\") });", host, client);
+                host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Normal;");
+                client.Run("foreach (int i in new[] { 0, 1, 2 }) Pn(i).workSettings.SetPriority(DefDatabase<WorkTypeDef>.GetNamed(\"Hauling\"), 1);");
+                string jobs = "string.Join(\" \", Enumerable.Range(0, 3).Select(i => Pn(i).CurJob?.def.defName ?? \"-\"))";
+                Assert.True(Until(jobs + " == \"- - TestWork\"", host, client));
+                Both("frames(30)", host, client);
+                Assert.Equal("- - TestWork", client.Run(jobs).Last());
+
                 client.Run("click(\"Return to director view\")");
                 Assert.True(Until("Ctl(1) == \"-\"", host, client));
                 Assert.Equal("", client.Run("PerspectiveShift.State.Avatar?.pawn?.LabelShort ?? \"\"").Last());
+                Assert.True(Until(jobs + " == \"- TestWork TestWork\"", host, client));
             }
         }
 
