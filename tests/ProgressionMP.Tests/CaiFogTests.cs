@@ -51,6 +51,44 @@ namespace ProgressionMP.Tests
             }
         }
 
+        // C2: with the per-player fog setting on (the default) and Perspective Shift, each machine draws
+        // CAI's fog around its own avatar only, and its status line says so; the checksum stays equal.
+        [Fact]
+        public void CaiFogIsDrawnAroundEachPlayersOwnAvatar()
+        {
+            string[] mods = { "stubs/Mods/CAI5000", "stubs/Mods/PerspectiveShift" };
+            var (host, client) = GameProcess.StartSession(33203, hostMods: mods, clientMods: mods);
+            using (host)
+            using (client)
+            {
+                foreach (var g in new[] { host, client })
+                {
+                    g.Run(Cai + " Pawn Own() => ProgressionMP.Compat.PerspectiveShiftCompat.Instance.LocalPawn;");
+                    g.Run("ProgressionMP.Sync.CommandHandlers.Register(\"t.move\", (c, r) => m.mapPawns.FreeColonists[1].Position = new IntVec3(45, 0, 45));");
+                }
+                Frames(2, host, client);
+                host.Run("click(\"Take control\")");
+                Frames(30, host, client);
+                client.Run("click(\"Take control\")");
+                Frames(30, host, client);
+                client.Run("Session.SendCommand(\"t.move\")");
+                host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Normal;");
+                Frames(90, host, client);
+
+                // (0, 24) is 24 cells from the host's avatar at (24, 24); (49, 49) is 6 from the client's at (45, 45).
+                string fogAt = "$\"{Own().Position} {fog.IsFogged(new IntVec3(0, 0, 24))} {fog.IsFogged(new IntVec3(49, 0, 49))}\"";
+                Assert.Equal("(24, 0, 24) False True", host.Run(fogAt).Last());
+                Assert.Equal("(45, 0, 45) True False", client.Run(fogAt).Last());
+                foreach (var g in new[] { host, client })
+                {
+                    string name = g.Run("Own().LabelShort").Last();
+                    g.Run("click(\"Multiplayer\")");
+                    Assert.Contains(g.Run("screen()"), l => l.StartsWith("Label:   CAI 5000: ") && l.EndsWith(", fog around " + name));
+                }
+                Assert.Equal("False", host.Run("Session.Players.Any(p => p.desynced)").Last());
+            }
+        }
+
         // C3: Surveillance Shift's limited awareness reads as off inside ticks and commands and is the
         // player's own again after; its fog is recalculated outside the simulation with that setting,
         // around the pawn each player selected (or the whole colony); the checksum stays equal.
