@@ -124,6 +124,36 @@ namespace ProgressionMP.Tests
             }
         }
 
+        // U6: a slider and a float menu opened by the client's gizmo clicks: the chosen value and option
+        // run once on each machine.
+        [Fact]
+        public void SliderAndFloatMenuChoicesRunOnBothMachines()
+        {
+            var (host, client) = GameProcess.StartSession(34000, hostMods: Mods, clientMods: Mods);
+            using (host)
+            using (client)
+            {
+                string care = Pawn + ".playerSettings.medCare";
+                client.Run($"Find.Selector.Select({Pawn}); click(\"Care level\")");
+                Settle(host, client);
+                client.Run("type(\"Care level\", \"2\")");
+                client.Run("click(\"OK\")");
+                Settle(host, client);
+                Assert.Equal("HerbalOrWorse", Value(host, care));
+                Assert.Equal("HerbalOrWorse", Value(client, care));
+                Assert.Equal(1, Count(host, "Test: care level 2"));
+                Assert.Equal(1, Count(client, "Test: care level 2"));
+                client.Run("click(\"Pick care\")");
+                Settle(host, client);
+                client.Run("click(\"No care\")");
+                Settle(host, client);
+                Assert.Equal("NoCare", Value(host, care));
+                Assert.Equal("NoCare", Value(client, care));
+                Assert.Equal(1, Count(host, "Test: no care picked"));
+                Assert.Equal(1, Count(client, "Test: no care picked"));
+            }
+        }
+
         // U7: an event letter's choice is the host's; the client sees why its options are greyed;
         // the host's choice runs on both machines.
         [Fact]

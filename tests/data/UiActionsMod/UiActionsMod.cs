@@ -48,6 +48,24 @@ namespace UiActionsMod
                     }, "No", null));
                 }
             };
+            yield return new Command_Action
+            {
+                defaultLabel = "Care level",
+                action = () => Find.WindowStack.Add(new Dialog_Slider("Care level", 0, 4, v =>
+                {
+                    Log.Message("Test: care level " + v);
+                    p.playerSettings.medCare = (MedicalCareCategory)v;
+                }))
+            };
+            yield return new Command_Action
+            {
+                defaultLabel = "Pick care",
+                action = () => Find.WindowStack.Add(new FloatMenu(new List<FloatMenuOption>
+                {
+                    new FloatMenuOption("No care", () => { Log.Message("Test: no care picked"); p.playerSettings.medCare = MedicalCareCategory.NoCare; }),
+                    new FloatMenuOption("Best care", () => p.playerSettings.medCare = MedicalCareCategory.Best)
+                }))
+            };
             yield return new Command_Action { defaultLabel = "DEV: Note", action = () => Log.Message("Test: DEV gizmo ran") };
             yield return new Command_Menu
             {
