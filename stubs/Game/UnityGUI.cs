@@ -36,7 +36,8 @@ namespace UnityEngine
         W,
         A,
         S,
-        D
+        D,
+        I
     }
 
     public enum TextAnchor

@@ -72,13 +72,16 @@ namespace ProgressionMP.Tests
         }
 
         // The chooser on the first session frame, taking different colonists, who controls whom,
-        // jumping to one's own and releasing it; the tab's "as"; a click picks up, a right click
-        // stashes, the HUD's draft gizmo, aim and firing, movement with sprint and sneak, pinned
+        // jumping to one's own and releasing it; the tab's "as" and the query API; the inspect tab
+        // key leaving the time speed alone; a click picks up, a right click stashes, the HUD's draft
+        // gizmo, aim and firing, movement with sprint and sneak on the avatar's map while the host
+        // views another, pinned
         // needs, no work taken on their own: each the same on both machines.
         [Fact]
         public void PlayersTakeAvatarsAndSteerThemTheSameWayOnBothMachines()
         {
-            var (host, client) = StartSession(33110, "GenSpawn.Spawn(ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(\"Steel\")), new IntVec3(25, 0, 25), Find.CurrentMap);");
+            var (host, client) = StartSession(34110, "GenSpawn.Spawn(ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(\"Steel\")), new IntVec3(25, 0, 25), Find.CurrentMap);",
+                "var site = new MapParent { ID = 8 }; site.Tile = 3; Find.WorldObjects.Add(site); MapGenerator.GenerateMap(new IntVec3(20, 1, 20), site, null); Current.Game.CurrentMap = Find.Maps[0];");
             using (host)
             using (client)
             {
@@ -93,6 +96,10 @@ namespace ProgressionMP.Tests
                 Assert.Contains(chooser, l => l.StartsWith("Label: Controlled by Player"));
                 Assert.Contains(chooser, l => l.StartsWith("Label: Free"));
                 Assert.Contains("Label: #1 Bob  as Ben", host.Run("screen()"));
+                string query = "ProgressionMP.Compat.PerspectiveShiftCompat.Instance.PawnOfPlayer(1)?.LabelShort + \" \" + ProgressionMP.Compat.PerspectiveShiftCompat.Instance.ControllerId(Pn(1))"
+                    + " + \" \" + ProgressionMP.Compat.PerspectiveShiftCompat.Instance.LocalPawn?.LabelShort";
+                Assert.Equal("Ben 1 Ann", host.Run(query).Last());
+                Assert.Equal("Ben 1 Ben", client.Run(query).Last());
                 client.Run("click(\"Jump to\")");
                 Assert.Equal("(25.5, 0.0, 24.5)", client.Run("Find.CameraDriver.rootPos").Last());
 
@@ -100,6 +107,11 @@ namespace ProgressionMP.Tests
                     + " + \" carry=\" + Pn(i).carryTracker.CarriedThing?.ThingID + \" inv=\" + string.Join(\"+\", Pn(i).inventory.innerContainer.InnerListForReading.Select(t => t.ThingID))"
                     + " + \" \" + Pn(i).Drafted))";
                 host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Normal;");
+                Assert.True(Until("Find.TickManager.CurTimeSpeed == TimeSpeed.Normal", client, host));
+                client.Run("HeadlessUI.KeysDownThisFrame.Add(KeyCode.I); frames(1);");
+                Both("frames(10)", host, client);
+                Assert.Equal("Normal", host.Run("Find.TickManager.CurTimeSpeed").Last());
+                Assert.Equal("Normal", client.Run("Find.TickManager.CurTimeSpeed").Last());
                 client.Run("HeadlessUI.MouseCell = new IntVec3(25, 0, 25); HeadlessUI.MouseButtonDown = 0; frames(1);");
                 Assert.True(Until("Pn(1).carryTracker.CarriedThing != null", host, client));
                 client.Run("HeadlessUI.MouseButtonDown = 1; frames(1);");
@@ -111,12 +123,14 @@ namespace ProgressionMP.Tests
                 client.Run("HeadlessUI.MouseButtonDown = 0; frames(1);");
                 Assert.True(Until("(Pn(1).stances.curStance as Stance_Busy)?.focusTarg.Cell == new IntVec3(35, 0, 24)", host, client));
 
+                host.Run("Current.Game.CurrentMap = Find.Maps[1];");
                 client.Run("HeadlessUI.KeysHeld.Add(KeyCode.W); HeadlessUI.KeysHeld.Add(KeyCode.LeftShift);");
-                Assert.True(Until("Av(1).isSprinting && Pn(1).Position.z > 25", host, client));
+                Assert.True(Until("Av(1).isSprinting && Pn(1).Position.z > 25", client, host));
                 client.Run("HeadlessUI.KeysHeld.Remove(KeyCode.LeftShift); HeadlessUI.KeysHeld.Add(KeyCode.LeftControl);");
-                Assert.True(Until("Av(1).isWalking && !Av(1).isSprinting", host, client));
+                Assert.True(Until("Av(1).isWalking && !Av(1).isSprinting", client, host));
                 client.Run("HeadlessUI.KeysHeld.Clear();");
-                Assert.True(Until("Av(1).moveInput == Vector3.zero", host, client));
+                Assert.True(Until("Av(1).moveInput == Vector3.zero", client, host));
+                host.Run("Current.Game.CurrentMap = Find.Maps[0];");
                 host.Run("frames(2)");
                 string[] hostScreen = host.Run("screen()");
                 Assert.Contains("Label: Pinned Ann Food: auto below 0.3", hostScreen);

@@ -20,6 +20,7 @@ namespace PerspectiveShift
         public Vector3 physicsPosition;
         public float LeanSmoothed;
         public float _leanVelocity;
+        private bool inspectTabOpen;
 
         public Avatar(Pawn pawn)
         {
@@ -54,7 +55,7 @@ namespace PerspectiveShift
             float speed = 4f * Settings.moveSpeedMultiplier
                 * (isSprinting ? Settings.sprintSpeedMultiplier : isWalking ? Settings.sneakSpeedMultiplier : 1f);
             Vector3 next = physicsPosition + moveInput * (speed * GameSecondsThisFrame());
-            if (!next.ToIntVec3().InBounds(pawn.Map)) return;
+            if (!next.ToIntVec3().InBounds(Find.CurrentMap)) return;
             physicsPosition = next;
             pawn.Position = next.ToIntVec3();
         }
@@ -107,6 +108,7 @@ namespace PerspectiveShift
         public void OnGUI()
         {
             Event ev = Event.current;
+            if (ev != null && ev.type == EventType.KeyDown && ev.keyCode == DefDatabase<KeyBindingDef>.GetNamed("PS_InspectTab").defaultKeyCodeA) TryToggleInspectTab();
             if (ev != null && ev.type == EventType.MouseDown && !IsMouseOverUI())
             {
                 if (ev.button == 1) HandleSelectorClick();
@@ -114,6 +116,14 @@ namespace PerspectiveShift
                 else if (ev.button == 0 && HandleLeftClick()) ev.Use();
             }
             DrawPlayerGizmos();
+        }
+
+        // Opening the avatar's inspect tab pauses the game; closing it resumes at normal speed.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void TryToggleInspectTab()
+        {
+            inspectTabOpen = !inspectTabOpen;
+            Find.TickManager.CurTimeSpeed = inspectTabOpen ? TimeSpeed.Paused : TimeSpeed.Normal;
         }
 
         // The avatar's own gizmo panel.
