@@ -1,0 +1,111 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace ProgressionMP.Tests
+{
+    // W11, W19, W20 with Perspective Shift avatars and a second map, two processes.
+    public class WorldViewTests
+    {
+        static readonly string[] Mods = { "stubs/Mods/PerspectiveShift" };
+
+        const string OpenWindows = @"string.Join("","", Find.WindowStack.Windows.Where(w => !(w is MainTabWindow)).Select(w => w.GetType().Name))";
+
+        // W11: the client begins a ritual that includes the host's avatar: only the host is asked,
+        // the client is told it waits; Stay out leaves the avatar out, Join takes it in, the same
+        // on both; the client closing its window while the host is asked closes the box on both.
+        [Fact]
+        public void RitualAsksOtherPlayersAvatarsAndStartsTheSameWayOnBoth()
+        {
+            var (host, client) = StartSession(35310);
+            using (host)
+            using (client)
+            {
+                const string setup = "var home = Find.CurrentMap; var col = home.mapPawns.FreeColonists;"
+                    + " var ideo = new Ideo { id = 1 }; Find.IdeoManager.Add(ideo); var feast = new Precept_Ritual { ID = 1, name = \"feast\" }; ideo.AddPrecept(feast);"
+                    + " string Lords() => string.Join(\";\", home.lordManager.lords.Select(l => string.Join(\",\", l.ownedPawns.Select(p => p.LabelShort))));";
+                host.Run(setup);
+                client.Run(setup);
+                const string begin = "var rd = (Dialog_BeginRitual)feast.GetRitualBeginWindow(new TargetInfo(new IntVec3(20, 0, 20), home)); Find.WindowStack.Add(rd);"
+                    + " rd.assignments.spectators.Add(col[0]); rd.assignments.spectators.Add(col[2]); click(\"Begin\");";
+                string state = "Lords() + \" \" + " + OpenWindows;
+
+                int mark = client.Mark;
+                client.Run(begin);
+                Settle(host, client);
+                client.WaitFor("Message: Waiting for Player", mark, 10);
+                Assert.Contains(host.Run("frames(1); screen();"), l => l.Contains("Join? Your character will follow the ritual until it ends."));
+                Assert.Equal(" Dialog_BeginRitual", client.Run(state).Last());
+                host.Run("click(\"Stay out\")");
+                Settle(host, client);
+                Assert.Equal("Cid ", host.Run(state).Last());
+                Assert.Equal("Cid ", client.Run(state).Last());
+
+                client.Run(begin);
+                Settle(host, client);
+                host.Run("click(\"Join\")");
+                Settle(host, client);
+                Assert.Equal("Cid;Ann,Cid ", host.Run(state).Last());
+                Assert.Equal("Cid;Ann,Cid ", client.Run(state).Last());
+
+                mark = client.Mark;
+                client.Run(begin);
+                Settle(host, client);
+                Assert.Equal("Cid;Ann,Cid Dialog_MessageBox", host.Run(state).Last());
+                client.Run("click(\"CancelButton\")");
+                Settle(host, client);
+                client.WaitFor("Message: Ritual cancelled.", mark, 10);
+                Assert.Equal("Cid;Ann,Cid ", host.Run(state).Last());
+                Assert.Equal("Cid;Ann,Cid ", client.Run(state).Last());
+            }
+        }
+
+        // Starts a session with Perspective Shift on both, the colonists named Ann, Ben and Cid and
+        // a second map on tile 3; the host takes Ann, the client Ben.
+        private static (GameProcess host, GameProcess client) StartSession(int port)
+        {
+            var host = new GameProcess(Mods);
+            var client = new GameProcess(Mods);
+            const string helpers = "Pawn Pn(int i) => Find.Maps[0].mapPawns.FreeColonists[i];"
+                + " string Ctl(int i) => ProgressionMP.Compat.PerspectiveShiftCompat.Instance.ControllerName(Pn(i)) ?? \"-\";";
+            host.Run("newColony()");
+            host.Run(helpers);
+            client.Run(helpers);
+            host.Run("Pn(0).Name = new NameSingle(\"Ann\"); Pn(1).Name = new NameSingle(\"Ben\"); Pn(2).Name = new NameSingle(\"Cid\");");
+            host.Run("var site = new MapParent { ID = 8 }; site.Tile = 3; Find.WorldObjects.Add(site); MapGenerator.GenerateMap(new IntVec3(20, 1, 20), site, null); Current.Game.CurrentMap = Find.Maps[0];");
+            host.Run("click(\"Multiplayer\")");
+            host.Run($"type(\"Port\", \"{port}\")");
+            host.Run("click(\"Host this colony\")");
+            GameProcess.WaitAll("Everyone is in sync", 30, host);
+            client.Run("click(\"Join Multiplayer...\")");
+            client.Run("type(\"Your name\", \"Bob\")");
+            client.Run($"type(\"Port\", \"{port}\")");
+            client.Run("click(\"Connect\")");
+            GameProcess.WaitAll("World loaded for epoch 2", 60, host, client);
+            Settle(host, client);
+            host.Run("click(\"Take control\")");
+            Assert.True(Until("Ctl(0) != \"-\"", client, host));
+            client.Run("click(\"Take control\")");
+            Assert.True(Until("Ctl(1) == \"Bob\"", host, client));
+            return (host, client);
+        }
+
+        // Runs frames in both games until the expression is true in the first; false if it never is.
+        private static bool Until(string expr, GameProcess game, GameProcess other)
+        {
+            for (int i = 0; i < 60; i++)
+            {
+                if (game.Run(expr).Last() == "True") return true;
+                Settle(game, other);
+            }
+            return false;
+        }
+
+        // Lets each game run its frames, so commands sent by one run on both.
+        private static void Settle(GameProcess host, GameProcess client)
+        {
+            host.Run("frames(5)");
+            client.Run("frames(5)");
+        }
+    }
+}
