@@ -60,6 +60,38 @@ namespace ProgressionMP.Tests
             }
         }
 
+        // W19, W20: the client's view of the second map is known on both; a caravan of Cid (no
+        // one's avatar) that the client sends into the second map switches the view and moves
+        // the camera only on the client, and both then list the client on that map.
+        [Fact]
+        public void ViewsAndCaravanArrivalAtASecondMapFollowOnlyTheClient()
+        {
+            var (host, client) = StartSession(35320);
+            using (host)
+            using (client)
+            {
+                const string views = "ProgressionMP.Sync.MapViews.Describe()";
+                client.Run("Current.Game.CurrentMap = Find.Maps[1];");
+                Assert.True(Until(views + ".EndsWith(\"Bob=1\")", host, client));
+                string hostViews = host.Run(views).Last();
+                Assert.Matches(@"^Player\d+=0, Bob=1$", hostViews);
+                Assert.Equal(hostViews, client.Run(views).Last());
+                client.Run("Current.Game.CurrentMap = Find.Maps[0];");
+                Assert.True(Until(views + ".EndsWith(\"Bob=0\")", host, client));
+                client.Run("var fd = new Dialog_FormCaravan(Find.Maps[0]); Find.WindowStack.Add(fd); fd.transferables.First(t => t.AnyThing == Pn(2)).AdjustTo(1); click(\"Send\");");
+                Settle(host, client);
+                client.Run("Find.WorldObjects.Caravans[0].pather.StartPath(3, new CaravanArrivalAction_Enter((MapParent)Find.Maps[1].Parent));");
+                Settle(host, client);
+                host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Normal; frames(20); Find.TickManager.CurTimeSpeed = TimeSpeed.Paused;");
+                client.Run("frames(30)");
+                Assert.True(Until(views + ".EndsWith(\"Bob=1\")", host, client));
+
+                const string state = "Find.WorldObjects.Caravans.Count + \" \" + Find.Maps[1].mapPawns.AllPawns.Count + \" \" + Find.CurrentMap.uniqueID + \" \" + Find.CameraDriver.rootPos + \" \" + " + views + " + \" \" + " + OpenWindows;
+                Assert.Matches(@"^0 1 0 \(24\.5, 0\.0, 24\.5\) Player\d+=0, Bob=1 $", host.Run(state).Last());
+                Assert.Matches(@"^0 1 1 \(10\.5, 0\.0, 10\.5\) Player\d+=0, Bob=1 $", client.Run(state).Last());
+            }
+        }
+
         // Starts a session with Perspective Shift on both, the colonists named Ann, Ben and Cid and
         // a second map on tile 3; the host takes Ann, the client Ben.
         private static (GameProcess host, GameProcess client) StartSession(int port)
