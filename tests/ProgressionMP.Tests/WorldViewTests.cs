@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Xunit;
 
@@ -28,7 +27,7 @@ namespace ProgressionMP.Tests
                 client.Run(setup);
                 const string begin = "var rd = (Dialog_BeginRitual)feast.GetRitualBeginWindow(new TargetInfo(new IntVec3(20, 0, 20), home)); Find.WindowStack.Add(rd);"
                     + " rd.assignments.spectators.Add(col[0]); rd.assignments.spectators.Add(col[2]); click(\"Begin\");";
-                string state = "Lords() + \" \" + " + OpenWindows;
+                const string state = "Lords() + \" \" + " + OpenWindows;
 
                 int mark = client.Mark;
                 client.Run(begin);
