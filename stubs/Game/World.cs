@@ -603,6 +603,25 @@ namespace RimWorld.Planet
         }
     }
 
+    public partial class CaravanArrivalAction_Trade : CaravanArrivalAction
+    {
+        public Settlement settlement;
+
+        public CaravanArrivalAction_Trade() { }
+        public CaravanArrivalAction_Trade(Settlement settlement)
+        {
+            this.settlement = settlement;
+        }
+
+        public override void ExposeData() => Scribe_References.Look(ref settlement, "settlement");
+
+        // The caravan's first pawn opens the trade window with the settlement.
+        public override void Arrived(Caravan caravan)
+        {
+            Find.WindowStack.Add(new Dialog_Trade(caravan.pawns[0], settlement));
+        }
+    }
+
     public static partial class CaravanEnterMapUtility
     {
         // The caravan's pawns and goods come onto the map at its centre and the camera jumps to them.

@@ -1,0 +1,48 @@
+using System.Linq;
+using Xunit;
+
+namespace ProgressionMP.Tests
+{
+    // W6: trade windows the simulation opens, two processes. The client acts, the host follows.
+    public class WorldTradeTests
+    {
+        const string OpenWindows = @"string.Join("","", Find.WindowStack.Windows.Where(w => !(w is MainTabWindow)).Select(w => w.GetType().Name))";
+
+        // W6: the client's caravan reaches a settlement to trade; the trade window opens on the
+        // client only, and the trade it makes gives both the same goods and silver.
+        [Fact]
+        public void TradeWindowOfAnArrivingCaravanShowsOnTheClientAndTradesOnBoth()
+        {
+            var (host, client) = GameProcess.StartSession(35210);
+            using (host)
+            using (client)
+            {
+                const string setup = "var tv = new Settlement { Tile = 2 }; Find.WorldObjects.Add(tv);";
+                host.Run(setup);
+                client.Run(setup);
+                client.Run("var fd = new Dialog_FormCaravan(Find.CurrentMap); Find.WindowStack.Add(fd); fd.transferables[0].AdjustTo(1); fd.transferables[3].AdjustTo(6); click(\"Send\");");
+                Settle(host, client);
+                client.Run("Find.WorldObjects.Caravans[0].pather.StartPath(2, new CaravanArrivalAction_Trade(tv));");
+                Settle(host, client);
+                host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Normal; frames(20); Find.TickManager.CurTimeSpeed = TimeSpeed.Paused;");
+                client.Run("frames(30)");
+                Assert.Equal("Dialog_Trade True", client.Run(OpenWindows + @" + "" "" + TradeSession.Active").Last());
+                Assert.Equal(" False", host.Run(OpenWindows + @" + "" "" + TradeSession.Active").Last());
+
+                client.Run("TradeSession.deal.AllTradeables.First(t => t.AnyThing.def.defName == \"Steel\").AdjustTo(-5); click(\"AcceptButton\");");
+                Settle(host, client);
+                const string state = @"string.Join("","", Find.WorldObjects.Caravans[0].items.Concat(tv.trader.stock).Select(t => t.ThingID + ""x"" + t.stackCount)) + "" "" + " + OpenWindows;
+                string hostState = host.Run(state).Last();
+                Assert.Matches(@"^Steel\d+x1,Silver\d+x5,Silver\d+x\d+,Steel\d+x\d+,Steel\d+x5 $", hostState);
+                Assert.Equal(hostState, client.Run(state).Last());
+            }
+        }
+
+        // Lets the host order and run the client's commands, then the client run them.
+        private static void Settle(GameProcess host, GameProcess client)
+        {
+            host.Run("frames(5)");
+            client.Run("frames(5)");
+        }
+    }
+}
