@@ -3,7 +3,8 @@ using Xunit;
 
 namespace ProgressionMP.Tests
 {
-    // W6: trade windows the simulation opens, two processes. The client acts, the host follows.
+    // W6: trade windows the simulation opens; W2: the Vehicle Framework form-up Send. Two processes:
+    // the client acts, the host follows.
     public class WorldTradeTests
     {
         const string OpenWindows = @"string.Join("","", Find.WindowStack.Windows.Where(w => !(w is MainTabWindow)).Select(w => w.GetType().Name))";
@@ -35,6 +36,30 @@ namespace ProgressionMP.Tests
                 string hostState = host.Run(state).Last();
                 Assert.Matches(@"^Steel\d+x1,Silver\d+x5,Silver\d+x\d+,Steel\d+x\d+,Steel\d+x5 $", hostState);
                 Assert.Equal(hostState, client.Run(state).Last());
+            }
+        }
+
+        // W2 with Vehicle Framework: the client sends a colonist seated in a cart; both get the same
+        // vehicle caravan and the client's form-up window closes.
+        [Fact]
+        public void VehicleCaravanSendClosesTheIssuersWindow()
+        {
+            string[] mods = { "stubs/Mods/VehicleFramework" };
+            var (host, client) = GameProcess.StartSession(35220, hostMods: mods, clientMods: mods);
+            using (host)
+            using (client)
+            {
+                const string setup = "var cart = new Vehicles.VehiclePawn { def = DefDatabase<ThingDef>.GetNamed(\"Human\"), thingIDNumber = 9100 };"
+                    + " cart.handlers.Add(new Vehicles.VehicleRoleHandler { uniqueID = 7, vehicle = cart }); GenSpawn.Spawn(cart, new IntVec3(30, 0, 30), Find.CurrentMap);";
+                host.Run(setup);
+                client.Run(setup);
+                client.Run("var d = new Dialog_FormCaravan(Find.CurrentMap); Find.WindowStack.Add(d); d.transferables[0].AdjustTo(1);"
+                    + " Vehicles.CaravanHelper.assignedSeats.SetAssignment(new Vehicles.AssignedSeat((Pawn)d.transferables[0].AnyThing, cart.handlers[0])); click(\"Send\");");
+                Settle(host, client);
+
+                const string state = @"string.Join("";"", Find.WorldObjects.Caravans.Select(c => c.GetType().Name + "":"" + string.Join(""/"", c.pawns))) + "" "" + string.Join(""/"", cart.handlers[0].occupants) + "" "" + " + OpenWindows;
+                Assert.Equal("VehicleCaravan:Human9100/Human0 Human0 ", host.Run(state).Last());
+                Assert.Equal("VehicleCaravan:Human9100/Human0 Human0 ", client.Run(state).Last());
             }
         }
 

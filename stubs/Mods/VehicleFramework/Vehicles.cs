@@ -55,7 +55,7 @@ namespace Vehicles
         public static SeatAssignments assignedSeats = new SeatAssignments();
     }
 
-    // Pawns with an assigned seat leave in their vehicles, as a vehicle caravan.
+    // Pawns with an assigned seat leave in their vehicles, as a vehicle caravan, and the window closes as on Send.
     [HarmonyPatch(typeof(Dialog_FormCaravan), nameof(Dialog_FormCaravan.TrySend))]
     public static class Patch_FormCaravanDialog
     {
@@ -72,6 +72,7 @@ namespace Vehicles
             }
             foreach (Pawn pawn in pawns) caravan.AddPawn(pawn);
             Find.WorldObjects.Add(caravan);
+            __instance.Close(false);
             __result = true;
             return false;
         }
