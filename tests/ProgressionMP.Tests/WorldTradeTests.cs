@@ -3,8 +3,8 @@ using Xunit;
 
 namespace ProgressionMP.Tests
 {
-    // W6: trade windows the simulation opens; W2: the Vehicle Framework form-up Send. Two processes:
-    // the client acts, the host follows.
+    // W6: trade windows the simulation opens; W2: the Vehicle Framework form-up Send; W22: a mod's
+    // camera-reading tick rate. Two processes: the client acts, the host follows.
     public class WorldTradeTests
     {
         const string OpenWindows = @"string.Join("","", Find.WindowStack.Windows.Where(w => !(w is MainTabWindow)).Select(w => w.GetType().Name))";
@@ -60,6 +60,31 @@ namespace ProgressionMP.Tests
                 const string state = @"string.Join("";"", Find.WorldObjects.Caravans.Select(c => c.GetType().Name + "":"" + string.Join(""/"", c.pawns))) + "" "" + string.Join(""/"", cart.handlers[0].occupants) + "" "" + " + OpenWindows;
                 Assert.Equal("VehicleCaravan:Human9100/Human0 Human0 ", host.Run(state).Last());
                 Assert.Equal("VehicleCaravan:Human9100/Human0 Human0 ", client.Run(state).Last());
+            }
+        }
+
+        // W22: the test mod's beacon ticks at a rate its getter reads from the camera. Only the
+        // host's camera sees it; in the session both count the same interval ticks.
+        [Fact]
+        public void ModsCameraReadingTickRateIsTheSameOnBoth()
+        {
+            string[] mods = { "tests/data/CameraRateMod" };
+            var (host, client) = GameProcess.StartSession(35230, hostMods: mods, clientMods: mods);
+            using (host)
+            using (client)
+            {
+                Assert.Contains(host.Lines, l => l.Contains("Interval tick rate of CameraRateMod.Beacon (CameraRateMod) made camera-independent in sessions."));
+                const string setup = "var b = (CameraRateMod.Beacon)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(\"TestBeacon\")); b.thingIDNumber = 9200; GenSpawn.Spawn(b, new IntVec3(30, 0, 30), Find.CurrentMap);";
+                host.Run(setup);
+                client.Run(setup);
+                host.Run("Find.CameraDriver.rootPos = new Vector3(30, 0, 30); Find.TickManager.CurTimeSpeed = TimeSpeed.Normal; frames(60); Find.TickManager.CurTimeSpeed = TimeSpeed.Paused;");
+                client.Run("frames(60)");
+                Settle(host, client);
+
+                const string state = @"Find.CameraDriver.CurrentViewRect.Contains(b.Position) + "" "" + b.intervals + "" "" + Find.TickManager.TicksGame";
+                string hostState = host.Run(state).Last();
+                Assert.StartsWith("True ", hostState);
+                Assert.Equal("False" + hostState.Substring(4), client.Run(state).Last());
             }
         }
 
