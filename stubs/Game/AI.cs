@@ -456,6 +456,16 @@ namespace Verse.AI
         }
     }
 
+    // Works a while on the target cell, then takes its floor up.
+    public partial class JobDriver_RemoveFloor : JobDriver
+    {
+        public override IEnumerable<Toil> MakeNewToils()
+        {
+            yield return new Toil { defaultCompleteMode = ToilCompleteMode.Delay, defaultDuration = 60 };
+            yield return new Toil { initAction = () => Map.terrainGrid.SetTerrain(TargetA.Cell, null) };
+        }
+    }
+
     public partial class JobDriver_Goto : JobDriver
     {
         public override IEnumerable<Toil> MakeNewToils()
@@ -714,11 +724,14 @@ namespace RimWorld
 
     public abstract partial class WorkGiver_ConstructDeliverResources : WorkGiver_Scanner
     {
+        // A job removing the floor on the blueprint's cell.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Job RemoveExistingFloorJob(Pawn pawn, Blueprint blue) => null;
+        public Job RemoveExistingFloorJob(Pawn pawn, Blueprint blue) => JobMaker.MakeJob(DefDatabase<JobDef>.GetNamed("RemoveFloor"), blue.Position);
 
+        // A floor blueprint over a cell that has a floor of another kind.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool ShouldRemoveExistingFloorFirst(Pawn pawn, Blueprint blue) => false;
+        public static bool ShouldRemoveExistingFloorFirst(Pawn pawn, Blueprint blue) =>
+            blue.def.entityDefToBuild is TerrainDef floor && blue.Map.terrainGrid.TerrainAt(blue.Position) is TerrainDef cur && cur != floor;
     }
 
     public partial class WorkGiver_ConstructDeliverResourcesToBlueprints : WorkGiver_ConstructDeliverResources

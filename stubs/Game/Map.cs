@@ -262,6 +262,8 @@ namespace RimWorld
 
     public abstract partial class Blueprint : ThingWithComps { }
 
+    public partial class Blueprint_Build : Blueprint { }
+
     public abstract partial class Building_Turret : Building
     {
         public abstract Verb AttackVerb { get; }
@@ -269,6 +271,15 @@ namespace RimWorld
 
     public static partial class GenConstruct
     {
+        // The blueprint of sourceDef (the ThingDef whose entityDefToBuild it is), spawned for the faction.
+        public static Blueprint_Build PlaceBlueprintForBuild(BuildableDef sourceDef, IntVec3 center, Map map, Faction faction)
+        {
+            var blue = (Blueprint_Build)ThingMaker.MakeThing(DefDatabase<ThingDef>.AllDefsListForReading.First(d => d.entityDefToBuild == sourceDef));
+            blue.SetFaction(faction);
+            GenSpawn.Spawn(blue, center, map);
+            return blue;
+        }
+
         public static bool CanTouchTargetFromValidCell(Thing target, Pawn pawn) =>
             target != null && pawn != null && target.Spawned && pawn.Spawned && target.Map == pawn.Map;
 
@@ -394,6 +405,7 @@ namespace Verse
         public ListerThings listerThings = new ListerThings();
         public ThingGrid thingGrid = new ThingGrid();
         public FogGrid fogGrid;
+        public TerrainGrid terrainGrid;
         public ZoneManager zoneManager;
         public AreaManager areaManager;
         public ReservationManager reservationManager;
@@ -415,6 +427,7 @@ namespace Verse
         {
             cellIndices = new CellIndices(size);
             fogGrid = new FogGrid(this);
+            terrainGrid = new TerrainGrid(this);
             zoneManager = new ZoneManager(this);
             areaManager = new AreaManager(this);
             reservationManager = new ReservationManager(this);
@@ -456,6 +469,7 @@ namespace Verse
             if (Scribe.mode == LoadSaveMode.Saving) savedThings = listerThings.AllThings.ToList();
             Scribe_Collections.Look(ref savedThings, "things", LookMode.Deep);
             if (Scribe.mode == LoadSaveMode.LoadingVars) ConstructContents(size);
+            terrainGrid.ExposeData();
             if (Scribe.mode == LoadSaveMode.PostLoadInit && savedThings != null)
             {
                 // Things were saved while spawned and are spawned again as they are loaded.
@@ -602,6 +616,34 @@ namespace Verse
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool ShouldSpawnMotesAt(IntVec3 loc, Map map) =>
             map != null && loc.InBounds(map) && map == Find.CurrentMap && Find.CameraDriver.CurrentViewRect.Contains(loc);
+    }
+
+    // The floor laid on each cell; null where there is none.
+    public partial class TerrainGrid
+    {
+        public Map map;
+        public TerrainDef[] topGrid;
+
+        public TerrainGrid(Map map)
+        {
+            this.map = map;
+            topGrid = new TerrainDef[map.cellIndices.NumGridCells];
+        }
+
+        public TerrainDef TerrainAt(IntVec3 c) => topGrid[map.cellIndices.CellToIndex(c)];
+
+        public void SetTerrain(IntVec3 c, TerrainDef newTerr) => topGrid[map.cellIndices.CellToIndex(c)] = newTerr;
+
+        // The floored cells' indices and their floors.
+        public void ExposeData()
+        {
+            List<int> cells = Enumerable.Range(0, topGrid.Length).Where(i => topGrid[i] != null).ToList();
+            List<TerrainDef> floors = cells.Select(i => topGrid[i]).ToList();
+            Scribe_Collections.Look(ref cells, "floorCells", LookMode.Value);
+            Scribe_Collections.Look(ref floors, "floors", LookMode.Def);
+            if (Scribe.mode == LoadSaveMode.LoadingVars && cells != null)
+                for (int i = 0; i < cells.Count; i++) topGrid[cells[i]] = floors[i];
+        }
     }
 
     public partial class FogGrid

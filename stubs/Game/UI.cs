@@ -600,6 +600,12 @@ namespace RimWorld
         }
 
         public override BuildableDef PlacingDef => entDef;
+
+        public override AcceptanceReport CanDesignateCell(IntVec3 c) => Map != null && c.InBounds(Map);
+
+        // Places the player's blueprint of entDef on the cell.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void DesignateSingleCell(IntVec3 c) => GenConstruct.PlaceBlueprintForBuild(entDef, c, Map, Faction.OfPlayer);
     }
 
     // Marks cells for mining: each designated cell gets a designation of the def named "Mine".

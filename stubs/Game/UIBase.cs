@@ -605,7 +605,19 @@ namespace RimWorld
     {
         public static Pawn makingFor;
 
+        // The first pawn's jobs on the things at the clicked cell, one from each of its work givers that has one.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static List<FloatMenuOption> GetOptions(List<Pawn> selectedPawns, Vector3 clickPos) => new List<FloatMenuOption>();
+        public static List<FloatMenuOption> GetOptions(List<Pawn> selectedPawns, Vector3 clickPos)
+        {
+            var options = new List<FloatMenuOption>();
+            Pawn pawn = selectedPawns?.FirstOrDefault();
+            IntVec3 c = clickPos.ToIntVec3();
+            if (pawn?.Map == null || pawn.workSettings == null || !c.InBounds(pawn.Map)) return options;
+            foreach (Thing t in c.GetThingList(pawn.Map).ToList())
+                foreach (WorkGiver giver in pawn.workSettings.WorkGiversInOrderNormal)
+                    if (giver is WorkGiver_Scanner scanner && scanner.JobOnThing(pawn, t, true) is Job job)
+                        options.Add(new FloatMenuOption("Prioritize " + giver.def.label + " (" + t.LabelShort + ")", () => pawn.jobs.TryTakeOrderedJob(job)));
+            return options;
+        }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in of Perspective Shift for this mod: the avatar, the pawn a player steers directly. Keys move it,
-// the mouse aims, clicks pick up, put down and fire, a right click stashes or stops the job.
+// the mouse aims, clicks pick up, put down, work and fire, a right click stashes or stops the job.
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using RimWorld;
@@ -116,7 +117,11 @@ namespace PerspectiveShift
                 else if (ev.button == 0 && HandleLeftClick()) ev.Use();
             }
             DrawPlayerGizmos();
+            if (ClickOptions().FirstOrDefault() is FloatMenuOption hint) Widgets.Label(new Rect(0f, 0f, 300f, 22f), "Click: " + hint.Label);
         }
+
+        // What the pawn's float menu offers at the mouse cell.
+        private List<FloatMenuOption> ClickOptions() => FloatMenuMakerMap.GetOptions(new List<Pawn> { pawn }, UI.MouseMapPosition());
 
         // Opening the avatar's inspect tab pauses the game; closing it resumes at normal speed.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -140,7 +145,8 @@ namespace PerspectiveShift
             finally { State.DrawingTopRightGizmos = false; }
         }
 
-        // A carried thing is put down on the clicked cell; else an item there within reach is picked up.
+        // A carried thing is put down on the clicked cell; else an item there within reach is picked up;
+        // else the pawn takes the first job its float menu offers there.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool HandleLeftClick()
         {
@@ -152,7 +158,10 @@ namespace PerspectiveShift
                 return pawn.Position.DistanceTo(cell) <= Settings.grabRange
                     && pawn.carryTracker.innerContainer.TryDrop(carried, cell, map, ThingPlaceMode.Near, out _);
             Thing item = cell.GetThingList(map).FirstOrDefault(t => t.def.category == ThingCategory.Item);
-            return item != null && IsWithinInteractionRange(item) && pawn.carryTracker.innerContainer.TryAdd(item);
+            if (item != null) return IsWithinInteractionRange(item) && pawn.carryTracker.innerContainer.TryAdd(item);
+            FloatMenuOption option = ClickOptions().FirstOrDefault(o => !o.Disabled);
+            option?.Chosen();
+            return option != null;
         }
 
         // A right click stashes the carried thing in the inventory (as much as the pawn can carry),

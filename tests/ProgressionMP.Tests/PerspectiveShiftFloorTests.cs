@@ -1,0 +1,75 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace ProgressionMP.Tests
+{
+    // C1: Perspective Shift in a session, host and client with its stand-in: a floor blueprint for an
+    // avatar, and the avatar's UI sandbox and diagnostics.
+    public class PerspectiveShiftFloorTests
+    {
+        const string Helpers = "Pawn Pn(int i) => Find.CurrentMap.mapPawns.FreeColonists[i];"
+            + " string Ctl(int i) => ProgressionMP.Compat.PerspectiveShiftCompat.Instance.ControllerName(Pn(i)) ?? \"-\";";
+
+        // The host starts a colony, runs the setup line in it, hosts it; the client joins; each takes an
+        // avatar (the client's is the second colonist) and the game runs.
+        static (GameProcess host, GameProcess client) StartWithAvatars(int port, string setup)
+        {
+            var host = new GameProcess("stubs/Mods/PerspectiveShift");
+            var client = new GameProcess("stubs/Mods/PerspectiveShift");
+            host.Run("newColony()");
+            host.Run(Helpers);
+            client.Run(Helpers);
+            host.Run(setup);
+            host.Run("click(\"Multiplayer\")");
+            host.Run($"type(\"Port\", \"{port}\")");
+            host.Run("click(\"Host this colony\")");
+            GameProcess.WaitAll("Everyone is in sync", 30, host);
+            client.Run("click(\"Join Multiplayer...\")");
+            client.Run("type(\"Your name\", \"Bob\")");
+            client.Run($"type(\"Port\", \"{port}\")");
+            client.Run("click(\"Connect\")");
+            GameProcess.WaitAll("World loaded for epoch 2", 60, host, client);
+            host.Run("click(\"Take control\")");
+            Assert.True(Until("Ctl(0) != \"-\"", client, host));
+            client.Run("click(\"Take control\")");
+            Assert.True(Until("Ctl(1) == \"Bob\"", host, client));
+            host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Normal;");
+            return (host, client);
+        }
+
+        // Runs frames in both games until the expression is true in the first; false if it never is.
+        static bool Until(string expr, GameProcess game, GameProcess other)
+        {
+            for (int i = 0; i < 60; i++)
+            {
+                if (game.Run(expr).Last() == "True") return true;
+                foreach (var g in new[] { game, other }) g.Send("frames(5)");
+                game.Run("0");
+                other.Run("0");
+            }
+            return false;
+        }
+
+        // The client's avatar clicks a wood floor blueprint the client placed on concrete: the avatar's
+        // job takes the concrete up first, on both machines.
+        [Fact]
+        public void AvatarRemovesTheOldFloorBeforeAFloorBlueprint()
+        {
+            var (host, client) = StartWithAvatars(35110, "Find.CurrentMap.terrainGrid.SetTerrain(new IntVec3(25, 0, 25), DefDatabase<TerrainDef>.GetNamed(\"Concrete\"));");
+            using (host)
+            using (client)
+            {
+                client.Run("Pn(1).workSettings.SetPriority(WorkTypeDefOf.Construction, 1); new Designator_Build(DefDatabase<TerrainDef>.GetNamed(\"WoodPlankFloor\")).DesignateSingleCell(new IntVec3(25, 0, 25));");
+                Assert.True(Until("Find.CurrentMap.listerThings.AllThings.Any(t => t is Blueprint)", host, client));
+                client.Run("HeadlessUI.MouseCell = new IntVec3(25, 0, 25); HeadlessUI.MouseButtonsHeld.Add(0); HeadlessUI.MouseButtonDown = 0; frames(1);");
+                string job = "Pn(1).CurJob?.def.defName + \" \" + Pn(1).CurJob?.targetA.Cell";
+                Assert.True(Until(job + " == \"RemoveFloor (25, 0, 25)\"", host, client));
+                Assert.True(Until(job + " == \"RemoveFloor (25, 0, 25)\"", client, host));
+                string floor = "Find.CurrentMap.terrainGrid.TerrainAt(new IntVec3(25, 0, 25)) == null && Find.CurrentMap.listerThings.AllThings.Any(t => t is Blueprint)";
+                Assert.True(Until(floor, host, client));
+                Assert.True(Until(floor, client, host));
+            }
+        }
+    }
+}
