@@ -106,6 +106,13 @@ namespace ProgressionMP.Tests
             var host = new GameProcess(hostMods ?? new string[0]);
             var client = new GameProcess(clientMods ?? new string[0]);
             host.Run("newColony()");
+            HostAndJoin(host, client, port, clientName);
+            return (host, client);
+        }
+
+        /// <summary>The host hosts its loaded colony on the port and the client joins it from the main menu.</summary>
+        public static void HostAndJoin(GameProcess host, GameProcess client, int port, string clientName = "Bob")
+        {
             host.Run("click(\"Multiplayer\")");
             host.Run($"type(\"Port\", \"{port}\")");
             host.Run("click(\"Host this colony\")");
@@ -115,7 +122,6 @@ namespace ProgressionMP.Tests
             client.Run($"type(\"Port\", \"{port}\")");
             client.Run("click(\"Connect\")");
             WaitAll("World loaded for epoch 2", 60, host, client);
-            return (host, client);
         }
 
         static string FindRoot()

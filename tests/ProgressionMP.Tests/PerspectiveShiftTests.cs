@@ -32,15 +32,7 @@ namespace ProgressionMP.Tests
             client.Run(Helpers);
             host.Run(Names);
             foreach (string line in setup) host.Run(line);
-            host.Run("click(\"Multiplayer\")");
-            host.Run($"type(\"Port\", \"{port}\")");
-            host.Run("click(\"Host this colony\")");
-            GameProcess.WaitAll("Everyone is in sync", 30, host);
-            client.Run("click(\"Join Multiplayer...\")");
-            client.Run("type(\"Your name\", \"Bob\")");
-            client.Run($"type(\"Port\", \"{port}\")");
-            client.Run("click(\"Connect\")");
-            GameProcess.WaitAll("World loaded for epoch 2", 60, host, client);
+            GameProcess.HostAndJoin(host, client, port);
             return (host, client);
         }
 

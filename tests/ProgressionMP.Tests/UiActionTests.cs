@@ -25,15 +25,7 @@ namespace ProgressionMP.Tests
             var client = new GameProcess(Mods);
             host.Run("newColony()");
             host.Run(setup);
-            host.Run("click(\"Multiplayer\")");
-            host.Run($"type(\"Port\", \"{port}\")");
-            host.Run("click(\"Host this colony\")");
-            GameProcess.WaitAll("Everyone is in sync", 30, host);
-            client.Run("click(\"Join Multiplayer...\")");
-            client.Run("type(\"Your name\", \"Bob\")");
-            client.Run($"type(\"Port\", \"{port}\")");
-            client.Run("click(\"Connect\")");
-            GameProcess.WaitAll("World loaded for epoch 2", 60, host, client);
+            GameProcess.HostAndJoin(host, client, port);
             return (host, client);
         }
 

@@ -104,15 +104,7 @@ namespace ProgressionMP.Tests
             client.Run(helpers);
             host.Run("Pn(0).Name = new NameSingle(\"Ann\"); Pn(1).Name = new NameSingle(\"Ben\"); Pn(2).Name = new NameSingle(\"Cid\");");
             host.Run("var site = new MapParent { ID = 8 }; site.Tile = 3; Find.WorldObjects.Add(site); MapGenerator.GenerateMap(new IntVec3(20, 1, 20), site, null); Current.Game.CurrentMap = Find.Maps[0];");
-            host.Run("click(\"Multiplayer\")");
-            host.Run($"type(\"Port\", \"{port}\")");
-            host.Run("click(\"Host this colony\")");
-            GameProcess.WaitAll("Everyone is in sync", 30, host);
-            client.Run("click(\"Join Multiplayer...\")");
-            client.Run("type(\"Your name\", \"Bob\")");
-            client.Run($"type(\"Port\", \"{port}\")");
-            client.Run("click(\"Connect\")");
-            GameProcess.WaitAll("World loaded for epoch 2", 60, host, client);
+            GameProcess.HostAndJoin(host, client, port);
             Settle(host, client);
             host.Run("click(\"Take control\")");
             Assert.True(Until("Ctl(0) != \"-\"", client, host));
