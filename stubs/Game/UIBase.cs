@@ -131,6 +131,7 @@ namespace Verse
             {
                 e.type = EventType.MouseUp;
                 e.button = Math.Max(MouseButtonUp, 0);
+                e.clickCount = ClickCount;
             }
             return e;
         }

@@ -60,8 +60,9 @@ namespace ProgressionMP.Tests
         }
 
         // U2, U3, U12, U13, U6, U5: the client's clicks on its colonist's gizmos act on both; a DEV
-        // gizmo stays local; modifiers and click count reach the replay; a message box the click
-        // opens shows on the client only and its choice runs once on each machine; a gizmo disabled
+        // gizmo stays local; modifiers and click count reach the replayed gizmo and message box
+        // callback; a message box the click opens shows on the client only and its choice runs once
+        // on each machine; a gizmo disabled
         // by the time it runs is skipped with the reason shown to the client only; the job events
         // reach the desync report's job timeline.
         [Fact]
@@ -93,8 +94,9 @@ namespace ProgressionMP.Tests
                 Assert.DoesNotContain("Label: Draft colonist?", host.Run("screen()"));
                 Assert.Equal(1, Count(client, "Message: Test: asked"));
                 Assert.Equal(0, Count(host, "Message: Test: asked"));
-                client.Run("click(\"Yes\")");
+                client.Run("HeadlessUI.KeysHeld.Add(KeyCode.LeftShift); HeadlessUI.ClickCount = 2; click(\"Yes\"); HeadlessUI.KeysHeld.Clear(); HeadlessUI.ClickCount = 1;");
                 Settle(host, client);
+                host.WaitFor("Test: Yes chosen shift=True clicks=2");
                 Assert.Equal("True", Value(host, drafted));
                 Assert.Equal("True", Value(client, drafted));
                 Assert.Equal(1, Count(host, "Test: Yes chosen"));

@@ -43,7 +43,10 @@ namespace UiActionsMod
                     Messages.Message("Test: asked", MessageTypeDefOf.NeutralEvent, false);
                     Find.WindowStack.Add(new Dialog_MessageBox("Draft " + p.LabelShort + "?", "Yes", () =>
                     {
-                        Log.Message("Test: Yes chosen");
+                        // Read through the multiplayer mod's input virtualizer, as a callback of a mod that supports it
+                        // would: in a replay it gives the modifiers and click count of the player who chose.
+                        Log.Message("Test: Yes chosen shift=" + ProgressionMP.Sync.InputVirtualizer.GetKey(KeyCode.LeftShift)
+                            + " clicks=" + ProgressionMP.Sync.InputVirtualizer.CurrentEvent().clickCount);
                         p.drafter.Drafted = true;
                     }, "No", null));
                 }
