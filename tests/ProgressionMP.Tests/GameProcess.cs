@@ -124,6 +124,32 @@ namespace ProgressionMP.Tests
             WaitAll("World loaded for epoch 2", 60, host, client);
         }
 
+        /// <summary>Runs a line in every game at once, so their frames run side by side.</summary>
+        public static void Both(string line, params GameProcess[] games)
+        {
+            var tokens = games.Select(g => (g, mark: g.Mark, token: "done-" + Guid.NewGuid().ToString("N"))).ToList();
+            foreach (var (g, _, token) in tokens) { g.Send(line); g.Send($"\"{token}\""); }
+            foreach (var (g, mark, token) in tokens) g.WaitFor(token, mark, 120);
+        }
+
+        /// <summary>Runs frames in both games until the expression is true in the first; false if it never is.</summary>
+        public static bool Until(string expr, GameProcess game, GameProcess other)
+        {
+            for (int i = 0; i < 60; i++)
+            {
+                if (game.Run(expr).Last() == "True") return true;
+                Both("frames(5)", game, other);
+            }
+            return false;
+        }
+
+        /// <summary>Lets the host order and run the client's commands, then the client run them.</summary>
+        public static void Settle(GameProcess host, GameProcess client)
+        {
+            host.Run("frames(5)");
+            client.Run("frames(5)");
+        }
+
         static string FindRoot()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);

@@ -1,6 +1,6 @@
-using System;
 using System.Linq;
 using Xunit;
+using static ProgressionMP.Tests.GameProcess;
 
 namespace ProgressionMP.Tests
 {
@@ -28,19 +28,6 @@ namespace ProgressionMP.Tests
             Assert.True(Until("Ctl(1) == \"Bob\"", host, client));
             host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Normal;");
             return (host, client);
-        }
-
-        // Runs frames in both games until the expression is true in the first; false if it never is.
-        static bool Until(string expr, GameProcess game, GameProcess other)
-        {
-            for (int i = 0; i < 60; i++)
-            {
-                if (game.Run(expr).Last() == "True") return true;
-                foreach (var g in new[] { game, other }) g.Send("frames(5)");
-                game.Run("0");
-                other.Run("0");
-            }
-            return false;
         }
 
         // The client's avatar clicks a wood floor blueprint the client placed on concrete: the avatar's

@@ -1,6 +1,6 @@
-using System;
 using System.Linq;
 using Xunit;
+using static ProgressionMP.Tests.GameProcess;
 
 namespace ProgressionMP.Tests
 {
@@ -34,25 +34,6 @@ namespace ProgressionMP.Tests
             foreach (string line in setup) host.Run(line);
             GameProcess.HostAndJoin(host, client, port);
             return (host, client);
-        }
-
-        // Runs a line in every game at once, so their frames run side by side.
-        static void Both(string line, params GameProcess[] games)
-        {
-            var tokens = games.Select(g => (g, mark: g.Mark, token: "done-" + Guid.NewGuid().ToString("N"))).ToList();
-            foreach (var (g, _, token) in tokens) { g.Send(line); g.Send($"\"{token}\""); }
-            foreach (var (g, mark, token) in tokens) g.WaitFor(token, mark, 120);
-        }
-
-        // Runs frames in both games until the expression is true in the first; false if it never is.
-        static bool Until(string expr, GameProcess game, GameProcess other)
-        {
-            for (int i = 0; i < 60; i++)
-            {
-                if (game.Run(expr).Last() == "True") return true;
-                Both("frames(5)", game, other);
-            }
-            return false;
         }
 
         static void Take(GameProcess host, GameProcess client)

@@ -1,5 +1,6 @@
 using System.Linq;
 using Xunit;
+using static ProgressionMP.Tests.GameProcess;
 
 namespace ProgressionMP.Tests
 {
@@ -151,13 +152,6 @@ namespace ProgressionMP.Tests
                 Assert.Equal("0.4975 West (14, 0, 24) True", host.Run(state).Last());
                 Assert.Equal("0.4975 West (14, 0, 24) True", client.Run(state).Last());
             }
-        }
-
-        // Lets the host order and run the client's commands, then the client run them.
-        private static void Settle(GameProcess host, GameProcess client)
-        {
-            host.Run("frames(5)");
-            client.Run("frames(5)");
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Linq;
 using Xunit;
+using static ProgressionMP.Tests.GameProcess;
 
 namespace ProgressionMP.Tests
 {
@@ -86,13 +87,6 @@ namespace ProgressionMP.Tests
                 Assert.StartsWith("True ", hostState);
                 Assert.Equal("False" + hostState.Substring(4), client.Run(state).Last());
             }
-        }
-
-        // Lets the host order and run the client's commands, then the client run them.
-        private static void Settle(GameProcess host, GameProcess client)
-        {
-            host.Run("frames(5)");
-            client.Run("frames(5)");
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Linq;
 using Xunit;
+using static ProgressionMP.Tests.GameProcess;
 
 namespace ProgressionMP.Tests
 {
@@ -111,24 +112,6 @@ namespace ProgressionMP.Tests
             client.Run("click(\"Take control\")");
             Assert.True(Until("Ctl(1) == \"Bob\"", host, client));
             return (host, client);
-        }
-
-        // Runs frames in both games until the expression is true in the first; false if it never is.
-        private static bool Until(string expr, GameProcess game, GameProcess other)
-        {
-            for (int i = 0; i < 60; i++)
-            {
-                if (game.Run(expr).Last() == "True") return true;
-                Settle(game, other);
-            }
-            return false;
-        }
-
-        // Lets each game run its frames, so commands sent by one run on both.
-        private static void Settle(GameProcess host, GameProcess client)
-        {
-            host.Run("frames(5)");
-            client.Run("frames(5)");
         }
     }
 }
