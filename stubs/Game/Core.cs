@@ -552,7 +552,7 @@ namespace Verse
         public static int Range(int min, int max)
         {
             if (max <= min) return min;
-            return min + (int)(Next() % (uint)(max - min));
+            return min + (int)((uint)Int % (uint)(max - min));
         }
 
         public static int RangeInclusive(int min, int max) => max <= min ? min : Range(min, max + 1);

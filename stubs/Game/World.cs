@@ -145,7 +145,17 @@ namespace RimWorld.Planet
 
         public void ExposeData() => Scribe_Values.Look(ref seedString, "seedString", "");
 
-        public int Seed => seedString.GetHashCode();
+        // string.GetHashCode is seeded anew in every process; the seed is hashed by its characters so
+        // that every machine gets the same world seed.
+        public int Seed
+        {
+            get
+            {
+                int hash = 17;
+                foreach (char ch in seedString ?? "") hash = hash * 31 + ch;
+                return hash;
+            }
+        }
     }
 
     public partial class WorldGrid

@@ -15,7 +15,7 @@ namespace ProgressionMP.Tests
         {
             "PMPMod.Settings.verboseDesyncTracing = true;",
             "class Work : Verse.AI.JobDriver { public override System.Collections.Generic.IEnumerable<Verse.AI.Toil> MakeNewToils() { AddFailCondition(() => TargetA.Thing.Destroyed);"
-                + " yield return new Verse.AI.Toil { defaultCompleteMode = Verse.AI.ToilCompleteMode.Never, tickAction = () => Rand.Value.ToString() }; } }",
+                + " yield return new Verse.AI.Toil { defaultCompleteMode = Verse.AI.ToilCompleteMode.Never, tickAction = () => (Rand.Value + Rand.Range(0, 10)).ToString() }; } }",
             "class Waiting : Verse.AI.Group.LordToil { } class Leaving : Verse.AI.Group.LordToil { }"
                 + " class AfterTick60 : Verse.AI.Group.Trigger { public override bool ActivateOn(Verse.AI.Group.Lord l, Verse.AI.Group.TriggerSignal s) => Find.TickManager.TicksGame >= 60; }"
                 + " class Visit : Verse.AI.Group.LordJob { public override Verse.AI.Group.StateGraph CreateGraph() { var g = new Verse.AI.Group.StateGraph(); var a = new Waiting(); var b = new Leaving();"
@@ -81,8 +81,8 @@ namespace ProgressionMP.Tests
                 foreach (string report in new[] { hostReport, clientReport })
                 {
                     Assert.Contains("Cosmetic RNG:      isolated in 11 methods; 1 filth made by effects refused", report);
-                    Assert.Matches(@"\ntick \d+: 2 draws \| Human0=1 Human2=1 \| other 0 \| nextJob", Section(report, "random numbers drawn per tick"));
-                    Assert.Matches(@"\ntick \d+: 1 traced, the tick's stream advanced 1\n    1x #2 \[mod ", Section(report, "random draws traced in every tick"));
+                    Assert.Matches(@"\ntick \d+: 4 draws \| Human0=2 Human2=2 \| other 0 \| nextJob", Section(report, "random numbers drawn per tick"));
+                    Assert.Matches(@"\ntick \d+: 2 traced, the tick's stream advanced 2\n    1x #2 \[mod .*get_Value .*\n    1x #2 \[mod .*get_Int ", Section(report, "random draws traced in every tick"));
                     Assert.Matches(@"\[tick #0\]   why Human0 Work#\d+ Incompletable in toil 0 \| not ongoing: global\[0\]=Incompletable .* A=Steel\d+ DESTROYED", report);
                     Assert.Matches(@"\] lord 7 Visit: Waiting -> Leaving \(triggers: AfterTick60\)", Section(report, "job timeline"));
                     Assert.Contains("\n  lord 7 Visit toil=Leaving pawns=0", report);
@@ -97,6 +97,7 @@ namespace ProgressionMP.Tests
                     Assert.Matches(@"\n[0-9A-F]{16}  ludeon.rimworld\n", Section(report, "defs per mod"));
                 }
                 Assert.Equal(Section(hostReport, "defs per mod"), Section(clientReport, "defs per mod"));
+                Assert.Equal(Section(hostReport, "map generation since the load"), Section(clientReport, "map generation since the load"));
                 Assert.Matches(@"tick \d+ moved: Human1 \(25, 0, 24\) -> \(3, 0, 3\)", Section(clientReport, "world changes made OUTSIDE"));
             }
         }

@@ -73,6 +73,7 @@ namespace ProgressionMP.Tests
                 const string views = "ProgressionMP.Sync.MapViews.Describe()";
                 client.Run("Current.Game.CurrentMap = Find.Maps[1];");
                 Assert.True(Until(views + ".EndsWith(\"Bob=1\")", host, client));
+                Assert.True(Until(views + ".EndsWith(\"Bob=1\")", client, host));
                 string hostViews = host.Run(views).Last();
                 Assert.Matches(@"^Player\d+=0, Bob=1$", hostViews);
                 Assert.Equal(hostViews, client.Run(views).Last());
@@ -85,6 +86,7 @@ namespace ProgressionMP.Tests
                 host.Run("Find.TickManager.CurTimeSpeed = TimeSpeed.Normal; frames(20); Find.TickManager.CurTimeSpeed = TimeSpeed.Paused;");
                 client.Run("frames(30)");
                 Assert.True(Until(views + ".EndsWith(\"Bob=1\")", host, client));
+                Assert.True(Until(views + ".EndsWith(\"Bob=1\")", client, host));
 
                 const string state = "Find.WorldObjects.Caravans.Count + \" \" + Find.Maps[1].mapPawns.AllPawns.Count + \" \" + Find.CurrentMap.uniqueID + \" \" + Find.CameraDriver.rootPos + \" \" + " + views + " + \" \" + " + OpenWindows;
                 Assert.Matches(@"^0 1 0 \(24\.5, 0\.0, 24\.5\) Player\d+=0, Bob=1 $", host.Run(state).Last());
