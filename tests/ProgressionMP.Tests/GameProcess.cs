@@ -124,6 +124,9 @@ namespace ProgressionMP.Tests
             WaitAll("World loaded for epoch 2", 60, host, client);
         }
 
+        /// <summary>An expression naming the open windows, main tabs left out, in stack order.</summary>
+        public const string OpenWindows = @"string.Join("","", Find.WindowStack.Windows.Where(w => !(w is MainTabWindow)).Select(w => w.GetType().Name))";
+
         /// <summary>Runs a line in every game at once, so their frames run side by side.</summary>
         public static void Both(string line, params GameProcess[] games)
         {

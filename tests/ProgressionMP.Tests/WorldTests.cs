@@ -7,8 +7,6 @@ namespace ProgressionMP.Tests
     // W1-W22: the world map and player choices, two processes. The client acts, the host follows.
     public class WorldTests
     {
-        const string OpenWindows = @"string.Join("","", Find.WindowStack.Windows.Where(w => !(w is MainTabWindow)).Select(w => w.GetType().Name))";
-
         // W1-W5, W20: a caravan formed (Send and DEV send instantly), ordered, split, re-geared and
         // abandoned from on the client is the same on the host; the client's windows close, the
         // confirmation box shows only on the client, and only the client's camera follows the

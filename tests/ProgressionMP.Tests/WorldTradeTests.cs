@@ -8,8 +8,6 @@ namespace ProgressionMP.Tests
     // camera-reading tick rate. Two processes: the client acts, the host follows.
     public class WorldTradeTests
     {
-        const string OpenWindows = @"string.Join("","", Find.WindowStack.Windows.Where(w => !(w is MainTabWindow)).Select(w => w.GetType().Name))";
-
         // W6: the client's caravan reaches a settlement to trade; the trade window opens on the
         // client only, and the trade it makes gives both the same goods and silver.
         [Fact]

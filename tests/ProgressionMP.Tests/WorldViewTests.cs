@@ -9,8 +9,6 @@ namespace ProgressionMP.Tests
     {
         static readonly string[] Mods = { "stubs/Mods/PerspectiveShift" };
 
-        const string OpenWindows = @"string.Join("","", Find.WindowStack.Windows.Where(w => !(w is MainTabWindow)).Select(w => w.GetType().Name))";
-
         // W11: the client begins a ritual that includes the host's avatar: only the host is asked,
         // the client is told it waits; Stay out leaves the avatar out, Join takes it in, the same
         // on both; the client closing its window while the host is asked closes the box on both.
