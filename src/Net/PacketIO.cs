@@ -73,15 +73,15 @@ namespace ProgressionMP.Net
             int len = r.ReadInt32();
             if (len < 0) return null;
             // BinaryReader.ReadBytes returns a shorter array, without throwing, when the data ends
-            // early.
-            return System.Text.Encoding.UTF8.GetString(r.ReadBytes(len));
+            // early. It allocates the count it is given, so the count stops at the data left.
+            return System.Text.Encoding.UTF8.GetString(r.ReadBytes((int)Math.Min(len, ms.Length - ms.Position)));
         }
 
         public byte[] ReadBytes()
         {
             int len = r.ReadInt32();
             if (len < 0) return null;
-            return r.ReadBytes(len);
+            return r.ReadBytes((int)Math.Min(len, ms.Length - ms.Position));
         }
 
         public bool AtEnd { get { return ms.Position >= ms.Length; } }

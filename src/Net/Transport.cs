@@ -59,8 +59,9 @@ namespace ProgressionMP.Net
                 client.Close();
                 throw new System.IO.IOException($"Timed out connecting to {host}:{port}");
             }
-            // Rethrows the underlying socket error instead of the AggregateException wrapper.
-            if (task.IsFaulted) throw task.Exception.GetBaseException();
+            // Rethrows the underlying socket error instead of the AggregateException wrapper, after
+            // closing the client that failed to connect.
+            if (task.IsFaulted) { client.Close(); throw task.Exception.GetBaseException(); }
             return new Connection(client);
         }
 

@@ -547,7 +547,7 @@ namespace ProgressionMP.Sync
             public static List<(Pawn pawn, Thing vehicle, int handler)> ReadSeats(ByteReader r)
             {
                 int count = r.ReadInt();
-                var rows = new List<(Pawn, Thing, int)>(count);
+                var rows = new List<(Pawn, Thing, int)>();
                 for (int i = 0; i < count; i++)
                 {
                     Pawn pawn = SyncSerializer.Read(r) as Pawn;
@@ -705,11 +705,11 @@ namespace ProgressionMP.Sync
         private static List<(List<int> ids, int n)> ReadCounts(ByteReader r)
         {
             int n = r.ReadInt();
-            var list = new List<(List<int>, int)>(n);
+            var list = new List<(List<int>, int)>();
             for (int i = 0; i < n; i++)
             {
                 int k = r.ReadInt();
-                var ids = new List<int>(k);
+                var ids = new List<int>();
                 for (int j = 0; j < k; j++) ids.Add(r.ReadInt());
                 list.Add((ids, r.ReadInt()));
             }
@@ -1097,12 +1097,12 @@ namespace ProgressionMP.Sync
             Pawn negotiator = SyncSerializer.Read(r) as Pawn;
             bool giftMode = r.ReadBool();
             int n = r.ReadInt();
-            var saved = new List<(string type, List<int> ids, int count)>(n);
+            var saved = new List<(string type, List<int> ids, int count)>();
             for (int i = 0; i < n; i++)
             {
                 string type = r.ReadString();
                 int k = r.ReadInt();
-                var ids = new List<int>(k);
+                var ids = new List<int>();
                 for (int j = 0; j < k; j++) ids.Add(r.ReadInt());
                 saved.Add((type, ids, r.ReadInt()));
             }

@@ -28,6 +28,13 @@ namespace ProgressionMP.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, r.ReadBytes());
             Assert.Equal(-7, r.ReadInt());
             Assert.True(r.AtEnd);
+
+            // A length prefix past the data reads only the bytes that are there.
+            var big = new ByteWriter();
+            big.WriteInt(int.MaxValue);
+            big.WriteByte(65);
+            Assert.Equal(new byte[] { 65 }, new ByteReader(big.ToArray()).ReadBytes());
+            Assert.Equal("A", new ByteReader(big.ToArray()).ReadString());
         }
 
         [Fact]
