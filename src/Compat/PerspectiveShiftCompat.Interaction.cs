@@ -146,7 +146,7 @@ public sealed partial class PerspectiveShiftCompat
         return false;
     }
 
-    // DrawActionButton(Rect, bool, string, Action<int>) feeds every action button of the menu;
+    // DrawActionButton(Rect, Texture2D, string, bool, Action<int>) feeds every action button of the menu;
     // a callback that is one of the menu's own instance methods is sent as a command by name.
     private static void Prefix_StoreActionButton(Window __instance, ref Action<int> __4)
     {

@@ -196,6 +196,12 @@ public sealed partial class PerspectiveShiftCompat
         Dictionary<string, string> values = new Dictionary<string, string>();
         for (int i = 0; i < n; i++) { string k = r.ReadString(); values[k] = r.ReadString(); }
         if (cmd.playerId != 0) return;
+        // A game loaded without saved settings took no backup; the player's values are kept now.
+        if (settingsBackup == null)
+        {
+            settingsBackup = ReadSettings();
+            settingsBackupIsClient = !Session.IsHost;
+        }
         ApplySettings(values);
         settingsApplied = values;
         var comp = PMPGameComponent.Get();

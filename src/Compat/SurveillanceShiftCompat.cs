@@ -296,7 +296,7 @@ namespace ProgressionMP.Compat
                 if (!(perPlayer && local.Position != lastPos)
                     && map.uniqueID == lastMapId
                     && tickNow >= lastRecalcTick
-                    && tickNow - lastRecalcTick < RecalcIntervalTicks)
+                    && (long)tickNow - lastRecalcTick < RecalcIntervalTicks)
                 {
                     return;
                 }

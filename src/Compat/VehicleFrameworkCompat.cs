@@ -34,7 +34,7 @@ namespace ProgressionMP.Compat
         /// <summary>
         /// The settings field is read as static. This is null if any link in the chain is missing.
         /// </summary>
-        object Debug => debugField?.GetValue(settingsField?.GetValue(null));
+        object Debug => settingsField?.GetValue(null) is object settings ? debugField?.GetValue(settings) : null;
 
         public override void BeforeSessionSave()
         {
