@@ -1035,7 +1035,7 @@ namespace ProgressionMP.Sync
             catch (SyncSerializerException e)
             {
                 PMPLog.WarningOnce("A caravan gear change could not be synced (" + e.Message +
-                    "). It ran on this machine only, which may desync.", 27652);
+                    "). It ran on this machine only, which may desync.", 27655);
                 return false;
             }
         }
@@ -1086,7 +1086,7 @@ namespace ProgressionMP.Sync
             catch (SyncSerializerException e)
             {
                 PMPLog.WarningOnce("This trade could not be synced (" + e.Message +
-                    "). It ran on this machine only, which may desync.", 27653);
+                    "). It ran on this machine only, which may desync.", 27656);
                 return false;
             }
         }

@@ -272,7 +272,13 @@ public static class DialogTreeSync
                 // move a closed dialog.
                 keyOf.Remove(dialog);
                 shownOf.Remove(key);
-                return true;
+                // The close action is left to the host's choice, which runs it on every machine;
+                // a copy kept in execOf gets it back for that.
+                var closeAction = dialog.closeAction;
+                dialog.closeAction = null;
+                dialog.Close();
+                dialog.closeAction = closeAction;
+                return false;
             }
 
             Messages.Message(HostOnlyReason, MessageTypeDefOf.RejectInput, historical: false);

@@ -39,14 +39,20 @@ public static class GearSync
         // or of 7 both drop 5.
         if (count <= 0 || count > thing.stackCount)
             count = thing.stackCount;
-        inv.innerContainer.TryDrop(thing, cell, pawn.Map, mode, count, out _, null, null);
+        // The drop made here is not taken over again, also when this call runs locally because
+        // it could not be sent.
+        dropping = true;
+        try { inv.innerContainer.TryDrop(thing, cell, pawn.Map, mode, count, out _, null, null); }
+        finally { dropping = false; }
     }
+
+    static bool dropping;
 
     /// The pawn, if this UI drop is the pawn's inventory dropping a thing in that
     /// inventory. TryDrop also runs on containers, so the owner's type decides.
     static Pawn UIInventoryDrop(ThingOwner owner, Thing thing)
     {
-        if (!Lockstep.ShouldIntercept || thing == null) return null;
+        if (!Lockstep.ShouldIntercept || dropping || thing == null) return null;
         // Only a spawned pawn's inventory is taken over. Drops from other containers, or from a
         // pawn off the map, run as usual.
         if (owner?.Owner is not Pawn_InventoryTracker inv || inv.pawn == null || !inv.pawn.Spawned)

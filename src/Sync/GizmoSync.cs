@@ -88,7 +88,7 @@ public static class GizmoSync
     /// Dev-mode debug gizmos, recognised by a "DEV" label prefix, stay local.
     static bool IsDevGizmo(Gizmo g) =>
         (g is Command c ? c.defaultLabel : null) is string label
-        && label.StartsWith("DEV", System.StringComparison.OrdinalIgnoreCase);
+        && label.StartsWith("DEV", System.StringComparison.Ordinal);
 
     static bool PrefixProcessInput(Gizmo __instance, out InterceptGuard __state)
     {

@@ -168,13 +168,13 @@ namespace ProgressionMP.Sync
             int commandSeed = Gen.HashCombineInt(TickSeed(Find.TickManager.TicksGame), cmd.seq);
             Rand.PushState(commandSeed);
             SimRandom.PushUnity(commandSeed);
-            Determinism.NoteCommand(cmd);
-            Compat.ModCompat.BeginCommand(cmd);
 
-            // Handler exceptions are logged and swallowed, so the finally block still unwinds and
-            // later commands still run.
+            // Handler exceptions, and those of the note and the begin hook, are logged and
+            // swallowed, so the finally block still unwinds and later commands still run.
             try
             {
+                Determinism.NoteCommand(cmd);
+                Compat.ModCompat.BeginCommand(cmd);
                 if (Compat.CharacterEditorCompat.AllowCommand(cmd))
                 {
                     CommandHandlers.Dispatch(cmd);

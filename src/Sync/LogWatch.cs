@@ -53,13 +53,13 @@ public static class LogWatch
     {
         // The counters grow even when Add keeps no line: outside lockstep, off the main thread, or
         // re-entered.
-        errors++;
+        System.Threading.Interlocked.Increment(ref errors);
         Add("ERROR", text);
     }
 
     static void Post_Warning(string text)
     {
-        warnings++;
+        System.Threading.Interlocked.Increment(ref warnings);
         Add("warning", text);
     }
 

@@ -116,7 +116,7 @@ public static class RandAudit
         // Checksum ticks are the multiples of the interval, including tick 0. ByPawn is cleared
         // only on these ticks, so it never mixes two checksum ticks.
         traceIsCheck = tick % iv == 0;
-        if (traceIsCheck) { Tick = tick; ByPawn.Clear(); }
+        if (traceIsCheck) { Tick = tick; ByPawn.Clear(); checkedTrace = null; }
         // Without a patched draw getter, tracing never turns on.
         traceVerbose = drawPatched && PMPMod.Settings.verboseDesyncTracing;
         tracing = drawPatched && ((traceIsCheck && PMPMod.Settings.detailedDesyncReports) || traceVerbose);

@@ -503,7 +503,7 @@ namespace ProgressionMP.Sync
 
         private static Type DefRootType(Type t)
         {
-            while (t.BaseType != null && t.BaseType != typeof(Def)) t = t.BaseType;
+            while (t.BaseType != null && t.BaseType != typeof(Def) && t.BaseType != typeof(BuildableDef)) t = t.BaseType;
             return t;
         }
 

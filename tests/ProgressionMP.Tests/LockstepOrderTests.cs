@@ -163,11 +163,12 @@ namespace ProgressionMP.Tests
             }
         }
         // L8: game objects of every kind the codec names go out as ids and come back as the same
-        // objects, in lists and arrays too; a job comes back with its fields.
+        // objects, in lists and arrays too (a building's def and a floor's of one name each as
+        // itself); a job comes back with its fields.
         [Fact]
         public void GameValuesRoundTripById()
         {
-            using (var game = new GameProcess())
+            using (var game = new GameProcess("tests/data/UiActionsMod"))
             {
                 game.Run("newColony()");
                 game.Run("object RT(object v, Type t = null) { var w = new ProgressionMP.Net.ByteWriter(); ProgressionMP.Sync.SyncSerializer.Write(w, v, t); "
@@ -178,7 +179,7 @@ namespace ProgressionMP.Tests
                     + "var bill = DefDatabase<RecipeDef>.GetNamed(\"CookMealSimple\").MakeNewBill(); table.BillStack.AddBill(bill); var zone = new Zone_Stockpile(); m.zoneManager.RegisterZone(zone); "
                     + "var area = new Area_Allowed(); m.areaManager.Add(area); var ideo = new Ideo { id = 7 }; var role = new Precept_Role { ID = 9 }; ideo.AddPrecept(role); Find.IdeoManager.Add(ideo); "
                     + "var verb = new TestVerb { caster = p, loadID = \"v1\" }; p.verbTracker.verbTracker.verbs.Add(verb);");
-                string values = "new object[] { DefDatabase<ThingDef>.GetNamed(\"Steel\"), DefDatabase<RecipeDef>.GetNamed(\"CookMealSimple\"), steel, p, m, Find.WorldObjects.AllWorldObjects[0], "
+                string values = "new object[] { DefDatabase<ThingDef>.GetNamed(\"Steel\"), DefDatabase<ThingDef>.GetNamed(\"TestShelf\"), DefDatabase<TerrainDef>.GetNamed(\"TestShelf\"), DefDatabase<RecipeDef>.GetNamed(\"CookMealSimple\"), steel, p, m, Find.WorldObjects.AllWorldObjects[0], "
                     + "Find.WorldObjects.AllWorldObjects[0].Tile, zone, area, bill, Faction.OfPlayer, verb, steel.GetComp<CompForbiddable>(), table.BillStack, Find.TickManager, ideo, role, "
                     + "g.outfitDatabase.DefaultOutfit(), g.foodRestrictionDatabase.DefaultFoodRestriction(), g.drugPolicyDatabase.DefaultDrugPolicy(), g.readingPolicyDatabase.DefaultReadingPolicy(), "
                     + "zone.settings, DefDatabase<WorkGiverDef>.GetNamed(\"DoBillsCraftingSpot\").Worker, g.components[0], new LocalTargetInfo(steel), new TargetInfo(new IntVec3(4, 0, 4), m) }"

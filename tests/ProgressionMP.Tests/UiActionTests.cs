@@ -60,7 +60,7 @@ namespace ProgressionMP.Tests
         }
 
         // U2, U3, U12, U13, U6, U5: the client's clicks on its colonist's gizmos act on both; a DEV
-        // gizmo stays local; modifiers and click count reach the replayed gizmo and message box
+        // gizmo stays local, one whose label only starts with "Dev" does not; modifiers and click count reach the replayed gizmo and message box
         // callback; a message box the click opens shows on the client only and its choice runs once
         // on each machine; a gizmo disabled
         // by the time it runs is skipped with the reason shown to the client only; the job events
@@ -81,12 +81,14 @@ namespace ProgressionMP.Tests
                 client.Run("HeadlessUI.MouseButtonDown = 1; click(\"Stance\")");
                 client.Run("click(\"Undraft now\")");
                 client.Run("click(\"DEV: Note\")");
+                client.Run("click(\"Devote\")");
                 client.Run("HeadlessUI.KeysHeld.Add(KeyCode.LeftShift); HeadlessUI.MouseButtonDown = 0; HeadlessUI.ClickCount = 2; click(\"Modifiers\"); HeadlessUI.KeysHeld.Clear();");
                 Settle(host, client);
                 Assert.Equal("False", Value(host, drafted));
                 Assert.Equal("False", Value(client, drafted));
                 client.WaitFor("Test: DEV gizmo ran");
                 Assert.Equal(0, Count(host, "Test: DEV gizmo ran"));
+                host.WaitFor("Test: devote ran");
                 host.WaitFor("Test: shift=True clicks=2");
                 client.Run("click(\"Ask\")");
                 Settle(host, client);
@@ -168,6 +170,20 @@ namespace ProgressionMP.Tests
                 Assert.Equal(1, Count(client, "Test: event choice ran"));
                 Assert.Equal("True", Value(host, Pawn + ".Drafted"));
                 Assert.Equal("True", Value(client, Pawn + ".Drafted"));
+
+                // A dialog that a tick opens on both machines: the client only closes its copy, and
+                // the host's choice then runs the choice and the close action once on each machine.
+                GameProcess.Both("class Asker : MapComponent { public static bool open; public static int letIn, closed; public Asker(Map m) : base(m) { } public override void MapComponentTick() { if (!open) return; open = false; "
+                    + "var node = new DiaNode(\"Trader at the gate\"); node.options.Add(new DiaOption(\"Let in\") { resolveTree = true, action = () => letIn++ }); node.options.Add(new DiaOption(\"Not now\") { resolveTree = true }); "
+                    + "Find.WindowStack.Add(new Dialog_NodeTree(node) { closeAction = () => closed++ }); } } "
+                    + "Find.CurrentMap.components.Add(new Asker(Find.CurrentMap)); ProgressionMP.Sync.CommandHandlers.Register(\"t.ask\", (c, r) => Asker.open = true);", host, client);
+                host.Run("Session.SendCommand(\"t.ask\"); Find.TickManager.TogglePaused();");
+                GameProcess.WaitAll("Trader at the gate", 30, host, client);
+                client.Run("click(\"Not now\")");
+                host.Run("click(\"Let in\")");
+                Assert.True(GameProcess.Until("Asker.letIn == 1", client, host));
+                foreach (var g in new[] { host, client })
+                    Assert.Equal("1 1", Value(g, "Asker.letIn + \" \" + Asker.closed"));
             }
         }
 

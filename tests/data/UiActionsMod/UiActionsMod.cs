@@ -70,6 +70,7 @@ namespace UiActionsMod
                 }))
             };
             yield return new Command_Action { defaultLabel = "DEV: Note", action = () => Log.Message("Test: DEV gizmo ran") };
+            yield return new Command_Action { defaultLabel = "Devote", action = () => Log.Message("Test: devote ran") };
             yield return new Command_Menu
             {
                 defaultLabel = "Stance",
