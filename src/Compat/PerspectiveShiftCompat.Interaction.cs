@@ -146,8 +146,9 @@ public sealed partial class PerspectiveShiftCompat
         return false;
     }
 
-    // DrawActionButton(Rect, Texture2D, string, bool, Action<int>) feeds every action button of the menu;
-    // a callback that is one of the menu's own instance methods is sent as a command by name.
+    // DrawActionButton(Rect, Texture2D, string, bool, Action<int>) feeds every action button of
+    // the menu; a callback that is one of the menu's own instance methods is sent as a command by
+    // name.
     private static void Prefix_StoreActionButton(Window __instance, ref Action<int> __4)
     {
         if (!StoreSyncOn || !Lockstep.ShouldIntercept || __4 == null) return;

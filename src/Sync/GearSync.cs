@@ -46,6 +46,7 @@ public static class GearSync
         finally { dropping = false; }
     }
 
+    /// Set while DropFromInventory makes its own drop.
     static bool dropping;
 
     /// The pawn, if this UI drop is the pawn's inventory dropping a thing in that
