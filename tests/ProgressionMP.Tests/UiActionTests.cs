@@ -60,8 +60,8 @@ namespace ProgressionMP.Tests
         }
 
         // U2, U3, U12, U13, U6, U5: the client's clicks on its colonist's gizmos act on both; a DEV
-        // gizmo stays local, one whose label only starts with "Dev" does not; modifiers and click count reach the replayed gizmo and message box
-        // callback; a message box the click opens shows on the client only and its choice runs once
+        // gizmo stays local, one whose label only starts with "Dev" does not; modifiers and click
+        // count reach the replayed gizmo and message box callback; a message box the click opens shows on the client only and its choice runs once
         // on each machine; a gizmo disabled
         // by the time it runs is skipped with the reason shown to the client only; the job events
         // reach the desync report's job timeline.
