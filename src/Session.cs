@@ -36,9 +36,6 @@ namespace ProgressionMP
         public static string DesyncInfo;       // description shown in the UI
         public static string SaveFingerprint { get; private set; } = "-"; // short hash of the save of the current epoch
 
-        const int ProtocolVersion = 35;
-        const string ModVersion = "0.0.1";
-
         static Server server;
         static Connection hostConn; // client: connection to the host
         static readonly List<Connection> handshaking = new List<Connection>(); // host: connected, not checked yet
@@ -364,7 +361,7 @@ namespace ProgressionMP
             Status = "Handshaking...";
 
             var w = new ByteWriter();
-            w.WriteInt(ProtocolVersion);
+            w.WriteInt(PMPMod.ProtocolVersion);
             w.WriteString(LocalName);
             var mods = ModList();
             w.WriteInt(mods.Count);
@@ -657,7 +654,7 @@ namespace ProgressionMP
             for (int i = 0; i < modCount; i++)
                 mods.Add(r.ReadString());
             var defHashes = new Dictionary<string, ulong>();
-            if (protocol == ProtocolVersion)
+            if (protocol == PMPMod.ProtocolVersion)
             {
                 int count = r.ReadInt();
                 for (int i = 0; i < count; i++)
@@ -668,8 +665,8 @@ namespace ProgressionMP
             }
 
             string reject;
-            if (protocol != ProtocolVersion)
-                reject = $"Version mismatch: the host runs Progression Multiplayer v{ModVersion} (protocol {ProtocolVersion}), yours uses protocol {protocol}. Everyone needs the same version.";
+            if (protocol != PMPMod.ProtocolVersion)
+                reject = $"Version mismatch: the host runs Progression Multiplayer v{PMPMod.Version} (protocol {PMPMod.ProtocolVersion}), yours uses protocol {protocol}. Everyone needs the same version.";
             else if (name.NullOrEmpty())
                 reject = "Empty player name.";
             else if (Players.Any(p => p.name.EqualsIgnoreCase(name)))
@@ -754,7 +751,7 @@ namespace ProgressionMP
             if (theirs != null)
             {
                 var report = new StringBuilder();
-                report.AppendLine($"Game data comparison: host '{LocalName}' and '{name}', {DateTime.Now:yyyy-MM-dd HH:mm:ss}, Progression Multiplayer v{ModVersion}");
+                report.AppendLine($"Game data comparison: host '{LocalName}' and '{name}', {DateTime.Now:yyyy-MM-dd HH:mm:ss}, Progression Multiplayer v{PMPMod.Version}");
                 if (changed.Count > 0)
                     report.AppendLine("Defs added or removed on the host after its main menu appeared:").Append(WorldTrace.DescribeChangesSinceStartup(0));
                 var hostDefs = WorldTrace.DefNamesOf(diff);
