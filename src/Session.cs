@@ -31,7 +31,7 @@ namespace ProgressionMP
         public static bool WaitingForReady { get; private set; } // host only: somebody has not loaded the world yet
         public static bool Loading => loadPending;
         public static int HostTargetTick { get; private set; } // client only: newest tick target received from host
-        public static readonly System.Collections.Generic.List<string> ChatLog = new System.Collections.Generic.List<string>();
+        public static readonly List<string> ChatLog = new List<string>();
         public static int DesyncTick = -1;     // tick we disagreed on (seq or state), -1 = in sync
         public static string DesyncInfo;       // description shown in the UI
         public static string SaveFingerprint { get; private set; } = "-"; // short hash of the save of the current epoch
