@@ -20,7 +20,7 @@ namespace ProgressionMP
         public static Role Role { get; private set; } = Role.None; // role of the current session
         public static int LocalPlayerId { get; private set; } = -1; // this client's player id
         public static readonly List<PlayerInfo> Players = new List<PlayerInfo>(); // all players, host first
-        public static SessionConfig Config = new SessionConfig(); // difficulty and storyteller, copied from the host
+        public static SessionConfig Config = new SessionConfig(); // lag limit, checksum and CAI update intervals, copied from the host
         public static string Status = ""; // short message shown in the UI
 
         public static bool InSession => Role != Role.None;
