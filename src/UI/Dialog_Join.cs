@@ -1,16 +1,5 @@
-using System;
-using System.Collections.Concurrent;
-using System.Linq;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-using System.Text.Json.Serialization;
-using HarmonyLib;
-using RimWorld;
 using UnityEngine;
 using Verse;
-using Verse.AI;
-using Verse.AI.Group;
-using Verse.Sound;
 
 namespace ProgressionMP.UI
 {
