@@ -13,7 +13,7 @@ namespace ProgressionMP.UI
 
         public Dialog_Join()
         {
-            // config for RimWorld settings
+            // Window behaviour flags.
             doCloseX = true;
             absorbInputAroundWindow = true;
             closeOnClickedOutside = true;
