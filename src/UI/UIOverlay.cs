@@ -47,9 +47,9 @@ public class Alert_MultiplayerDesync : Alert_Critical
                           : Session.DesyncInfo);
         if (Session.IsHost)
         {
-            var out_ = Session.Players.Where(p => p.desynced).Select(p => p.name).ToList();
-            if (out_.Count > 0)
-                sb.AppendLine("Out of sync: " + string.Join(", ", out_) + ".");
+            var outOfSync = Session.Players.Where(p => p.desynced).Select(p => p.name).ToList();
+            if (outOfSync.Count > 0)
+                sb.AppendLine("Out of sync: " + string.Join(", ", outOfSync) + ".");
         }
         sb.AppendLine();
         sb.AppendLine("The world now differs between computers, so what you see may not be what the"
