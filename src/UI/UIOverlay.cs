@@ -187,9 +187,9 @@ public static class UIOverlay
         var ordered = Session.Players.OrderBy(p => p.id).ToList();
         // Font, anchor and wrap are global Text state. They are saved here and restored at the end
         // because this draws over every view.
-        var f0 = Text.Font;
-        var a0 = Text.Anchor;
-        bool wordWrap0 = Text.WordWrap;
+        var oldFont = Text.Font;
+        var oldAnchor = Text.Anchor;
+        bool oldWordWrap = Text.WordWrap;
         Text.Font = GameFont.Tiny;
         Text.Anchor = TextAnchor.UpperLeft;
         Text.WordWrap = true;
@@ -232,9 +232,9 @@ public static class UIOverlay
                 + $" {Session.Config.maxLagTicks} ticks behind. "
                 + "Both are measured by the host and refreshed every second.\n\n"
                 + "Open the Multiplayer tab (bottom bar) to choose a character or resync.");
-        Text.Font = f0;
-        Text.Anchor = a0;
-        Text.WordWrap = wordWrap0;
+        Text.Font = oldFont;
+        Text.Anchor = oldAnchor;
+        Text.WordWrap = oldWordWrap;
     }
 
     /// Widths of the scoreboard's "Ping" and "Behind" columns; the player name takes the rest.
