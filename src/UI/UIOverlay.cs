@@ -258,10 +258,10 @@ public static class UIOverlay
         Text.Anchor = TextAnchor.UpperLeft;
         Widgets.Label(new Rect(left, y, nameW, lineH), "Player");
         Text.Anchor = TextAnchor.UpperRight;
-        Rect r0 = pingRect; r0.y = y;
-        Widgets.Label(r0, "Ping");
-        r0 = behindRect; r0.y = y;
-        Widgets.Label(r0, "Behind");
+        Rect headerCell = pingRect; headerCell.y = y;
+        Widgets.Label(headerCell, "Ping");
+        headerCell = behindRect; headerCell.y = y;
+        Widgets.Label(headerCell, "Behind");
         y += lineH;
         foreach (var pl in players)
         {
@@ -285,21 +285,21 @@ public static class UIOverlay
             if (isHost)
             {
                 GUI.color = Dim;
-                Rect r3 = pingRect; r3.y = y;
-                Widgets.Label(r3, "host");
+                Rect pingCell = pingRect; pingCell.y = y;
+                Widgets.Label(pingCell, "host");
             }
             else if (pl.pingMs < 0)
             {
                 // A negative ping means none has been measured yet.
                 GUI.color = Dim;
-                Rect r3 = pingRect; r3.y = y;
-                Widgets.Label(r3, "...");
+                Rect pingCell = pingRect; pingCell.y = y;
+                Widgets.Label(pingCell, "...");
             }
             else
             {
                 GUI.color = PingColor(pl.pingMs);
-                Rect r3 = pingRect; r3.y = y;
-                Widgets.Label(r3, pl.pingMs + " ms");
+                Rect pingCell = pingRect; pingCell.y = y;
+                Widgets.Label(pingCell, pl.pingMs + " ms");
             }
 
             string state;
@@ -326,8 +326,8 @@ public static class UIOverlay
                 stateColor = LagColor(pl.ticksBehind);
             }
             GUI.color = stateColor;
-            Rect r1 = behindRect; r1.y = y;
-            Widgets.Label(r1, state);
+            Rect stateCell = behindRect; stateCell.y = y;
+            Widgets.Label(stateCell, state);
 
             y += lineH;
         }
