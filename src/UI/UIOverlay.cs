@@ -196,7 +196,7 @@ public static class UIOverlay
         float lineH = Text.LineHeight;
 
         // The box's bottom edge is kept above the bottom bar and the map controls.
-        const float mapControlsWidth = 165f;
+        const float mapControlsHeight = 165f;
         const float gapAboveMapControls = 14f;
 
         float height = 4f;
@@ -205,7 +205,7 @@ public static class UIOverlay
         float scoreboardH = ordered.Count > 0 ? 6f + lineH * (ordered.Count + 1) : 0f;
         height += scoreboardH;
         // For example, on a 1080-high screen the bottom edge is 1080 - 35 - 165 - 14 = 866.
-        float bottom = Verse.UI.screenHeight - 35f - mapControlsWidth - gapAboveMapControls;
+        float bottom = Verse.UI.screenHeight - 35f - mapControlsHeight - gapAboveMapControls;
         // The top stays at least 80 down. A box taller than the space then runs past the bottom
         // limit instead.
         float boxY = Mathf.Max(80f, bottom - height);
