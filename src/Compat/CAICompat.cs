@@ -146,7 +146,7 @@ namespace ProgressionMP.Compat
 
         static bool Prefix_FrameUpdate() => !Lockstep.Active || inDrivenUpdate;
 
-        static System.Collections.Generic.List<System.Type> componentTypes = new System.Collections.Generic.List<System.Type>();
+        static System.Collections.Generic.List<Type> componentTypes = new System.Collections.Generic.List<Type>();
 
         /// <summary>
         /// Only inside a deterministic section, and only when the first argument is an Action, the
@@ -197,7 +197,7 @@ namespace ProgressionMP.Compat
             if (Lockstep.Active) PushFog();
         }
 
-        public override void BeginCommand(Sync.SyncCommand cmd)
+        public override void BeginCommand(SyncCommand cmd)
         {
             // A fog lookup while a command executes must see the same answer on every PC.
             if (Lockstep.Active) PushFog();
@@ -206,7 +206,7 @@ namespace ProgressionMP.Compat
         /// Pops even outside lockstep. The depth guard makes this a no-op when BeginCommand pushed
         /// nothing.
         /// </summary>
-        public override void EndCommand(Sync.SyncCommand cmd) => PopFog();
+        public override void EndCommand(SyncCommand cmd) => PopFog();
         /// <summary>
         /// Unwinds every push still open, from the tick and from any unfinished command. It also
         /// clears the flag in case a driven update was cut off.
@@ -227,7 +227,7 @@ namespace ProgressionMP.Compat
 
                 // Max guards against a zero or negative setting, which would divide by zero. With
                 // 3, components update on ticks 0, 3, 6 and so on.
-                int interval = System.Math.Max(1, Session.Config.caiUpdateInterval);
+                int interval = Math.Max(1, Session.Config.caiUpdateInterval);
                 if (Find.TickManager.TicksGame % interval != 0) return;
 
                 foreach (var map in Find.Maps)
