@@ -108,7 +108,7 @@ namespace ProgressionMP.Compat
 
         // ---------------- simulation gating ----------------
 
-        private static readonly System.Collections.Generic.List<FieldInfo> staticCaches = new();
+        private static readonly List<FieldInfo> staticCaches = new();
         private static FieldInfo cacheTick;
 
         private static bool ShouldSimulatePrefix(Map __0, ref bool __result)
@@ -131,7 +131,7 @@ namespace ProgressionMP.Compat
         }
 
         private static PropertyInfo settingsGetter;
-        private static System.Collections.Generic.List<FieldInfo> simSettings;
+        private static List<FieldInfo> simSettings;
 
         private static object Settings => settingsGetter?.GetValue(null);
 
