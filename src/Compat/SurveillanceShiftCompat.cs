@@ -64,7 +64,7 @@ namespace ProgressionMP.Compat
             {
                 // The prefix runs first so no earlier prefix sees the stale cache. The postfix
                 // runs last so its local-pawn answer is the one left in the cache.
-                harmony.Patch((MethodBase)ensure,
+                harmony.Patch(ensure,
                     prefix: new HarmonyMethod(typeof(SurveillanceShiftCompat),
                         nameof(Prefix_EnsureFrameCache)) { priority = Priority.First },
                     postfix: new HarmonyMethod(typeof(SurveillanceShiftCompat),
