@@ -225,7 +225,7 @@ public sealed partial class PerspectiveShiftCompat
                     prefix: nameof(Prefix_FishPreClose));
             }
             // the minigame's time speed changes apply only outside a session
-            foreach (string m in new[] { nameof(Verse.Window.PreOpen), nameof(Verse.Window.WindowUpdate), nameof(Verse.Window.PreClose) })
+            foreach (string m in new[] { nameof(Window.PreOpen), nameof(Window.WindowUpdate), nameof(Window.PreClose) })
                 ip(AccessTools.Method(fishDialogType, m), $"Dialog_FishingMinigame.{m}", transpiler: nameof(Transpile_LocalTimeSpeed));
         }
         ip(AccessTools.Method(avatarType, "TryToggleInspectTab"), "Avatar.TryToggleInspectTab", transpiler: nameof(Transpile_LocalTimeSpeed));

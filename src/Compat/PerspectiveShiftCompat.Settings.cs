@@ -150,7 +150,7 @@ public sealed partial class PerspectiveShiftCompat
     }
 
     // Changes made in the mod's settings window are reverted at once; the host's go out as a command.
-    private static System.Exception Finalizer_SettingsWindow(System.Exception __exception)
+    private static Exception Finalizer_SettingsWindow(Exception __exception)
     {
         try { Instance?.CheckSettings(); } catch { }
         return __exception;

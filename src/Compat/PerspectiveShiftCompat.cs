@@ -621,7 +621,7 @@ public sealed partial class PerspectiveShiftCompat : CompatModule
         if (pawn.Drafted) sb.Append(" drafted");
         if (pawn.Downed) sb.Append(" downed");
         if (pawn.InMentalState) sb.Append(" mental=").Append(pawn.MentalStateDef?.defName);
-        if (pawn.stances?.curStance is Verse.Stance st && !(st is Verse.Stance_Mobile))
+        if (pawn.stances?.curStance is Stance st && !(st is Stance_Mobile))
             sb.Append(" stance=").Append(st.GetType().Name);
         return sb.ToString();
     }
