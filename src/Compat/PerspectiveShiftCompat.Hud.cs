@@ -32,7 +32,7 @@ public sealed partial class PerspectiveShiftCompat
             try
             {
                 h.Patch(target,
-                    prefix: prefix == null ? null : new HarmonyMethod(typeof(PerspectiveShiftCompat), prefix) { priority = 800 },
+                    prefix: prefix == null ? null : new HarmonyMethod(typeof(PerspectiveShiftCompat), prefix) { priority = Priority.First },
                     transpiler: transpiler == null ? null : new HarmonyMethod(typeof(PerspectiveShiftCompat), transpiler));
             }
             catch (Exception e) { PMPLog.Error($"Perspective Shift: patching {what} failed: {e.Message}"); }
@@ -95,7 +95,7 @@ public sealed partial class PerspectiveShiftCompat
         int patched = 0;
         // Counts successful patches only; missing targets and failures are logged and left out.
         void ip(MethodBase target, string what, string prefix = null, string finalizer = null,
-                string transpiler = null, int priority = 800)
+                string transpiler = null, int priority = Priority.First)
         {
             if (target == null) { PMPLog.Warning($"Perspective Shift: {what} not found; that part of the interaction sync is off."); return; }
             try

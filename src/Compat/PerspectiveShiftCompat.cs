@@ -275,7 +275,7 @@ public sealed partial class PerspectiveShiftCompat : CompatModule
         void Patch(MethodBase target, string prefix)
         {
             if (target == null) { PMPLog.Warning("Perspective Shift: patch target for " + prefix + " not found."); return; }
-            try { h.Patch(target, prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), prefix) { priority = 800 }); }
+            try { h.Patch(target, prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), prefix) { priority = Priority.First }); }
             catch (Exception e) { PMPLog.Error($"Perspective Shift: {prefix} failed to patch {target.Name}: {e.Message}"); }
         }
         Patch(m_setAvatar, nameof(Prefix_SetAvatar));
@@ -295,12 +295,12 @@ public sealed partial class PerspectiveShiftCompat : CompatModule
         MethodInfo preDraw = AccessTools.Method(typeof(PawnTweener), nameof(PawnTweener.PreDrawPosCalculation));
         // The prefix reads the physics position, so it is patched only when that field exists.
         if (preDraw != null && f_physicsPosition != null)
-            h.Patch(preDraw, prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), nameof(Prefix_PreDrawPos)) { priority = 800 });
+            h.Patch(preDraw, prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), nameof(Prefix_PreDrawPos)) { priority = Priority.First });
         else
             PMPLog.Warning("Perspective Shift: avatar draw position not patched. Avatars may jitter while standing still.");
 
         // a controlled pawn ticks under its player's avatar
-        HarmonyMethod scopePrefix = new(typeof(PerspectiveShiftCompat), nameof(Prefix_PawnTick)) { priority = 800 };
+        HarmonyMethod scopePrefix = new(typeof(PerspectiveShiftCompat), nameof(Prefix_PawnTick)) { priority = Priority.First };
         HarmonyMethod finalizer = new(typeof(PerspectiveShiftCompat), nameof(Finalizer_PawnTick));
         // The prefix puts the pawn's avatar in scope. The finalizer restores the previous avatar
         // even when the tick throws.
@@ -309,7 +309,7 @@ public sealed partial class PerspectiveShiftCompat : CompatModule
             if (tick != null) h.Patch(tick, prefix: scopePrefix, finalizer: finalizer);
 
         // a controlled pawn's job engine runs under the controlling player's avatar
-        HarmonyMethod jobScopePrefix = new(typeof(PerspectiveShiftCompat), nameof(Prefix_JobScope)) { priority = 800 };
+        HarmonyMethod jobScopePrefix = new(typeof(PerspectiveShiftCompat), nameof(Prefix_JobScope)) { priority = Priority.First };
         foreach (MethodInfo jt in AccessTools.GetDeclaredMethods(typeof(Pawn_JobTracker)))
         {
             // Abstract or bodiless methods cannot be patched and are skipped.
@@ -319,11 +319,11 @@ public sealed partial class PerspectiveShiftCompat : CompatModule
         }
         MethodInfo priorityGetter = AccessTools.DeclaredMethod(typeof(Pawn_WorkSettings), nameof(Pawn_WorkSettings.GetPriority));
         if (priorityGetter != null)
-            h.Patch(priorityGetter, prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), nameof(Prefix_WorkScope)) { priority = 800 }, finalizer: finalizer);
+            h.Patch(priorityGetter, prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), nameof(Prefix_WorkScope)) { priority = Priority.First }, finalizer: finalizer);
         MethodInfo cacheWorkGivers = AccessTools.DeclaredMethod(typeof(Pawn_WorkSettings), "CacheWorkGiversInOrder");
         if (cacheWorkGivers != null)
             h.Patch(cacheWorkGivers,
-                prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), nameof(Prefix_WorkGiverCache)) { priority = 800 }, finalizer: finalizer);
+                prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), nameof(Prefix_WorkGiverCache)) { priority = Priority.First }, finalizer: finalizer);
         else
             PMPLog.Warning("Perspective Shift: Pawn_WorkSettings.CacheWorkGiversInOrder not found. Avatar work clicks may desync.");
         // FieldRefAccess throws when the field is missing. InvalidateWorkGivers then does nothing.
@@ -339,14 +339,14 @@ public sealed partial class PerspectiveShiftCompat : CompatModule
         f_allowAvatarJobs = AccessTools.Field(AccessTools.TypeByName("PerspectiveShift.JobGivers_DisableForAvatar_Patch"), "allowAvatarJobs");
         MethodInfo tryIssue = AccessTools.DeclaredMethod(typeof(JobGiver_Work), nameof(JobGiver_Work.TryIssueJobPackage));
         if (tryIssue != null)
-            h.Patch(tryIssue, prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), nameof(Prefix_NoAutonomousWork)) { priority = 800 });
+            h.Patch(tryIssue, prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), nameof(Prefix_NoAutonomousWork)) { priority = Priority.First });
         else
             PMPLog.Warning("Perspective Shift: JobGiver_Work.TryIssueJobPackage not found. Avatars may take work on their own.");
         foreach (Type use in new[] { typeof(JobGiver_GetJoy), typeof(JobGiver_Meditate), typeof(JobGiver_SeekAllowedArea), typeof(JobGiver_SeekSafeTemperature) })
         {
             MethodInfo give = AccessTools.DeclaredMethod(use, "TryGiveJob");
             if (give != null)
-                h.Patch(give, prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), nameof(Prefix_NoAutonomousJob)) { priority = 800 });
+                h.Patch(give, prefix: new HarmonyMethod(typeof(PerspectiveShiftCompat), nameof(Prefix_NoAutonomousJob)) { priority = Priority.First });
         }
 
         // overlay drawing runs in the UI sandbox
