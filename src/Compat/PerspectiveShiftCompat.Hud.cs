@@ -26,7 +26,7 @@ public sealed partial class PerspectiveShiftCompat
         Harmony h = PMPMod.Harmony;
         // Transpilers are added without a priority; prefixes use 800 like the other patches in
         // this module.
-        void io(MethodBase target, string what, string prefix = null, string transpiler = null)
+        void Patch(MethodBase target, string what, string prefix = null, string transpiler = null)
         {
             if (target == null) { PMPLog.Warning($"Perspective Shift: {what} not found; that part of the HUD sync is off."); return; }
             try
@@ -38,16 +38,16 @@ public sealed partial class PerspectiveShiftCompat
             catch (Exception e) { PMPLog.Error($"Perspective Shift: patching {what} failed: {e.Message}"); }
         }
 
-        io(AccessTools.Method(avatarType, "DrawPlayerGizmos"), "Avatar.DrawPlayerGizmos", transpiler: nameof(Transpile_HudGizmos));
-        io(AccessTools.Method(avatarType, "HandlePinnedNeeds"), "Avatar.HandlePinnedNeeds", prefix: nameof(Prefix_PinnedNeeds));
+        Patch(AccessTools.Method(avatarType, "DrawPlayerGizmos"), "Avatar.DrawPlayerGizmos", transpiler: nameof(Transpile_HudGizmos));
+        Patch(AccessTools.Method(avatarType, "HandlePinnedNeeds"), "Avatar.HandlePinnedNeeds", prefix: nameof(Prefix_PinnedNeeds));
         f_pendingDeathMenu = AccessTools.Field(stateType, "pendingDeathMenu");
         // a game loaded in a session does not open the mod's pending death menu
         Type loadPatch = AccessTools.TypeByName("PerspectiveShift.Game_LoadGame_Patch");
         // A void prefix: the mod's Postfix still runs, but finds the pending death menu already
         // cleared.
         if (f_pendingDeathMenu != null)
-            io(loadPatch == null ? null : AccessTools.Method(loadPatch, "Postfix"),
-               "Game_LoadGame_Patch.Postfix", prefix: nameof(Prefix_LoadGamePostfix));
+            Patch(loadPatch == null ? null : AccessTools.Method(loadPatch, "Postfix"),
+                  "Game_LoadGame_Patch.Postfix", prefix: nameof(Prefix_LoadGamePostfix));
     }
 
     // The panel's GetGizmos calls go through the gizmo sync, so clicks on its gizmos replay.
@@ -94,8 +94,8 @@ public sealed partial class PerspectiveShiftCompat
         Harmony h = PMPMod.Harmony;
         int patched = 0;
         // Counts successful patches only; missing targets and failures are logged and left out.
-        void ip(MethodBase target, string what, string prefix = null, string finalizer = null,
-                string transpiler = null, int priority = Priority.First)
+        void Patch(MethodBase target, string what, string prefix = null, string finalizer = null,
+                   string transpiler = null, int priority = Priority.First)
         {
             if (target == null) { PMPLog.Warning($"Perspective Shift: {what} not found; that part of the interaction sync is off."); return; }
             try
@@ -136,19 +136,19 @@ public sealed partial class PerspectiveShiftCompat
                 PMPLog.Warning("Perspective Shift: storage menu members changed; storage menu clicks are not synced.");
             else
             {
-                ip(AccessTools.Method(storeMenuType, "DoWindowContents"), "Dialog_StorageMenu.DoWindowContents",
+                Patch(AccessTools.Method(storeMenuType, "DoWindowContents"), "Dialog_StorageMenu.DoWindowContents",
                     prefix: nameof(Prefix_StoreContents), finalizer: nameof(Finalizer_StoreContents));
-                ip(m_storeHandleClick, "Dialog_StorageMenu.HandleClick", prefix: nameof(Prefix_StoreHandleClick));
-                ip(AccessTools.Method(storeMenuType, "DrawActionButton"), "Dialog_StorageMenu.DrawActionButton",
+                Patch(m_storeHandleClick, "Dialog_StorageMenu.HandleClick", prefix: nameof(Prefix_StoreHandleClick));
+                Patch(AccessTools.Method(storeMenuType, "DrawActionButton"), "Dialog_StorageMenu.DrawActionButton",
                     prefix: nameof(Prefix_StoreActionButton));
-                ip(AccessTools.Method(storeMenuType, "PreClose"), "Dialog_StorageMenu.PreClose",
+                Patch(AccessTools.Method(storeMenuType, "PreClose"), "Dialog_StorageMenu.PreClose",
                     prefix: nameof(Prefix_StorePreClose));
                 // Patched for every window. The prefix acts only on the headless menu built inside
                 // ExecStore.
-                ip(AccessTools.Method(typeof(Window), nameof(Window.Close)), "Window.Close", prefix: nameof(Prefix_WindowClose));
+                Patch(AccessTools.Method(typeof(Window), nameof(Window.Close)), "Window.Close", prefix: nameof(Prefix_WindowClose));
             }
             // the slot order's grid reorder only runs in deterministic code
-            ip(AccessTools.Method(slotCompType, "ReorderCellThingGrid"), "CompStorageSlotOrder.ReorderCellThingGrid", prefix: nameof(Prefix_OnlyInSim));
+            Patch(AccessTools.Method(slotCompType, "ReorderCellThingGrid"), "CompStorageSlotOrder.ReorderCellThingGrid", prefix: nameof(Prefix_OnlyInSim));
         }
         else PMPLog.Warning("Perspective Shift: storage menu not found; storage menu clicks are not synced.");
 
@@ -156,13 +156,13 @@ public sealed partial class PerspectiveShiftCompat
         storeSettingsType = AccessTools.TypeByName("PerspectiveShift.Dialog_StorageSettings");
         f_settingsStorage = storeSettingsType == null ? null : AccessTools.Field(storeSettingsType, "storage");
         if (f_settingsStorage != null)
-            ip(AccessTools.Method(storeSettingsType, "DoWindowContents"), "Dialog_StorageSettings.DoWindowContents",
+            Patch(AccessTools.Method(storeSettingsType, "DoWindowContents"), "Dialog_StorageSettings.DoWindowContents",
                 prefix: nameof(Prefix_StoreSettings), finalizer: nameof(Finalizer_StoreSettings));
 
         // avatar interactions
         Type interactionsType = AccessTools.TypeByName("PerspectiveShift.FloatMenuOptionProvider_AvatarInteraction");
         f_lastInteractionByTarget = interactionsType == null ? null : AccessTools.Field(interactionsType, "lastInteractionByTarget");
-        ip(interactionsType == null ? null : AccessTools.Method(interactionsType, "PerformInteraction"),
+        Patch(interactionsType == null ? null : AccessTools.Method(interactionsType, "PerformInteraction"),
             "FloatMenuOptionProvider_AvatarInteraction.PerformInteraction", prefix: nameof(Prefix_PerformInteraction));
 
         // romance and marriage choices are answered by the recipient's player
@@ -180,10 +180,10 @@ public sealed partial class PerspectiveShiftCompat
             f_choiceIntDef = AccessTools.Field(choiceType, "intDef");
             if (c_choice != null && f_choiceInitiator != null && f_choiceRecipient != null && f_choiceIntDef != null)
             {
-                ip(AccessTools.Method(typeof(Pawn_InteractionsTracker), nameof(Pawn_InteractionsTracker.TryInteractWith)),
+                Patch(AccessTools.Method(typeof(Pawn_InteractionsTracker), nameof(Pawn_InteractionsTracker.TryInteractWith)),
                     "Pawn_InteractionsTracker.TryInteractWith",
                     prefix: nameof(Prefix_TryInteractWith), finalizer: nameof(Finalizer_TryInteractWith));
-                ip(AccessTools.Method(choiceType, "Execute"), "Dialog_InteractionChoice.Execute",
+                Patch(AccessTools.Method(choiceType, "Execute"), "Dialog_InteractionChoice.Execute",
                     prefix: nameof(Prefix_ChoiceExecute));
             }
         }
@@ -194,9 +194,9 @@ public sealed partial class PerspectiveShiftCompat
         // The needs enum type comes from the first parameter of SetAutoNeedEnabled; it is null
         // when that method is missing.
         autoNeedType = m_setAutoNeedEnabled?.GetParameters()[0].ParameterType;
-        ip(m_setAutoNeedEnabled, "State.SetAutoNeedEnabled", prefix: nameof(Prefix_SetAutoNeedEnabled));
-        ip(m_setAutoNeedThreshold, "State.SetAutoNeedThreshold", prefix: nameof(Prefix_SetAutoNeedThreshold));
-        ip(AccessTools.Method(stateType, "GetAutoNeedThreshold"), "State.GetAutoNeedThreshold", prefix: nameof(Prefix_GetAutoNeedThreshold));
+        Patch(m_setAutoNeedEnabled, "State.SetAutoNeedEnabled", prefix: nameof(Prefix_SetAutoNeedEnabled));
+        Patch(m_setAutoNeedThreshold, "State.SetAutoNeedThreshold", prefix: nameof(Prefix_SetAutoNeedThreshold));
+        Patch(AccessTools.Method(stateType, "GetAutoNeedThreshold"), "State.GetAutoNeedThreshold", prefix: nameof(Prefix_GetAutoNeedThreshold));
 
         // fishing minigame
         fishDialogType = AccessTools.TypeByName("PerspectiveShift.Dialog_FishingMinigame");
@@ -217,20 +217,20 @@ public sealed partial class PerspectiveShiftCompat
                 // the job driver's minigame window opens only for the pawn's controller
                 foreach (MethodInfo m in AccessTools.GetDeclaredMethods(fishDriverType))
                     if (!m.IsAbstract && m.GetMethodBody() != null && !m.ContainsGenericParameters)
-                        ip(m, $"JobDriver_PSFishMinigame.{m.Name}", transpiler: nameof(Transpile_FishWindow));
+                        Patch(m, $"JobDriver_PSFishMinigame.{m.Name}", transpiler: nameof(Transpile_FishWindow));
                 // the minigame's result is sent as a command
-                ip(AccessTools.Method(fishDialogType, "Resolve"), "Dialog_FishingMinigame.Resolve",
+                Patch(AccessTools.Method(fishDialogType, "Resolve"), "Dialog_FishingMinigame.Resolve",
                     prefix: nameof(Prefix_FishResolve));
-                ip(AccessTools.Method(fishDialogType, "PreClose"), "Dialog_FishingMinigame.PreClose",
+                Patch(AccessTools.Method(fishDialogType, "PreClose"), "Dialog_FishingMinigame.PreClose",
                     prefix: nameof(Prefix_FishPreClose));
             }
             // the minigame's time speed changes apply only outside a session
             foreach (string m in new[] { nameof(Window.PreOpen), nameof(Window.WindowUpdate), nameof(Window.PreClose) })
-                ip(AccessTools.Method(fishDialogType, m), $"Dialog_FishingMinigame.{m}", transpiler: nameof(Transpile_LocalTimeSpeed));
+                Patch(AccessTools.Method(fishDialogType, m), $"Dialog_FishingMinigame.{m}", transpiler: nameof(Transpile_LocalTimeSpeed));
         }
-        ip(AccessTools.Method(avatarType, "TryToggleInspectTab"), "Avatar.TryToggleInspectTab", transpiler: nameof(Transpile_LocalTimeSpeed));
+        Patch(AccessTools.Method(avatarType, "TryToggleInspectTab"), "Avatar.TryToggleInspectTab", transpiler: nameof(Transpile_LocalTimeSpeed));
         // losing control of a pawn releases its player's slot
-        ip(AccessTools.Method(stateType, "RevokeControl"), "State.RevokeControl", prefix: nameof(Prefix_RevokeControl));
+        Patch(AccessTools.Method(stateType, "RevokeControl"), "State.RevokeControl", prefix: nameof(Prefix_RevokeControl));
 
         // the host's gameplay settings are shared
         Type settingsT = AccessTools.TypeByName("PerspectiveShift.PerspectiveShiftMod");
@@ -248,7 +248,7 @@ public sealed partial class PerspectiveShiftCompat
                 if (t == typeof(bool) || t == typeof(int) || t == typeof(float) || t == typeof(double) || t.IsEnum)
                     sharedSettingFields.Add(f);
             }
-            ip(settingsT == null ? null : AccessTools.Method(settingsT, "DoSettingsWindowContents"),
+            Patch(settingsT == null ? null : AccessTools.Method(settingsT, "DoSettingsWindowContents"),
                 "PerspectiveShiftMod.DoSettingsWindowContents", finalizer: nameof(Finalizer_SettingsWindow));
         }
         PMPLog.Message($"Perspective Shift: {patched} interaction patches, {sharedSettingFields.Count} shared settings.");
