@@ -212,20 +212,20 @@ public sealed partial class PerspectiveShiftCompat
         var storage = SyncSerializer.Read(r) as ThingWithComps;
         int expectedHeld = r.ReadInt();
         // click args: thing, button, cell, slot; action args: method name, button
-        Thing def = null; int nth = 0; int slot = 0;
+        Thing thing = null; int button = 0; int slot = 0;
         IntVec3 cell = IntVec3.Invalid;
         string methodName = null;
         if (op == StoreClick)
         {
-            def = SyncSerializer.Read(r) as Thing;
-            nth = r.ReadInt();
+            thing = SyncSerializer.Read(r) as Thing;
+            button = r.ReadInt();
             cell = new IntVec3(r.ReadInt(), r.ReadInt(), r.ReadInt());
             slot = r.ReadInt();
         }
         else if (op == StoreAction)
         {
             methodName = r.ReadString();
-            nth = r.ReadInt();
+            button = r.ReadInt();
         }
 
         Pawn pawn = SlotPawn(cmd.playerId);
@@ -269,18 +269,18 @@ public sealed partial class PerspectiveShiftCompat
 
             if (op == StoreClick)
             {
-                if (def != null)
+                if (thing != null)
                 {
                     // A thing that moved or left the storage's map since the click makes the click
                     // void.
-                    if (!def.Spawned || def.Map != storage.Map || def.Position != cell)
+                    if (!thing.Spawned || thing.Map != storage.Map || thing.Position != cell)
                     {
-                        JobAudit.Note($"ps.store: ignored, {def.ThingID} is no longer in {cell}");
+                        JobAudit.Note($"ps.store: ignored, {thing.ThingID} is no longer in {cell}");
                         return;
                     }
                 }
-                JobAudit.Note($"ps.store: click {def?.ThingID ?? "empty slot"} button {nth} slot {slot}, holding {held?.ThingID ?? "nothing"}");
-                m_storeHandleClick.Invoke(dialog, new object[] { def, nth, cell, slot });
+                JobAudit.Note($"ps.store: click {thing?.ThingID ?? "empty slot"} button {button} slot {slot}, holding {held?.ThingID ?? "nothing"}");
+                m_storeHandleClick.Invoke(dialog, new object[] { thing, button, cell, slot });
             }
             else if (op == StoreAction)
             {
@@ -293,8 +293,8 @@ public sealed partial class PerspectiveShiftCompat
                     JobAudit.Note($"ps.store: unknown action {methodName}");
                     return;
                 }
-                JobAudit.Note($"ps.store: action {methodName} button {nth}, holding {held?.ThingID ?? "nothing"}");
-                action.Invoke(dialog, new object[] { nth });
+                JobAudit.Note($"ps.store: action {methodName} button {button}, holding {held?.ThingID ?? "nothing"}");
+                action.Invoke(dialog, new object[] { button });
             }
         }
         catch (Exception e) { PMPLog.ErrorOnce("Perspective Shift storage menu: " + (e.InnerException ?? e), 23074); }
