@@ -687,8 +687,8 @@ namespace ProgressionMP.Sync
 
         // ---- shared helpers ----------------------------------------------
 
-        private static void WriteCounts<T>(ByteWriter w, System.Collections.Generic.IEnumerable<T> transferables,
-            Func<T, System.Collections.Generic.IEnumerable<Thing>> things, Func<T, int> count) where T : Transferable
+        private static void WriteCounts<T>(ByteWriter w, IEnumerable<T> transferables,
+            Func<T, IEnumerable<Thing>> things, Func<T, int> count) where T : Transferable
         {
             var rows = (transferables ?? Enumerable.Empty<T>()).Where(t => t != null && count(t) != 0).ToList();
             w.WriteInt(rows.Count);
@@ -717,8 +717,8 @@ namespace ProgressionMP.Sync
         }
 
         /// <summary>Returns the number of saved rows whose item could not be found.</summary>
-        private static int ApplyCounts<T>(System.Collections.Generic.IEnumerable<T> transferables,
-            Func<T, System.Collections.Generic.IEnumerable<Thing>> things, List<(List<int> ids, int n)> saved)
+        private static int ApplyCounts<T>(IEnumerable<T> transferables,
+            Func<T, IEnumerable<Thing>> things, List<(List<int> ids, int n)> saved)
             where T : Transferable
         {
             List<T> rows = (transferables ?? Enumerable.Empty<T>()).Where(t => t != null).ToList();
