@@ -271,11 +271,11 @@ namespace ProgressionMP.Sync
                     return;
                 }
                 ParameterInfo[] ps = vfStartPath.GetParameters();
-                object[] long_args = new object[ps.Length];
+                object[] args = new object[ps.Length];
                 object[] known = { dest, action, continueRosterEdit, restorePause };
                 for (int i = 0; i < ps.Length; i++)
                 {
-                    long_args[i] = i < known.Length && (known[i] == null
+                    args[i] = i < known.Length && (known[i] == null
                             ? !ps[i].ParameterType.IsValueType
                             : ps[i].ParameterType.IsInstanceOfType(known[i]))
                         ? known[i]
@@ -284,7 +284,7 @@ namespace ProgressionMP.Sync
                             : (ps[i].ParameterType.IsValueType
                                 ? Activator.CreateInstance(ps[i].ParameterType) : null));
                 }
-                vfStartPath.Invoke(pather, long_args);
+                vfStartPath.Invoke(pather, args);
                 return;
             }
             if (caravan.pather == null) return;
