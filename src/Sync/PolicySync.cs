@@ -136,10 +136,10 @@ public static class PolicySync
         SyncMethods.RegisterSetter(typeof(Policy), nameof(Policy.RenamableLabel));
 
         // A drug policy entry is written as its drug policy and its drug.
-        SyncSerializer.RegisterCustom(typeof(RimWorld.DrugPolicyEntry),
+        SyncSerializer.RegisterCustom(typeof(DrugPolicyEntry),
             (w, o) =>
             {
-                var e = (RimWorld.DrugPolicyEntry)o;
+                var e = (DrugPolicyEntry)o;
                 // The entry is found again on the reading side through its policy and its drug. An
                 // entry that belongs to no drug policy cannot be written.
                 var policy = Current.Game?.drugPolicyDatabase?.AllPolicies
@@ -152,7 +152,7 @@ public static class PolicySync
             },
             r =>
             {
-                var p = SyncSerializer.Read(r) as RimWorld.DrugPolicy;
+                var p = SyncSerializer.Read(r) as DrugPolicy;
                 var drug = SyncSerializer.Read(r) as ThingDef;
                 if (p != null && drug != null)
                     return Entries(p).FirstOrDefault(x => x.drug == drug);
@@ -203,10 +203,10 @@ public static class PolicySync
         }
     }
 
-    private static List<RimWorld.DrugPolicyEntry> Entries(RimWorld.DrugPolicy p)
+    private static List<DrugPolicyEntry> Entries(DrugPolicy p)
     {
         // The entries are copied through the indexer into a list of their own.
-        var l = new List<RimWorld.DrugPolicyEntry>(p.Count);
+        var l = new List<DrugPolicyEntry>(p.Count);
         for (var i = 0; i < p.Count; i++)
             l.Add(p[i]);
 
@@ -383,7 +383,7 @@ public static class PolicySync
             return;
 
         var roots = new List<object> { policy };
-        if (policy is RimWorld.DrugPolicy drugs)
+        if (policy is DrugPolicy drugs)
             roots.AddRange(Entries(drugs));
 
         __state = WatchSync.Begin(roots.ToArray());
