@@ -105,7 +105,7 @@ public static class PolicySync
             // The prefix is made generic over the method's return type so that ref __result
             // matches it exactly.
             Patch(type, "CreateNewPolicy",
-                m => new HarmonyMethod(AccessTools.Method(typeof(PolicySync), nameof(CreatePrefix))!.MakeGenericMethod(m.ReturnType)) { priority = Priority.First });
+                m => new HarmonyMethod(AccessTools.Method(typeof(PolicySync), nameof(CreatePrefix)).MakeGenericMethod(m.ReturnType)) { priority = Priority.First });
             Patch(type, "TryDeletePolicy",
                 _ => new HarmonyMethod(typeof(PolicySync), nameof(DeletePrefix)) { priority = Priority.First });
             Patch(type, "SetDefaultPolicy",
