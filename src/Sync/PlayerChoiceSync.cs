@@ -62,7 +62,7 @@ public static class PlayerChoiceSync
             nameof(Prefix_MakeChoices));
 
         CommandHandlers.Register(NameHandler, ExecName);
-        Pre(AccessTools.PropertySetter(typeof(Pawn), nameof(Verse.Pawn.Name)), nameof(Prefix_SetName));
+        Pre(AccessTools.PropertySetter(typeof(Pawn), nameof(Pawn.Name)), nameof(Prefix_SetName));
         SyncMethods.Register(typeof(PlayerChoiceSync), nameof(SetBabyNamingDeadline));
         harmony.Patch(AccessTools.Method(typeof(Dialog_NamePawn), "DoWindowContents"),
             prefix: new HarmonyMethod(typeof(PlayerChoiceSync), nameof(Prefix_NamePawn)),
