@@ -72,15 +72,15 @@ public static class PlayerChoiceSync
         // last match wins.
         foreach (Type nested in typeof(ITab_Pawn_FormingCaravan).GetNestedTypes(BindingFlags.NonPublic | BindingFlags.Public))
         {
-            MethodInfo dit = nested.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+            MethodInfo doDrop = nested.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                 .FirstOrDefault(x => x.Name.Contains("DoDropThing") && x.GetParameters().Length == 1
                     && x.GetParameters()[0].ParameterType == typeof(int));
-            if (dit == null)
+            if (doDrop == null)
             {
                 continue;
             }
             dropClosureType = nested;
-            dropMethod = dit;
+            dropMethod = doDrop;
             f_dropThis = AccessTools.Field(nested, "<>4__this");
             f_dropThing = AccessTools.Field(nested, "singleThingForClosure");
             f_dropDef = AccessTools.Field(nested, "thingDef");
