@@ -62,7 +62,7 @@ public static class StylingSync
     /// </summary>
     private static readonly ConditionalWeakTable<Dialog_StylingStation, object[]> previews =
         new();
-    private static readonly List<(bool store, FieldInfo field)> lookFields = new();
+    private static readonly List<(bool story, FieldInfo field)> lookFields = new();
 
     private static object[] Capture(Pawn p)
     {
@@ -70,7 +70,7 @@ public static class StylingSync
         for (int i = 0; i < lookFields.Count; i++)
         {
             // A missing tracker gives a null entry for its fields.
-            object owner = lookFields[i].store ? (object)p.story : p.style;
+            object owner = lookFields[i].story ? (object)p.story : p.style;
             values[i] = owner == null ? null : lookFields[i].field.GetValue(owner);
         }
         return values;
@@ -80,7 +80,7 @@ public static class StylingSync
     {
         for (int i = 0; i < lookFields.Count; i++)
         {
-            object owner = lookFields[i].store ? (object)p.story : p.style;
+            object owner = lookFields[i].story ? (object)p.story : p.style;
             if (owner != null)
             {
                 lookFields[i].field.SetValue(owner, values[i]);
