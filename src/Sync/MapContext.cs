@@ -23,7 +23,7 @@ namespace ProgressionMP.Sync
             private readonly sbyte saved;
             private readonly bool active;
 
-            public Scope(Map? map)
+            public Scope(Map map)
             {
                 var g = Current.Game;
                 // A null map, or one not in the game's list, makes the scope inactive; nothing
@@ -64,19 +64,19 @@ namespace ProgressionMP.Sync
         /// </summary>
         private static bool InSim => Lockstep.Active && Lockstep.InDeterministic && !RandIsolation.Isolating;
 
-        public static Map? NullInSim() => InSim ? null : Find.CurrentMap;
-        public static Map? NullInSimG(Game g) => InSim ? null : g.CurrentMap;
+        public static Map NullInSim() => InSim ? null : Find.CurrentMap;
+        public static Map NullInSimG(Game g) => InSim ? null : g.CurrentMap;
 
-        public static Map? NullWhenActive() => Lockstep.Active ? null : Find.CurrentMap;
-        public static Map? NullWhenActiveG(Game g) => Lockstep.Active ? null : g.CurrentMap;
+        public static Map NullWhenActive() => Lockstep.Active ? null : Find.CurrentMap;
+        public static Map NullWhenActiveG(Game g) => Lockstep.Active ? null : g.CurrentMap;
 
         /// <summary>
         /// In the sim, this is the first home map viewed by any player rather than the local view.
         /// It can be null.
         /// </summary>
-        public static Map? ViewedHomeInSim() => InSim ? MapViews.FirstViewedHomeMap() : Find.CurrentMap;
+        public static Map ViewedHomeInSim() => InSim ? MapViews.FirstViewedHomeMap() : Find.CurrentMap;
 
-        public static Map? ViewedHomeInSimG(Game g) => InSim ? MapViews.FirstViewedHomeMap() : g.CurrentMap;
+        public static Map ViewedHomeInSimG(Game g) => InSim ? MapViews.FirstViewedHomeMap() : g.CurrentMap;
 
         /// <summary>
         /// Swaps calls to the Find.CurrentMap and Game.CurrentMap getters for static replacements.
@@ -121,7 +121,7 @@ namespace ProgressionMP.Sync
         public static IEnumerable<CodeInstruction> ViewedHomeTranspiler(IEnumerable<CodeInstruction> i) =>
             Replace(i, nameof(ViewedHomeInSim), nameof(ViewedHomeInSimG));
 
-        public static bool Patch(MethodBase? m, string transpiler, string what)
+        public static bool Patch(MethodBase m, string transpiler, string what)
         {
             // Abstract or bodiless methods cannot be transpiled and are reported as not patched.
             if (m == null || m.IsAbstract || m.GetMethodBody() == null)

@@ -13,7 +13,7 @@ namespace ProgressionMP.Sync
     /// </summary>
     public static class MapViews
     {
-        public static event Action? Changed;
+        public static event Action Changed;
 
         private const string Handler = "pmp.view";
         /// <summary>
@@ -30,7 +30,7 @@ namespace ProgressionMP.Sync
 
         public static void Init() => CommandHandlers.Register(Handler, Exec);
 
-        public static bool AnyPlayerViewing(Map? map)
+        public static bool AnyPlayerViewing(Map map)
         {
             if (map == null)
             {
@@ -66,7 +66,7 @@ namespace ProgressionMP.Sync
             }
         }
 
-        public static Map? FirstViewedHomeMap() => ViewedMaps().FirstOrDefault(m => m.IsPlayerHome);
+        public static Map FirstViewedHomeMap() => ViewedMaps().FirstOrDefault(m => m.IsPlayerHome);
 
         public static void FrameUpdate()
         {
