@@ -30,10 +30,10 @@ namespace ProgressionMP.Sync
                 // changes and Dispose does nothing.
                 int i = map == null || g == null ? -1 : g.Maps.IndexOf(map);
                 active = i >= 0;
-                saved = active ? g!.currentMapIndex : (sbyte)-1;
+                saved = active ? g.currentMapIndex : (sbyte)-1;
                 if (active)
                 {
-                    g!.currentMapIndex = (sbyte)i;
+                    g.currentMapIndex = (sbyte)i;
                 }
             }
 
@@ -56,8 +56,8 @@ namespace ProgressionMP.Sync
 
         public static Scope Force(Map map) => new(map);
 
-        private static readonly MethodInfo findCurrentMap = AccessTools.PropertyGetter(typeof(Find), nameof(Find.CurrentMap))!;
-        private static readonly MethodInfo gameCurrentMap = AccessTools.PropertyGetter(typeof(Game), nameof(Game.CurrentMap))!;
+        private static readonly MethodInfo findCurrentMap = AccessTools.PropertyGetter(typeof(Find), nameof(Find.CurrentMap));
+        private static readonly MethodInfo gameCurrentMap = AccessTools.PropertyGetter(typeof(Game), nameof(Game.CurrentMap));
 
         /// <summary>
         /// Isolation by RandIsolation counts as outside the sim here.
