@@ -62,19 +62,19 @@ public static class FrameState
     /// <summary>
     /// A lookup that fails leaves its accessor null, and BeforeTick then skips that step.
     /// </summary>
-    static HarmonyLib.AccessTools.FieldRef<SkyManager, float> fr_skyGlow;
-    static HarmonyLib.AccessTools.FieldRef<SkyManager, SkyTarget> fr_curSky;
+    static AccessTools.FieldRef<SkyManager, float> fr_skyGlow;
+    static AccessTools.FieldRef<SkyManager, SkyTarget> fr_curSky;
     static Func<SkyManager, SkyTarget> skyTarget;
     static bool warned;
 
     public static void Init()
     {
-        try { fr_skyGlow = HarmonyLib.AccessTools.FieldRefAccess<SkyManager, float>("curSkyGlowInt"); }
+        try { fr_skyGlow = AccessTools.FieldRefAccess<SkyManager, float>("curSkyGlowInt"); }
         catch { }
-        try { fr_curSky = HarmonyLib.AccessTools.FieldRefAccess<SkyManager, SkyTarget>("curSky"); }
+        try { fr_curSky = AccessTools.FieldRefAccess<SkyManager, SkyTarget>("curSky"); }
         catch { }
-        var m = HarmonyLib.AccessTools.Method(typeof(SkyManager), "CurrentSkyTarget");
-        if (m != null) skyTarget = HarmonyLib.AccessTools.MethodDelegate<Func<SkyManager, SkyTarget>>(m);
+        var m = AccessTools.Method(typeof(SkyManager), "CurrentSkyTarget");
+        if (m != null) skyTarget = AccessTools.MethodDelegate<Func<SkyManager, SkyTarget>>(m);
         PMPLog.Message("Frame-updated map state is refreshed every tick (sky glow " + (fr_skyGlow != null && skyTarget != null ? "on" : "MISSING") + ", lights, power nets, regions).");
     }
 
