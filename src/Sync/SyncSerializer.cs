@@ -146,7 +146,7 @@ namespace ProgressionMP.Sync
                     w.WriteString(verb.loadID);
                     return;
                 case Ability ab: w.WriteByte((byte)Code.Ability); Write(w, ab.pawn); Write(w, ab.def); return;
-                case RimWorld.Planet.WorldObject wo: w.WriteByte((byte)Code.WorldObject); w.WriteInt(wo.ID); return;
+                case WorldObject wo: w.WriteByte((byte)Code.WorldObject); w.WriteInt(wo.ID); return;
                 case PlanetTile pt: w.WriteByte((byte)Code.PlanetTile); w.WriteInt(pt.tileId); w.WriteInt(pt.layerId); return;
                 case TransferableImmutable ti2:
                     w.WriteByte((byte)Code.TransferableImmutable);
