@@ -254,10 +254,10 @@ public static class Determinism
             // by effects, on the machine the player is looking at. They are not part of the
             // simulation. They are counted here, left out of the checksum, and kept for the
             // detail report.
-            int motes = counts.Length > 9 ? counts[9] : 0;
+            int motes = counts.Length > (int)ThingCategory.Mote ? counts[(int)ThingCategory.Mote] : 0;
             for (int c = 0; c < counts.Length; c++)
             {
-                if (c != 9)
+                if (c != (int)ThingCategory.Mote)
                 {
                     // Count and category go in as one value: 5 things in category 3 mix 5*64+3 =
                     // 323.
