@@ -451,7 +451,7 @@ public static class Determinism
     public static string BuildReport(string kind, int tick, string desyncedPlayer)
     {
         StringBuilder sb = new();
-        sb.AppendLine("Progression Multiplayer v0.0.1 desync report (protocol 35)");
+        sb.AppendLine($"Progression Multiplayer v{PMPMod.Version} desync report (protocol {PMPMod.ProtocolVersion})");
         sb.AppendLine($"Written by:        {Session.LocalName} ({(Session.IsHost ? "host" : "client")}, player #{Session.LocalPlayerId})");
         sb.AppendLine($"Desynced player:   {desyncedPlayer}");
         sb.AppendLine($"Kind:              {kind}");
