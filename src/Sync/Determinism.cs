@@ -307,7 +307,7 @@ public static class Determinism
                 {
                     if (counts[c] > 0)
                     {
-                        sb.Append(' ').Append(((ThingCategory)c)).Append('=').Append(counts[c]);
+                        sb.Append(' ').Append((ThingCategory)c).Append('=').Append(counts[c]);
                     }
                 }
                 sb.AppendLine();
