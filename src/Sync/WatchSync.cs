@@ -112,10 +112,10 @@ public static class WatchSync
         if (!typeof(MapComponent).IsAssignableFrom(type) && !typeof(GameComponent).IsAssignableFrom(type)
             && !typeof(WorldComponent).IsAssignableFrom(type) && !typeof(ThingComp).IsAssignableFrom(type)
             && !typeof(Thing).IsAssignableFrom(type)) return false;
-        var type2 = f.FieldType;
-        if (!SyncSerializer.CanHandle(type2) || type2 == typeof(object)) return false;
+        var fieldType = f.FieldType;
+        if (!SyncSerializer.CanHandle(fieldType) || fieldType == typeof(object)) return false;
         // Strings are IEnumerable but are kept. Other collections are rejected.
-        if (type2 != typeof(string) && typeof(IEnumerable).IsAssignableFrom(type2)) return false;
+        if (fieldType != typeof(string) && typeof(IEnumerable).IsAssignableFrom(fieldType)) return false;
         if (!extraFields.TryGetValue(type, out var list)) extraFields[type] = list = [];
         // Registering the same field twice has no further effect.
         if (!list.Contains(f)) list.Add(f);
@@ -310,14 +310,14 @@ public static class WatchSync
         foreach (var kv in pending)
         {
             var p = kv.Value;
-            object now0;
+            object current;
             // A target whose field can no longer be read is dropped rather than overlaid.
-            try { now0 = ValueNow(p); } catch { (stale ?? (stale = [])).Add(kv.Key); continue; }
+            try { current = ValueNow(p); } catch { (stale ?? (stale = [])).Add(kv.Key); continue; }
             // Unsent values always stay pending. A sent value is dropped once the field already
             // holds it, which means the echo was applied, or once it has waited more than five
             // seconds.
-            if (!p.unsent && (SameValue(p, now0, p.value) || now - p.sentAt > PendingTimeoutMs)) { (stale ?? (stale = [])).Add(kv.Key); continue; }
-            overlaid[kv.Key] = now0;
+            if (!p.unsent && (SameValue(p, current, p.value) || now - p.sentAt > PendingTimeoutMs)) { (stale ?? (stale = [])).Add(kv.Key); continue; }
+            overlaid[kv.Key] = current;
             Put(p, p.value);
         }
         // Entries are removed after the loop because a dictionary cannot change while it is being
