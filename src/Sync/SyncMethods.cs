@@ -401,8 +401,7 @@ namespace ProgressionMP.Sync
             var args = new object[ps.Length];
             for (int i = 0; i < ps.Length; i++)
             {
-                var val = SyncSerializer.ConvertForField(SyncSerializer.Read(r, ps[i].ParameterType), ps[i].ParameterType);
-                args[i] = val;
+                args[i] = SyncSerializer.ConvertForField(SyncSerializer.Read(r, ps[i].ParameterType), ps[i].ParameterType);
             }
             if (selData == null)
             {
