@@ -396,9 +396,9 @@ public static class Determinism
                     }
 
                     // Every pawn that drew a number this tick, so a pawn that did not is visible.
-                    if (traced && RandAudit.ByPawn.TryGetValue(p.thingIDNumber, out int tdr))
+                    if (traced && RandAudit.ByPawn.TryGetValue(p.thingIDNumber, out int draws))
                     {
-                        sb.Append($" rng={tdr}");
+                        sb.Append($" rng={draws}");
                     }
 
                     List<Need> needs = p.needs?.AllNeeds;
