@@ -335,7 +335,7 @@ public static class SimRandom
 
     // --------------- IL rewrite ---------------
 
-    internal static MethodInfo ih(string name, params Type[] args) =>
+    internal static MethodInfo Wrapper(string name, params Type[] args) =>
         AccessTools.Method(typeof(SimRandom), name, args);
 
     /// <summary>
@@ -374,26 +374,26 @@ public static class SimRandom
         }
 
         var R = typeof(System.Random);
-        P(AccessTools.Method(R, "Next", Type.EmptyTypes), ih("Next", R));
-        P(AccessTools.Method(R, "Next", [typeof(int)]), ih("Next", R, typeof(int)));
-        P(AccessTools.Method(R, "Next", [typeof(int), typeof(int)]), ih("Next", R, typeof(int), typeof(int)));
-        P(AccessTools.Method(R, "NextDouble", Type.EmptyTypes), ih("NextDouble", R));
-        P(AccessTools.Method(R, "NextBytes", [typeof(byte[])]), ih("NextBytes", R, typeof(byte[])));
-        P(AccessTools.Method(R, "NextSingle", Type.EmptyTypes), ih("NextSingle", R));
-        P(AccessTools.Method(R, "NextInt64", Type.EmptyTypes), ih("NextInt64", R));
-        P(AccessTools.Method(R, "NextInt64", [typeof(long)]), ih("NextInt64", R, typeof(long)));
-        P(AccessTools.Method(R, "NextInt64", [typeof(long), typeof(long)]), ih("NextInt64", R, typeof(long), typeof(long)));
+        P(AccessTools.Method(R, "Next", Type.EmptyTypes), Wrapper("Next", R));
+        P(AccessTools.Method(R, "Next", [typeof(int)]), Wrapper("Next", R, typeof(int)));
+        P(AccessTools.Method(R, "Next", [typeof(int), typeof(int)]), Wrapper("Next", R, typeof(int), typeof(int)));
+        P(AccessTools.Method(R, "NextDouble", Type.EmptyTypes), Wrapper("NextDouble", R));
+        P(AccessTools.Method(R, "NextBytes", [typeof(byte[])]), Wrapper("NextBytes", R, typeof(byte[])));
+        P(AccessTools.Method(R, "NextSingle", Type.EmptyTypes), Wrapper("NextSingle", R));
+        P(AccessTools.Method(R, "NextInt64", Type.EmptyTypes), Wrapper("NextInt64", R));
+        P(AccessTools.Method(R, "NextInt64", [typeof(long)]), Wrapper("NextInt64", R, typeof(long)));
+        P(AccessTools.Method(R, "NextInt64", [typeof(long), typeof(long)]), Wrapper("NextInt64", R, typeof(long), typeof(long)));
         // Not put in plain. Transpiler turns newobj of this constructor into a call to NewSeeded.
         // The parameterless constructor is left as is, so its draws are redirected.
         randomSeededCtor = R.GetConstructor([typeof(int)]);
 
         var T = typeof(Task);
-        P(AccessTools.Method(T, "Run", [typeof(Action)]), ih("Run", typeof(Action)));
-        P(AccessTools.Method(T, "Run", [typeof(Func<Task>)]), ih("RunTask", typeof(Func<Task>)));
+        P(AccessTools.Method(T, "Run", [typeof(Action)]), Wrapper("Run", typeof(Action)));
+        P(AccessTools.Method(T, "Run", [typeof(Func<Task>)]), Wrapper("RunTask", typeof(Func<Task>)));
         var P_ = typeof(Parallel);
-        P(AccessTools.Method(P_, "For", [typeof(int), typeof(int), typeof(Action<int>)]), ih("For", typeof(int), typeof(int), typeof(Action<int>)));
+        P(AccessTools.Method(P_, "For", [typeof(int), typeof(int), typeof(Action<int>)]), Wrapper("For", typeof(int), typeof(int), typeof(Action<int>)));
         P(AccessTools.Method(P_, "For", [typeof(int), typeof(int), typeof(ParallelOptions), typeof(Action<int>)]),
-            ih("ForOpts", typeof(int), typeof(int), typeof(ParallelOptions), typeof(Action<int>)));
+            Wrapper("ForOpts", typeof(int), typeof(int), typeof(ParallelOptions), typeof(Action<int>)));
 
         foreach (var m in typeof(Task).GetMethods(BindingFlags.Public | BindingFlags.Static))
         {
