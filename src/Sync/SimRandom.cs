@@ -373,7 +373,7 @@ public static class SimRandom
             }
         }
 
-        var R = typeof(System.Random);
+        var R = typeof(Random);
         P(AccessTools.Method(R, "Next", Type.EmptyTypes), Wrapper("Next", R));
         P(AccessTools.Method(R, "Next", [typeof(int)]), Wrapper("Next", R, typeof(int)));
         P(AccessTools.Method(R, "Next", [typeof(int), typeof(int)]), Wrapper("Next", R, typeof(int), typeof(int)));
