@@ -332,11 +332,11 @@ namespace ProgressionMP.Sync
                 // added or as removed.
                 HashSet<string> was = new HashSet<string>(startupNames.TryGetValue(mod, out before) ? before : new List<string>(), StringComparer.Ordinal);
                 List<string> now;
-                HashSet<string> tthen = new HashSet<string>(after.TryGetValue(mod, out now) ? now : new List<string>(), StringComparer.Ordinal);
+                HashSet<string> current = new HashSet<string>(after.TryGetValue(mod, out now) ? now : new List<string>(), StringComparer.Ordinal);
                 // Only distinct names are compared. A mod whose hash changed through a repeated
                 // def name can show 0 added and 0 removed.
-                List<string> added = tthen.Where(x => !was.Contains(x)).OrderBy(x => x, StringComparer.Ordinal).ToList();
-                List<string> removed = was.Where(x => !tthen.Contains(x)).OrderBy(x => x, StringComparer.Ordinal).ToList();
+                List<string> added = current.Where(x => !was.Contains(x)).OrderBy(x => x, StringComparer.Ordinal).ToList();
+                List<string> removed = was.Where(x => !current.Contains(x)).OrderBy(x => x, StringComparer.Ordinal).ToList();
                 list.Add((mod, added, removed));
             }
             return list;
