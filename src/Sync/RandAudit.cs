@@ -229,7 +229,7 @@ public static class RandAudit
     }
 
     /// <summary>Records a component's draws under a negative per-type id.</summary>
-    static System.Exception CompFinalizer(System.Exception __exception, object __instance, long __state)
+    static Exception CompFinalizer(Exception __exception, object __instance, long __state)
     {
         depth = Math.Max(0, depth - 1);
         if (__state < 0 || current == null || RandIsolation.Isolating) return __exception;
@@ -254,7 +254,7 @@ public static class RandAudit
         __state = (long)Rand.iterations;
     }
 
-    static System.Exception Finalizer(System.Exception __exception, Pawn __instance, long __state)
+    static Exception Finalizer(Exception __exception, Pawn __instance, long __state)
     {
         depth = Math.Max(0, depth - 1);
         // A non-negative state means this was the outermost call and the prefix took a count.
@@ -370,7 +370,7 @@ public static class RandAudit
         // Results are cached per assembly, including null for core assemblies.
         if (modOf.TryGetValue(asm, out var mod)) return mod;
         var name = asm.GetName().Name;
-        bool core = asm == typeof(Pawn).Assembly || asm == typeof(RandAudit).Assembly || asm == typeof(HarmonyLib.Harmony).Assembly
+        bool core = asm == typeof(Pawn).Assembly || asm == typeof(RandAudit).Assembly || asm == typeof(Harmony).Assembly
                  || name.StartsWith("Unity", StringComparison.Ordinal) || name.StartsWith("System", StringComparison.Ordinal)
                  || name == "mscorlib" || name == "netstandard" || name.StartsWith("Mono.", StringComparison.Ordinal);
         return modOf[asm] = core ? null : name;
