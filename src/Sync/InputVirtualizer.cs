@@ -67,7 +67,7 @@ namespace ProgressionMP.Sync
         private static InputSnapshot? active;
         private static UnityEngine.Event dummyEvent;
 
-        public readonly struct Scope : System.IDisposable
+        public readonly struct Scope : IDisposable
         {
             private readonly InputSnapshot? prev;
             /// <summary>
@@ -154,7 +154,7 @@ namespace ProgressionMP.Sync
             return Verse.Prefs.TemperatureMode;
         }
 
-        public static System.Collections.Generic.IEnumerable<CodeInstruction> TemperatureModeTranspiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+        public static IEnumerable<CodeInstruction> TemperatureModeTranspiler(IEnumerable<CodeInstruction> instructions)
         {
             var getter = AccessTools.PropertyGetter(typeof(Verse.Prefs), nameof(Verse.Prefs.TemperatureMode));
             var rep = AccessTools.Method(typeof(InputVirtualizer), nameof(InputVirtualizer.TemperatureMode));
@@ -210,7 +210,7 @@ namespace ProgressionMP.Sync
             }
         }
 
-        public static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+        public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             foreach (var inst in instructions)
             {
@@ -228,10 +228,10 @@ namespace ProgressionMP.Sync
             }
         }
 
-        public static int VirtualizeType(System.Type type, System.Func<MethodBase, bool> filter = null)
+        public static int VirtualizeType(Type type, Func<MethodBase, bool> filter = null)
         {
             int patched = 0;
-            var types = new List<System.Type> { type };
+            var types = new List<Type> { type };
             // Only directly nested types are added. Types nested deeper are not visited.
             types.AddRange(type.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic));
             var tr = new HarmonyMethod(typeof(InputVirtualizer), nameof(Transpiler));
@@ -251,7 +251,7 @@ namespace ProgressionMP.Sync
                         PMPMod.Harmony.Patch(m, transpiler: tr);
                         patched++;
                     }
-                    catch (System.Exception e)
+                    catch (Exception e)
                     {
                         PMPLog.Warning($"Could not virtualize input in {t.Name}.{m.Name}: {e.Message}");
                     }
@@ -292,7 +292,7 @@ namespace ProgressionMP.Sync
         // SoundStarter.PlayOneShotOnCamera plays a UI sound.
         // Messages.Message puts a message on THIS screen.
         // CameraJumper.TryJump* moves the camera.
-        static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
             yield return AccessTools.Method(typeof(WindowStack), nameof(WindowStack.Add));
             foreach (var m in AccessTools.GetDeclaredMethods(typeof(Targeter)).Where(m => m.Name == nameof(Targeter.BeginTargeting)))
