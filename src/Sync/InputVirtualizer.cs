@@ -30,7 +30,7 @@ namespace ProgressionMP.Sync
                 mouse0 = UnityEngine.Input.GetMouseButton(0),
                 mouse1 = UnityEngine.Input.GetMouseButton(1),
                 doubleClick = UnityEngine.Event.current != null && UnityEngine.Event.current.clickCount >= 2,
-                tempMode = (byte)Verse.Prefs.TemperatureMode,
+                tempMode = (byte)Prefs.TemperatureMode,
             };
         }
 
@@ -151,12 +151,12 @@ namespace ProgressionMP.Sync
             // preference would
             // otherwise leak into the simulation; every client uses Celsius there.
             if (Lockstep.Active && Lockstep.InDeterministic) return TemperatureDisplayMode.Celsius;
-            return Verse.Prefs.TemperatureMode;
+            return Prefs.TemperatureMode;
         }
 
         public static IEnumerable<CodeInstruction> TemperatureModeTranspiler(IEnumerable<CodeInstruction> instructions)
         {
-            var getter = AccessTools.PropertyGetter(typeof(Verse.Prefs), nameof(Verse.Prefs.TemperatureMode));
+            var getter = AccessTools.PropertyGetter(typeof(Prefs), nameof(Prefs.TemperatureMode));
             var rep = AccessTools.Method(typeof(InputVirtualizer), nameof(InputVirtualizer.TemperatureMode));
             foreach (var inst in instructions)
             {
@@ -334,11 +334,11 @@ namespace ProgressionMP.Sync
 
         public static void Init()
         {
-            foreach (var m in AccessTools.GetDeclaredMethods(typeof(RimWorld.FloatMenuMakerMap))
-                .Where(m => m.Name == nameof(RimWorld.FloatMenuMakerMap.GetOptions)))
+            foreach (var m in AccessTools.GetDeclaredMethods(typeof(FloatMenuMakerMap))
+                .Where(m => m.Name == nameof(FloatMenuMakerMap.GetOptions)))
                 Wrap(m);
-            Wrap(AccessTools.Method(typeof(RimWorld.WorkGiver_DoBill), nameof(RimWorld.WorkGiver_DoBill.JobOnThing)));
-            Wrap(AccessTools.Method(typeof(RimWorld.WorkGiver_DoBill), nameof(RimWorld.WorkGiver_DoBill.StartOrResumeBillJob)));
+            Wrap(AccessTools.Method(typeof(WorkGiver_DoBill), nameof(WorkGiver_DoBill.JobOnThing)));
+            Wrap(AccessTools.Method(typeof(WorkGiver_DoBill), nameof(WorkGiver_DoBill.StartOrResumeBillJob)));
         }
 
         public static void Wrap(MethodBase method)
