@@ -41,7 +41,7 @@ public static class DetClock
 
     public static int UnityFrameCount() => InSim ? TicksNow() : Time.frameCount;
 
-    public static int RealTimeFrameCount() => InSim ? TicksNow() : Verse.RealTime.frameCount;
+    public static int RealTimeFrameCount() => InSim ? TicksNow() : RealTime.frameCount;
 
     /// <summary>
     /// 60 ticks make one second, so tick 3600 reads as 60.
@@ -56,7 +56,7 @@ public static class DetClock
     public static float DeltaTime() => InSim ? 1f / 60f : Time.deltaTime;
     public static float UnscaledDeltaTime() => InSim ? 1f / 60f : Time.unscaledDeltaTime;
 
-    public static float LastRealTime() => InSim ? TicksNow() / 60f : Verse.RealTime.LastRealTime;
+    public static float LastRealTime() => InSim ? TicksNow() / 60f : RealTime.LastRealTime;
 
     /// <summary>
     /// In the sim, camera-dependent logic sees no visible cells on any peer.
@@ -377,7 +377,7 @@ public static class DetClock
         nameof(ThingComp.CompTick), nameof(ThingComp.CompTickRare), nameof(ThingComp.CompTickLong), nameof(ThingComp.CompTickInterval),
         nameof(MapComponent.MapComponentTick),
         nameof(WorldComponent.WorldComponentTick), nameof(GameComponent.GameComponentTick),
-        nameof(HediffComp.CompPostTick), nameof(HediffComp.CompPostTickInterval), nameof(Verse.HediffGiver.PostTick)
+        nameof(HediffComp.CompPostTick), nameof(HediffComp.CompPostTickInterval), nameof(HediffGiver.PostTick)
     ];
 
     private static void RewriteModClockTypes()
