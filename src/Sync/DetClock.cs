@@ -104,7 +104,7 @@ public static class DetClock
         if (anchor.tick != t) { anchor.tick = t; anchor.reads = 0; }
         // Game milliseconds since the anchor tick plus the reads taken this tick. For example,
         // anchored at tick 100 and read for the third time at tick 160: 60 * 1000 / 60 + 3 = 1003.
-        return (long)((t - anchor.startTick) * 1000L / 60L) + ++anchor.reads;
+        return (t - anchor.startTick) * 1000L / 60L + ++anchor.reads;
     }
 
     /// <summary>
