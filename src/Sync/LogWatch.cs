@@ -68,7 +68,7 @@ public static class LogWatch
     static void Add(string kind, string text)
     {
         // A message logged from inside Add would come back here and recurse; the flag drops it.
-        if (inside || !Lockstep.Active || !Verse.UnityData.IsInMainThread) return;
+        if (inside || !Lockstep.Active || !UnityData.IsInMainThread) return;
         inside = true;
         try
         {
