@@ -428,7 +428,7 @@ namespace ProgressionMP.Sync
         private static void Add(string text, string where, bool note = false)
         {
             // -1 when there is no TickManager.
-            int tick = Verse.Find.TickManager?.TicksGame ?? -1;
+            int tick = Find.TickManager?.TicksGame ?? -1;
             string ctx = Context();
             // Consecutive identical entries collapse into one, shown with a count.
             if (entries.Count > 0)
