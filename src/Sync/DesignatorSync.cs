@@ -33,7 +33,7 @@ namespace ProgressionMP.Sync
             int count = 0;
             // The base Designator is added to the list so the Designate* bodies it declares itself
             // are patched as well.
-            IEnumerable<Type> types = Verse.GenTypes.AllSubclasses(typeof(Designator)).Concat(new[] { typeof(Designator) });
+            IEnumerable<Type> types = GenTypes.AllSubclasses(typeof(Designator)).Concat(new[] { typeof(Designator) });
             foreach (Type t in types)
             {
                 count += PatchDeclared(t, nameof(Designator.DesignateSingleCell), new[] { typeof(IntVec3) }, pre, fin);
@@ -92,7 +92,7 @@ namespace ProgressionMP.Sync
             return false;
         }
 
-        private static System.Exception GuardFinalizer(System.Exception __exception, InterceptGuard __state)
+        private static Exception GuardFinalizer(Exception __exception, InterceptGuard __state)
         {
             // The finalizer runs even when the skipped call throws, so a guard never stays open.
             // The exception is returned unchanged. When the original ran, __state is null and
