@@ -26,9 +26,9 @@ namespace ProgressionMP.Sync
         public static void Init()
         {
             CommandHandlers.Register(Handler, Execute);
-            var pre = new HarmonyMethod(typeof(DesignatorSync), nameof(PrefixSingleCell)) { priority = Priority.First };
-            var pre2 = new HarmonyMethod(typeof(DesignatorSync), nameof(PrefixMultiCell)) { priority = Priority.First };
-            var pre3 = new HarmonyMethod(typeof(DesignatorSync), nameof(PrefixThing)) { priority = Priority.First };
+            var preSingleCell = new HarmonyMethod(typeof(DesignatorSync), nameof(PrefixSingleCell)) { priority = Priority.First };
+            var preMultiCell = new HarmonyMethod(typeof(DesignatorSync), nameof(PrefixMultiCell)) { priority = Priority.First };
+            var preThing = new HarmonyMethod(typeof(DesignatorSync), nameof(PrefixThing)) { priority = Priority.First };
             var fin = new HarmonyMethod(typeof(DesignatorSync), nameof(GuardFinalizer)) { priority = Priority.Last };
             int count = 0;
             // The base Designator is added to the list so the Designate* bodies it declares itself
@@ -36,9 +36,9 @@ namespace ProgressionMP.Sync
             IEnumerable<Type> types = GenTypes.AllSubclasses(typeof(Designator)).Concat(new[] { typeof(Designator) });
             foreach (Type t in types)
             {
-                count += PatchDeclared(t, nameof(Designator.DesignateSingleCell), new[] { typeof(IntVec3) }, pre, fin);
-                count += PatchDeclared(t, nameof(Designator.DesignateMultiCell), new[] { typeof(IEnumerable<IntVec3>) }, pre2, fin);
-                count += PatchDeclared(t, nameof(Designator.DesignateThing), new[] { typeof(Thing) }, pre3, fin);
+                count += PatchDeclared(t, nameof(Designator.DesignateSingleCell), new[] { typeof(IntVec3) }, preSingleCell, fin);
+                count += PatchDeclared(t, nameof(Designator.DesignateMultiCell), new[] { typeof(IEnumerable<IntVec3>) }, preMultiCell, fin);
+                count += PatchDeclared(t, nameof(Designator.DesignateThing), new[] { typeof(Thing) }, preThing, fin);
             }
 
             PMPLog.Message($"Designator sync: {count} methods patched.");
