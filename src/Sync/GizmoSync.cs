@@ -112,14 +112,14 @@ public static class GizmoSync
     }
 
     /// Sends the click as a command; false if the owner can't be resolved or serialized.
-    static bool SendClick(Gizmo __instance)
+    static bool SendClick(Gizmo gizmo)
     {
-        if (!TryResolveOwner(__instance, out var owner, out int ordinal)) return false;
+        if (!TryResolveOwner(gizmo, out var owner, out int ordinal)) return false;
         try
         {
             var w = new ByteWriter();
             SyncSerializer.Write(w, owner);
-            w.WriteString(__instance.GetType().FullName);
+            w.WriteString(gizmo.GetType().FullName);
             w.WriteInt(ordinal);
             SelectionContext.Write(w);
             InputSnapshot.Capture().Write(w);
@@ -130,7 +130,7 @@ public static class GizmoSync
         }
         catch (SyncSerializerException e)
         {
-            PMPLog.WarningOnce($"Gizmo {__instance.GetType().Name} could not be synced: {e.Message}", __instance.GetType().GetHashCode());
+            PMPLog.WarningOnce($"Gizmo {gizmo.GetType().Name} could not be synced: {e.Message}", gizmo.GetType().GetHashCode());
             return false;
         }
     }
