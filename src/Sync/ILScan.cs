@@ -161,7 +161,7 @@ namespace ProgressionMP.Sync
         /// Finds ldtoken T; call GetTypeFromHandle; ldstr "name", followed later by a call for
         /// which isTarget holds. It returns (T, name, that called method).
         /// </summary>
-        public static List<(Type targetType, string name, MethodBase caller)> TypeNameCalls(MethodBase m, Func<MethodBase, bool> isTarget)
+        public static List<(Type targetType, string name, MethodBase callee)> TypeNameCalls(MethodBase m, Func<MethodBase, bool> isTarget)
         {
             var results = new List<(Type, string, MethodBase)>();
             byte[] il;
