@@ -35,14 +35,14 @@ public static class SimGuards
             AccessTools.Method(typeof(UIRoot_Play), nameof(UIRoot_Play.UIRootOnGUI)),
             prefix: new HarmonyMethod(typeof(SimGuards), nameof(PlaySettingsBefore)),
             postfix: new HarmonyMethod(typeof(SimGuards), nameof(PlaySettingsAfter)));
-        CommandHandlers.Register(SimGuards.PlaySettingsHandler, SimGuards.ExecPlaySettings);
+        CommandHandlers.Register(PlaySettingsHandler, ExecPlaySettings);
 
         // Mod settings changed in the settings dialog are sent to every peer when the dialog closes.
         harmony.Patch(AccessTools.DeclaredMethod(typeof(Dialog_ModSettings), "PostOpen") ?? AccessTools.Method(typeof(Window), "PostOpen"),
-            postfix: new HarmonyMethod(typeof(SimGuards), nameof(SimGuards.ModSettingsOpened)));
+            postfix: new HarmonyMethod(typeof(SimGuards), nameof(ModSettingsOpened)));
         harmony.Patch(AccessTools.DeclaredMethod(typeof(Dialog_ModSettings), "PostClose") ?? AccessTools.Method(typeof(Window), "PostClose"),
-            postfix: new HarmonyMethod(typeof(SimGuards), nameof(SimGuards.ModSettingsClosed)));
-        CommandHandlers.Register(SimGuards.ModSettingsHandler, SimGuards.ExecModSettings);
+            postfix: new HarmonyMethod(typeof(SimGuards), nameof(ModSettingsClosed)));
+        CommandHandlers.Register(ModSettingsHandler, ExecModSettings);
 
         // Wealth recounts requested outside the simulation are skipped, so the UI cannot change
         // what the simulation sees.
@@ -68,7 +68,7 @@ public static class SimGuards
         // random state seeded from the pawn and the need, so every peer draws the same value.
         var seeds = GenTypes.AllSubclassesNonAbstract(typeof(Need)).Concat(new[] { typeof(Need) });
         var seedLevel = new HarmonyMethod(typeof(SimGuards), nameof(Prefix_NeedInitialLevel)) { priority = Priority.First };
-        var seedEnd = new HarmonyMethod(typeof(SimGuards), nameof(SimGuards.Finalizer_NeedInitialLevel));
+        var seedEnd = new HarmonyMethod(typeof(SimGuards), nameof(Finalizer_NeedInitialLevel));
         int seeded = 0;
         foreach (var t in seeds)
         {
@@ -173,7 +173,7 @@ public static class SimGuards
             return simFields = typeof(PlaySettings).GetFields(BindingFlags.Public | BindingFlags.Instance)
                 .Where(f => f.Name is "autoHomeArea" or "autoRebuild" or "useWorkPriorities" || f.Name.StartsWith("defaultCareFor"))
                 .Where(f => f.FieldType == typeof(bool) || f.FieldType.IsEnum)
-                .OrderBy(f => f.Name, System.StringComparer.Ordinal).ToArray();
+                .OrderBy(f => f.Name, StringComparer.Ordinal).ToArray();
         }
     }
     private static FieldInfo[] simFields;
@@ -211,7 +211,7 @@ public static class SimGuards
             w.WriteString(SimFields[i].Name);
             // A bool goes out as 1 or 0 and an enum as its underlying value; ExecPlaySettings
             // converts back by the field's type.
-            w.WriteInt(System.Convert.ToInt32(now));
+            w.WriteInt(Convert.ToInt32(now));
             Session.SendCommand(PlaySettingsHandler, w.ToArray());
         }
     }
@@ -223,7 +223,7 @@ public static class SimGuards
         FieldInfo f = SimFields.FirstOrDefault(x => x.Name == name);
         PlaySettings ps = Current.Game?.playSettings;
         if (f == null || ps == null) return;
-        f.SetValue(ps, f.FieldType == typeof(bool) ? raw != 0 : System.Enum.ToObject(f.FieldType, raw));
+        f.SetValue(ps, f.FieldType == typeof(bool) ? raw != 0 : Enum.ToObject(f.FieldType, raw));
         if (name == "useWorkPriorities") NotifyWorkPriorities();
     }
 
