@@ -106,7 +106,7 @@ namespace ProgressionMP.Sync
         public static int ResponsibleFor(Caravan c)
         {
             // A null caravan belongs to Nobody.
-            if (c == null) return -1;
+            if (c == null) return Nobody;
             int id;
 
             var ps = PerspectiveShiftCompat.Available ? PerspectiveShiftCompat.Instance : null;
@@ -126,7 +126,7 @@ namespace ProgressionMP.Sync
             for (int i = 0; i < c.PawnsListForReading.Count; i++)
                 if (pawnSentBy.TryGetValue(c.PawnsListForReading[i].thingIDNumber, out id)) return id;
 
-            return -1;
+            return Nobody;
         }
 
         public static void ResetForLoad()
