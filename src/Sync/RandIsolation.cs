@@ -187,8 +187,7 @@ public static class RandIsolation
         // Returning false skips TryMakeFilth, and the caller sees false as if no filth was made.
         __result = false;
         BlockedFilth++;
-        var k = "filth refused";
-        SimWatch.RecordCosmetic(k, $"{filthDef?.defName} @{c}");
+        SimWatch.RecordCosmetic("filth refused", $"{filthDef?.defName} @{c}");
         return false;
     }
 
