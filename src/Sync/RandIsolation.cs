@@ -153,7 +153,7 @@ public static class RandIsolation
         var names = new HashSet<string>() { "Tick", "TickInterval", "TimeInterval", "SpawnSetup" };
         // The results are collected into a list because C# does not allow yield return inside a
         // try block that has a catch.
-        var new_ = new List<MethodBase>();
+        var found = new List<MethodBase>();
         foreach (var asm in ILScan.ModAssemblies().Prepend(typeof(Mote).Assembly))
         {
             Type[] types;
@@ -167,12 +167,12 @@ public static class RandIsolation
                     if (t == null || t.ContainsGenericParameters || !typeof(Mote).IsAssignableFrom(t)) continue;
                     foreach (var m in AccessTools.GetDeclaredMethods(t))
                         if (names.Contains(m.Name) && !m.IsAbstract && !m.IsGenericMethodDefinition && m.GetMethodBody() != null)
-                            new_.Add(m);
+                            found.Add(m);
                 }
                 catch { /* a type whose Mote base cannot resolve in this load order */ }
             }
         }
-        return new_;
+        return found;
     }
 
     /// <summary>How many filth spawns were refused inside isolated cosmetic calls.</summary>
@@ -242,11 +242,11 @@ public static class RandIsolation
         if (depth > 0 || !Lockstep.Active || !Lockstep.InDeterministic) return true;
         // Only overloads whose first two parameters are IntVec3 and Map were patched, so this cast
         // matches them.
-        var bounds = (IntVec3)__args[0];
+        var cell = (IntVec3)__args[0];
         var map = __args[1] as Map;
         // A null map gives false. Otherwise the answer depends only on the cell and the map size,
         // so it is the same on every machine.
-        __result = map != null && GenGrid.InBounds(bounds, map);
+        __result = map != null && GenGrid.InBounds(cell, map);
         return false;
     }
 }
