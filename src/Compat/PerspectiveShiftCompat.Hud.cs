@@ -24,7 +24,7 @@ public sealed partial class PerspectiveShiftCompat
     private void InitHud()
     {
         Harmony h = PMPMod.Harmony;
-        // Transpilers are added without a priority; prefixes use 800 like the other patches in
+        // Transpilers are added without a priority; prefixes use Priority.First like the other patches in
         // this module.
         void Patch(MethodBase target, string what, string prefix = null, string transpiler = null)
         {
